@@ -1,0 +1,13 @@
+namespace Telvonex.FDMS.Contracts.Models.Enums;
+
+/// <summary>ADR-009: Canonical FDMS fiscal day statuses</summary>
+public enum FiscalDayStatus
+{
+    /// <summary>
+    /// The numeric values are fixed and must not be reordered, since each number maps to a status.
+    /// </summary>
+    FiscalDayClosed = 0,
+    FiscalDayOpened = 1,
+    FiscalDayCloseInitiated = 2,
+    FiscalDayCloseFailed = 3
+}

@@ -1,0 +1,8 @@
+namespace Telvonex.FDMS.Contracts.Operations;
+
+/// <summary>
+/// Represents a successful validation response.
+/// </summary>
+public sealed record ValidationSuccess
+{
+}

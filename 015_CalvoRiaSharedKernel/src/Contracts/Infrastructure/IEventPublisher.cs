@@ -1,0 +1,14 @@
+using CalvoRia.SharedKernel.Events;
+
+namespace CalvoRia.SharedKernel.Contracts.Infrastructure;
+
+/// <summary>
+/// Publishes 'integration' events to all registered <see cref="IIntegrationEventHandler{TEvent}" />s.
+/// </summary>
+public interface IEventPublisher
+{
+    /// <summary>
+    /// Delivers the 'integration event' to all registered handlers.
+    /// </summary>
+    public void Publish<TEvent>(TEvent integrationEvent) where TEvent : IIntegrationEvent;
+}

@@ -1,0 +1,23 @@
+namespace CalvoRia.SharedKernel.Models;
+
+/// <summary>
+/// Every part is optional, so a required Address on CustomerInfo may still hold only nulls.
+/// </summary>
+public record AddressInfo
+{
+    public string? AddressLine1 { get; init; }
+
+    public string? AddressLine2 { get; init; }
+
+    public string? AddressLine3 { get; init; }
+
+    public string? PostalCode { get; init; }
+
+    public string? City { get; init; }
+
+    public string? Province { get; init; }
+
+    public string? Country { get; init; }
+
+    public string? PropertyReference { get; init; }
+}
