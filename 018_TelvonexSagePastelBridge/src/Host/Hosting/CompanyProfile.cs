@@ -21,6 +21,8 @@ public enum MatchingMode
     None = 1,
     Targeted = 2,
     OldestFirst = 3,
+    Suggest = Targeted,
+    Auto = OldestFirst,
 }
 
 /// <summary>VAT classification the connector may assume for a document.</summary>
