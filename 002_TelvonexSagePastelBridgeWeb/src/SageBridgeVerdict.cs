@@ -11,7 +11,7 @@ namespace Telvonex.SagePastel.Bridge.Web;
 public static class SageBridgeVerdict
 {
     /// <summary>The service's registered name — a fixed service identifier, not versioned.</summary>
-    public const string ServiceName = "NorraDex";
+    public const string ServiceName = "TelvonexPastelBridge";
 
     /// <summary>The configuration tool the MSI copies next to the bridge. A binary name is a fixed
     /// on-disk identifier, not a release version — the same rule as <see cref="ServiceName"/>.</summary>
@@ -41,7 +41,7 @@ public static class SageBridgeVerdict
                 concerns.Add(new BridgeConcern(
                     ConcernLevel.Problem,
                     "The bridge service is stopped, so no receipts reach Sage",
-                    new ConcernFix("start it from an elevated prompt", "Start-Service NorraDex")));
+                    new ConcernFix("start it from an elevated prompt", "Start-Service " + ServiceName)));
                 break;
         }
 
@@ -169,7 +169,7 @@ public static class SageBridgeVerdict
                     concerns.Add(new BridgeConcern(
                         ConcernLevel.Warning,
                         $"The bridge is running as {live.Health.CurrencyMode} but the config says {configured} — it has not been restarted since the change",
-                        new ConcernFix("restart the bridge from an elevated prompt", "Restart-Service NorraDex")));
+                        new ConcernFix("restart the bridge from an elevated prompt", "Restart-Service " + ServiceName)));
                 }
             }
         }

@@ -5,6 +5,7 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 
 using CalvoRia.SharedKernel.Configuration;
@@ -15,18 +16,20 @@ using Spectre.Console;
 // =============================================================================
 // CalvoRia Configuration Tool (Spectre.Console-based)
 //
-// Configures the CalvoRia engine by reading/writing the override file at
-// CommonApplicationData\CalvoRia\appsettings.Production.json.
+// Configures the CalvoRia engine by reading/writing the override file the web app reads, at
+// CommonApplicationData\Contoso Software\CalvoRia\appsettings.Production.json (%ProgramData% when set),
+// and config.json in the web app's data directory.
 // =============================================================================
 
 public class Program
 {
     public static int Main(string[] args)
     {
-        string productDataDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalvoRia");
+        string productDataDir = Path.Combine(Environment.GetEnvironmentVariable("ProgramData")
+            ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Contoso Software", "CalvoRia");
         string configOverridePath = Path.Combine(productDataDir, "appsettings.Production.json");
-        string configJsonPath = Path.Combine(productDataDir, "config.json");
+        string configJsonPath = Path.Combine(SharedConfigurationExtensions.ResolveDataDirectory(new ConfigurationBuilder()
+            .AddEnvironmentVariables().AddJsonFile(configOverridePath, optional: true).Build()), "config.json");
 
         if (args.Length == 0)
         {
@@ -73,7 +76,7 @@ public class Program
         table.AddRow("[green]setup[/]", "Interactive guided setup (port, ERP provider, FDMS)");
         table.AddRow("[green]status[/]", "Show current effective configuration and service state");
         table.AddRow("[green]set-port[/] [grey]<port>[/]", "Set the HTTP listening port (1-65535)");
-        table.AddRow("[green]set-erp[/] [grey]<Dalrofen|Sage> [--endpoint <url>][/]", "Set active ERP provider and its endpoint");
+        table.AddRow("[green]set-erp[/] [grey]<Dalrofen|Sage> [[--endpoint <url>]][/]", "Set active ERP provider and its endpoint");
         table.AddRow("[green]set-fdms[/] [grey]<key> <value>[/]", "Set a single FDMS configuration value");
         table.AddRow("[green]install-cert[/] [grey]<file.pfx>[/]", "Install the ZIMRA device certificate (hardened)");
         table.AddRow("[green]test[/]", "Probe ERP endpoint and FDMS API URL");
@@ -152,7 +155,7 @@ public class Program
         else
         {
             string defaultUrl = GetConfigValue("ErpSettings:Sage:BridgeUrl", ref productDataDir, ref configOverridePath)
-                ?? "http://localhost:8080";
+                ?? "http://127.0.0.1:5701";
             string bridgeUrl = AnsiConsole.Prompt(
                 new TextPrompt<string>("  Sage Bridge URL:")
                     .DefaultValue(defaultUrl));
@@ -331,7 +334,7 @@ public class Program
     {
         if (args.Length < 2)
         {
-            AnsiConsole.MarkupLine("[red]Error:[/] Usage: calvoria-config set-erp <Dalrofen|Sage> [--endpoint <url>]");
+            AnsiConsole.MarkupLine("[red]Error:[/] Usage: calvoria-config set-erp <Dalrofen|Sage> [[--endpoint <url>]]");
             return 1;
         }
 
@@ -416,6 +419,8 @@ public class Program
             if (!AnsiConsole.Confirm("Write it anyway?", defaultValue: false))
                 return 1;
         }
+        // A known key is written in its own casing, so "apiurl" does not add a second key beside "ApiUrl".
+        key = knownKeys.TryGetValue(key, out var knownKey) ? knownKey : key;
 
         if (!GetEnvironmentName().Equals("Development", StringComparison.OrdinalIgnoreCase)
             && !EnsureAdmin())
@@ -709,7 +714,7 @@ public class Program
         else if (provider.Equals("Sage", StringComparison.OrdinalIgnoreCase))
         {
             string bridgeUrl = GetConfigValueFromEffective("ErpSettings:Sage:BridgeUrl", ref productDataDir, ref configOverridePath)
-                ?? "http://localhost:8080";
+                ?? "http://127.0.0.1:5701";
             AnsiConsole.Status().Start($"Probing Sage Bridge at {bridgeUrl}...", _ =>
             {
                 var (success, output) = ProbeHttpEndpoint(bridgeUrl);
@@ -909,12 +914,12 @@ public class Program
 
     private static int GetCurrentPort(ref string productDataDir, ref string configOverridePath)
     {
-        // Falls back to 8080 when no URL is found or it does not parse as an absolute URI; a URL
+        // Falls back to 7080 when no URL is found or it does not parse as an absolute URI; a URL
         // written without a port yields the scheme's default port, for example 80 for http.
         var listenUrl = ExtractListenUrl(ref productDataDir, ref configOverridePath);
         if (Uri.TryCreate(listenUrl, UriKind.Absolute, out var uri))
             return uri.Port;
-        return 8080;
+        return 7080;
     }
 
     private static string ExtractListenUrl(ref string productDataDir, ref string configOverridePath)
@@ -936,7 +941,7 @@ public class Program
                 return url;
         }
 
-        return "http://127.0.0.1:8080";
+        return "http://127.0.0.1:7080";
     }
 
     internal static string? TryExtractKestrelUrl(string filePath)

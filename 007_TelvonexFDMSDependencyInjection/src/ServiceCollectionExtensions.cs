@@ -18,6 +18,7 @@ using Telvonex.FDMS.Services;
 using Telvonex.FDMS.Storage;
 using Telvonex.FDMS.Validation;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -137,7 +138,7 @@ public static class ServiceCollectionExtensions
                 // second becomes 0.
                 var config = new DeviceConfiguration
                 {
-                    BaseUrl = sdkBuilder.BaseUrl,
+                    BaseUrl = ResolveBaseUrl(sp, sdkBuilder),
                     DeviceModelName = sdkBuilder.DeviceModelName,
                     DeviceModelVersionNo = sdkBuilder.DeviceModelVersionNo,
                     ClientCertificate = cert,
@@ -167,7 +168,7 @@ public static class ServiceCollectionExtensions
             {
                 var config = new DeviceConfiguration
                 {
-                    BaseUrl = sdkBuilder.BaseUrl,
+                    BaseUrl = ResolveBaseUrl(sp, sdkBuilder),
                     DeviceModelName = sdkBuilder.DeviceModelName,
                     DeviceModelVersionNo = sdkBuilder.DeviceModelVersionNo,
                     ClientCertificate = sdkBuilder.Certificate ?? CreateDummyCertificate(),
@@ -238,6 +239,24 @@ public static class ServiceCollectionExtensions
         return services;
     }
 
+    /// <summary>
+    /// Step 2 of the order documented on <see cref="IFdmsSdkBuilder.WithBaseUrl"/>: when the URL is still a built-in
+    /// default (ForTest/ForProduction), <c>FdmsSdk:Options:TestBaseUrl</c> / <c>ProductionBaseUrl</c> (or the flat
+    /// <c>FdmsSdk:</c> keys) from configuration take its place; a URL given to WithBaseUrl is used as is.
+    /// </summary>
+    private static string ResolveBaseUrl(IServiceProvider sp, FdmsSdkBuilder sdkBuilder)
+    {
+        var key = sdkBuilder.BaseUrl switch
+        {
+            FdmsSdkBuilder.TestBaseUrl => "TestBaseUrl",
+            FdmsSdkBuilder.ProductionBaseUrl => "ProductionBaseUrl",
+            _ => null
+        };
+        var configuration = key is null ? null : sp.GetService<IConfiguration>();
+        var configured = configuration?[$"FdmsSdk:Options:{key}"] ?? configuration?[$"FdmsSdk:{key}"];
+        return string.IsNullOrWhiteSpace(configured) ? sdkBuilder.BaseUrl : configured;
+    }
+
     private static void RegisterStateStore(IServiceCollection services, FdmsSdkBuilder builder)
     {
         if (builder.UsesStorageProvider)
@@ -246,7 +265,7 @@ public static class ServiceCollectionExtensions
 
             // A singleton store shares one context built outside the container and returns early,
             // so no DbContext or StorageInitializationService is registered on this path.
-            if (provider!.Lifetime == StorageProviderLifetime.Singleton)
+            if (provider!.Lifetime == ServiceLifetime.Singleton)
             {
                 services.AddSingleton<IFdmsStateStore>(sp =>
                 {

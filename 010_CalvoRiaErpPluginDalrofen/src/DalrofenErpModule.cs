@@ -32,7 +32,7 @@ public class DalrofenErpModule : IErpProviderModule
     public string ProviderKey => "Dalrofen";
 
     /// <inheritdoc />
-    public AccountNumberKind AccountNumberKind => AccountNumberKind.NineDigit;
+    public AccountNumberKind AccountNumberKind => AccountNumberKind.Numeric;
 
     /// <inheritdoc />
     public bool SupportsUnboundedAccountRange => true;

@@ -26,7 +26,7 @@ public sealed class SageErpService : IErpService
     // The Sage plugin is always the active ERP provider by construction, so this is a static
     // answer rather than a config/connectivity probe. It does NOT touch the bridge, so it never fails.
     public Task<ErrorOr<ActiveErpProvider>> GetActiveProviderAsync(CancellationToken cancellationToken = default) =>
-        Task.FromResult<ErrorOr<ActiveErpProvider>>(ActiveErpProvider.SageErp);
+        Task.FromResult<ErrorOr<ActiveErpProvider>>(ActiveErpProvider.Sage);
 
     public async Task<ErrorOr<ErpTransactionResultDto>> CreateTransactionAsync(
         ErpTransactionCreateDto transactionData,

@@ -47,19 +47,30 @@ public static class ProtectedData
     private static byte[] AssociatedData(byte[]? entropy, DataProtectionScope scope) =>
         [(byte)scope, .. entropy ?? []];
 
+    private static byte[]? _key;
+    private static string? _keyFile;
+
+    /// <summary>The key is made once per key file; processes racing to make it all keep the first one written.</summary>
     private static byte[] GetKey()
     {
         lock (KeyLock)
         {
             var path = KeyPath;
-            if (File.Exists(path))
-                return File.ReadAllBytes(path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var key = RandomNumberGenerator.GetBytes(32);
-            File.WriteAllBytes(path, key);
-            if (!OperatingSystem.IsWindows())
-                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            return key;
+            if (_key is not null && _keyFile == path)
+                return _key;
+            if (!File.Exists(path))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                File.WriteAllBytes(temp, RandomNumberGenerator.GetBytes(32));
+                if (!OperatingSystem.IsWindows())
+                    File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                try { File.Move(temp, path, overwrite: false); }
+                catch (IOException) { File.Delete(temp); }
+            }
+            _key = File.ReadAllBytes(path);
+            _keyFile = path;
+            return _key;
         }
     }
 }

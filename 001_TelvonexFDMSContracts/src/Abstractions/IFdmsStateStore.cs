@@ -180,7 +180,7 @@ public interface IFdmsStateStore : IAsyncDisposable
     /// self-heal; <c>TransientFailed</c> covers timeouts and 5xx where retrying may succeed.
     /// When <paramref name="deviceId"/> is supplied the counts are scoped to that device only.
     /// </summary>
-    Task<(int PermanentFailed, int TransientFailed)> GetFailedReceiptCountsAsync(int? deviceId, CancellationToken cancellationToken = default);
+    Task<(int Transient, int Permanent)> GetFailedReceiptCountsAsync(int? deviceId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Returns only the failed receipts that are candidates for retry —

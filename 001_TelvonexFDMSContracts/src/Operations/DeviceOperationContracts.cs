@@ -1,4 +1,3 @@
-using Telvonex.FDMS.Contracts.Messages.Responses;
 using Telvonex.FDMS.Contracts.Models.Enums;
 using System;
 using System.Collections.Generic;

@@ -54,6 +54,8 @@ public interface IOfflineQueueOperations
     Task<SignedReceiptRecord?> FindByInvoiceNoAsync(int deviceId, string invoiceNo, CancellationToken cancellationToken = default);
 }
 
+// Second copies of EnqueueResult/QueueStatus: 013 and 016 use the records in EnqueueResult.cs / QueueStatus.cs.
+#if FDMS_QUEUE_CLASS_COPIES
 /// <summary>
 /// Id identifies the queue entry; ReceiptGlobalNo is already assigned at enqueue time, because the
 /// receipt is fiscalised before queueing.
@@ -78,6 +80,8 @@ public class QueueStatus
     public int Total { get; set; }
     public List<string> Errors { get; set; } = new();
 }
+
+#endif
 
 /// <summary>
 /// StoredInvalid is a separate state from Rejected.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Telvonex.FDMS.Contracts.Models.Dtos;
 using Telvonex.FDMS.Contracts.Models.Enums;
-using Telvonex.FDMS.Contracts.Models.RemoteCommand;
 
 using System;
 using System.Linq;

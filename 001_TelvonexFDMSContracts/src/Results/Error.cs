@@ -92,12 +92,12 @@ public sealed record Error(
             metadata);
     }
 
-    public static Error NotFound(string code, string message)
+    public static Error NotFound(string errorCode, string message)
     {
         // Not-found errors share the Api category, so they can only be told apart by their
         // "NOT_FOUND_" code prefix.
         return new(
-            "NOT_FOUND_" + code,
+            "NOT_FOUND_" + errorCode,
             message,
             Category: ErrorCategory.Api);
     }
@@ -114,10 +114,10 @@ public sealed record Error(
             Metadata: metadata);
     }
 
-    public static Error Concurrency(string code, string message)
+    public static Error Concurrency(string errorCode, string message)
     {
         return new(
-            "CONCURRENCY_" + code,
+            "CONCURRENCY_" + errorCode,
             message,
             Category: ErrorCategory.Concurrency);
     }
@@ -130,10 +130,10 @@ public sealed record Error(
             Category: ErrorCategory.Config);
     }
 
-    public static Error FiscalDay(string code, string message)
+    public static Error FiscalDay(string errorCode, string message)
     {
         return new(
-            "FISCAL_DAY_" + code,
+            "FISCAL_DAY_" + errorCode,
             message,
             Category: ErrorCategory.FiscalDay);
     }

@@ -96,7 +96,7 @@ public partial class SageBridgeStatusPage : ComponentBase
 
     private static string CurrencyModeLabel(CurrencyMode m) => m switch
     {
-        CurrencyMode.OneCurrency => "One currency",
+        CurrencyMode.SingleCurrency => "One currency",
         CurrencyMode.MultiCurrencyModule => "Multi-currency module (one database)",
         CurrencyMode.DatabasePerCurrency => "One database per currency",
         _ => "Not set",

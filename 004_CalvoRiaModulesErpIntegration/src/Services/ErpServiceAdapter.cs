@@ -271,4 +271,53 @@ public class ErpServiceAdapter : IErpService
             return Task.FromResult<ErrorOr<ErpBillingPeriodDto>>(ErpErrors.UnexpectedError(ex.Message));
         }
     }
+
+    // The currency overloads and the currency list are default interface members of IErpService; without these
+    // forwards the adapter would answer them itself (empty list, currency dropped) instead of the active provider.
+    public Task<ErrorOr<ErpStatementResultDto>> GenerateStatementAsync(
+        string? accountNumber,
+        int periodYear,
+        int periodMonth,
+        string currency,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return GetActiveService().GenerateStatementAsync(accountNumber, periodYear, periodMonth, currency, cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to route GenerateStatement ({Currency}) to active provider", currency);
+            return Task.FromResult<ErrorOr<ErpStatementResultDto>>(ErpErrors.UnexpectedError(ex.Message));
+        }
+    }
+
+    public Task<ErrorOr<ErpBillingPeriodDto>> GetLatestBillingPeriodAsync(
+        string currency,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return GetActiveService().GetLatestBillingPeriodAsync(currency, cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to route GetLatestBillingPeriod ({Currency}) to active provider", currency);
+            return Task.FromResult<ErrorOr<ErpBillingPeriodDto>>(ErpErrors.UnexpectedError(ex.Message));
+        }
+    }
+
+    public Task<ErrorOr<IReadOnlyList<string>>> GetStatementCurrenciesAsync(
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return GetActiveService().GetStatementCurrenciesAsync(cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to route GetStatementCurrencies to active provider");
+            return Task.FromResult<ErrorOr<IReadOnlyList<string>>>(ErpErrors.UnexpectedError(ex.Message));
+        }
+    }
 }

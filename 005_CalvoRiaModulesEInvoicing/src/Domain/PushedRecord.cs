@@ -25,6 +25,7 @@ public sealed class PushedRecord
     public DateTimeOffset PushedAtUtc { get; set; }
 }
 
+#if EINVOICING_SHORT_KINDS // duplicate of PushedRecordKinds in EInvoicingDomainConstants.cs (the fuller copy, built)
 /// <summary>
 /// Queries compare Kind against these exact strings, so stored values must use the same spelling.
 /// </summary>
@@ -33,3 +34,4 @@ public static class PushedRecordKinds
     public const string Product = "product";
     public const string Customer = "customer";
 }
+#endif

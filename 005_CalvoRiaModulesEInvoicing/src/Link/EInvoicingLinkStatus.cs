@@ -1,5 +1,6 @@
 namespace CalvoRia.Modules.EInvoicing.Link;
 
+#if EINVOICING_LINKSTATE_COPY // duplicate of EInvoicingLinkState in EInvoicingLinkContracts.cs (the fuller copy, built)
 public enum EInvoicingLinkState
 {
 	NotLinked,
@@ -11,6 +12,7 @@ public enum EInvoicingLinkState
 	/// Could not reach the platform to check.
 	Unreachable,
 }
+#endif
 
 /// <summary>
 /// When State is NotLinked, CompanyId, CompanyName, LinkedAt and Detail are all null.

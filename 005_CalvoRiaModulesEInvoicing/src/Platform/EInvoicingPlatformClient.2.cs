@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CalvoRia.SharedKernel.Platform;
+// using CalvoRia.SharedKernel.Platform; -- no such namespace: the platform records (PlatformIdentity, ...) live in this one
 using ErrorOr;
 using Microsoft.Extensions.Configuration;
 

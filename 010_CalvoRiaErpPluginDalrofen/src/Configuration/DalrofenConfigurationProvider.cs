@@ -46,7 +46,7 @@ public class DalrofenConfigurationProvider : IConfigurationDefinitionProvider
                                   "The bridge maps it to the Dalrofen machine and operator " +
                                   "these receipts are created under (Dalrofen:Receipting:Callers on the bridge). " +
                                   "Required once the bridge has callers configured.",
-                    DataType = ConfigurationDataType.SecureString,
+                    DataType = ConfigurationDataType.String, IsSecret = true,
                     Category = "ERP",
                     IsRequired = false
                 },
@@ -56,7 +56,7 @@ public class DalrofenConfigurationProvider : IConfigurationDefinitionProvider
                     Key = fullKey,
                     DisplayName = "Bypass SSL Validation",
                     Description = "⚠️ Bypass SSL certificate validation for gRPC connections. Enable for self-signed certificates in development/test environments.",
-                    DataType = ConfigurationDataType.Boolean,
+                    DataType = ConfigurationDataType.Bool,
                     Category = "ERP",
                     IsRequired = false,
                     DefaultValue = "false",
@@ -69,7 +69,7 @@ public class DalrofenConfigurationProvider : IConfigurationDefinitionProvider
                     Key = fullKey,
                     DisplayName = "Request Timeout (Seconds)",
                     Description = "Timeout in seconds for gRPC calls to the Dalrofen service",
-                    DataType = ConfigurationDataType.Integer,
+                    DataType = ConfigurationDataType.Int,
                     Category = "ERP",
                     IsRequired = false,
                     DefaultValue = "30"
@@ -80,7 +80,7 @@ public class DalrofenConfigurationProvider : IConfigurationDefinitionProvider
                     Key = fullKey,
                     DisplayName = "Max Retry Attempts",
                     Description = "Maximum number of retry attempts for Dalrofen operations",
-                    DataType = ConfigurationDataType.Integer,
+                    DataType = ConfigurationDataType.Int,
                     Category = "ERP",
                     IsRequired = false,
                     DefaultValue = "3"

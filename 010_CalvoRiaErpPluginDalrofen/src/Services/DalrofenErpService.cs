@@ -5,7 +5,6 @@ using Telvonex.Dalrofen.GrpcService.Common;
 using Telvonex.Dalrofen.GrpcService.Debtors;
 using Telvonex.Dalrofen.GrpcService.Receipting;
 using CalvoRia.ErpPlugin.Dalrofen;
-using CalvoRia.ErpPlugin.Dalrofen.Extensions;
 using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Contracts.Services;
@@ -132,7 +131,7 @@ public class DalrofenErpService : IErpService
                 SequenceNumber = 1,
                 Amount = new Money
                 {
-                    Amount = ((Decimal)transactionData.Amount).ToString("F2"),
+                    Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
                     Currency = transactionData.Currency
                 },
                 Description = ToReceiptLineDescription(transactionData.Description),
@@ -162,7 +161,7 @@ public class DalrofenErpService : IErpService
                     ExternalReference = transactionData.RRN,
                     AmountTendered = new Money
                     {
-                        Amount = ((Decimal)transactionData.Amount).ToString("F2"),
+                        Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
                         Currency = transactionData.Currency
                     },
                     CurrencyCode = transactionData.Currency
@@ -178,7 +177,7 @@ public class DalrofenErpService : IErpService
                 {
                     AmountTendered = new Money
                     {
-                        Amount = ((Decimal)transactionData.Amount).ToString("F2"),
+                        Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
                         Currency = transactionData.Currency
                     },
                     CurrencyCode = transactionData.Currency
@@ -623,7 +622,7 @@ public class DalrofenErpService : IErpService
         // Apply optional filters
         if (filter.MinimumBalance is > 0)
         {
-            request.MinimumBalance = new NullableDecimal { Value = filter.MinimumBalance.Value.ToString("F2") };
+            request.MinimumBalance = new NullableDecimal { Value = filter.MinimumBalance.Value.ToString("F2", CultureInfo.InvariantCulture) };
             _logger.LogInformation("Applying minimum balance filter: {MinimumBalance:C}", filter.MinimumBalance.Value);
         }
 
@@ -717,7 +716,7 @@ public class DalrofenErpService : IErpService
                 throw new ErpStatementStreamException(
                     "Dalrofen.StatementStreamFailed",
                     $"Statement stream failed: {ex.Status.Detail}",
-                    exception: ex);
+                    ErrorType.Failure, ex);
             }
 
             if (!hasNext)
@@ -1190,9 +1189,9 @@ public class DalrofenErpService : IErpService
         if (money == null || string.IsNullOrEmpty(money.Amount))
             return 0;
 
-        // TryParse here uses the current culture, unlike the exchange-rate parse which uses the
-        // invariant culture; unparseable or empty amounts count as zero rather than failing.
-        if (!decimal.TryParse(money.Amount, out var result))
+        // Amounts travel as invariant text ("1234.50"), like the exchange rate; unparseable or
+        // empty amounts count as zero rather than failing.
+        if (!decimal.TryParse(money.Amount, NumberStyles.Number, CultureInfo.InvariantCulture, out var result))
             return 0;
 
         return result;

@@ -1,5 +1,5 @@
 using Telvonex.Dalrofen.GrpcService.HumanResources;
-using Telvonex.Dalrofen.GrpcService.HumanResources.HumanResourcesService;
+using static Telvonex.Dalrofen.GrpcService.HumanResources.HumanResourcesService;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using ErrorOr;
 using Grpc.Core;

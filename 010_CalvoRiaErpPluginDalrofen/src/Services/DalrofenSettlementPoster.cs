@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Telvonex.Dalrofen.GrpcService.Common;
 using Telvonex.Dalrofen.GrpcService.Receipting;
-using Telvonex.Dalrofen.GrpcService.Receipting.ReceiptingService;
+using static Telvonex.Dalrofen.GrpcService.Receipting.ReceiptingService;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Models;
 using ErrorOr;

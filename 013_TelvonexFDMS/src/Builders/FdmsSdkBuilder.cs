@@ -16,12 +16,12 @@ internal sealed class FdmsSdkBuilder : IFdmsSdkBuilder
     /// <summary>
     /// ZIMRA FDMS test environment base URL.
     /// </summary>
-    private const string TestBaseUrl = "https://fdmsapitest.zimra.co.zw";
+    internal const string TestBaseUrl = "https://fdmsapitest.zimra.co.zw";
 
     /// <summary>
     /// ZIMRA FDMS production environment base URL.
     /// </summary>
-    private const string ProductionBaseUrl = "https://fdmsapi.zimra.co.zw";
+    internal const string ProductionBaseUrl = "https://fdmsapi.zimra.co.zw";
 
     /// <summary>
     /// Gets the storage provider, or null if not configured.

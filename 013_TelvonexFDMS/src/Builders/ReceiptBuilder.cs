@@ -442,10 +442,10 @@ internal sealed class ReceiptLineBuilder : IReceiptLineBuilder
                     substitutions?.Add(new TaxRateSubstitution(
                         LineName: _description,
                         LineNo: _lineNo ?? autoLineNo,
-                        RequestedPercent: _taxPercent.Value,
-                        CorrectedPercent: zeroRate.TaxPercent,
-                        CorrectedTaxId: zeroRate.TaxId,
-                        CorrectedTaxName: zeroRate.TaxName));
+                        RequestedTaxPercent: _taxPercent.Value,
+                        SubstitutedTaxPercent: zeroRate.TaxPercent,
+                        SubstitutedTaxId: zeroRate.TaxId,
+                        SubstitutedTaxName: zeroRate.TaxName));
                 }
             }
         }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Telvonex.FDMS.Contracts.Abstractions;
 using Telvonex.FDMS.Contracts.Operations;
 using Telvonex.FDMS.Contracts.Results;
@@ -342,7 +343,7 @@ internal sealed class DeviceOperations : IDeviceOperations
                 // Every exception inside GetConfigAsync is reported with the code CONFIG_FAILED,
                 // so any network or server failure is turned into CERTIFICATE_NOT_CONFIGURED here,
                 // not only a missing certificate.
-                if (configResult.Errors.FirstOrDefault()?.Code == "CONFIG_FAILED")
+                if (configResult.Errors.FirstOrDefault()?.Code == "API_CONFIG_FAILED")
                     return Error.Validation("CERTIFICATE_NOT_CONFIGURED",
                         $"No certificate configured for device {deviceId}");
                 

@@ -471,14 +471,14 @@ internal sealed class FiscalDayOperations : IFiscalDayOperations
             int localCount = stateResult.IsSuccess ? stateResult.Value.LastReceiptCounter : 0;
 
             return new FiscalDayStatusResult(
-                CurrentFiscalDayNo: response.LastFiscalDayNo ?? 0,
+                FiscalDayNo: response.LastFiscalDayNo ?? 0,
                 Status: response.FiscalDayStatus,
-                FiscalDayOpenedAt: response.FiscalDayStatus == FiscalDayStatus.FiscalDayOpened
+                OpenedAt: response.FiscalDayStatus == FiscalDayStatus.FiscalDayOpened
                     ? CatTimeZone.Now.Date
                     : null,
                 ReceiptCount: localCount,
                 ReconciliationMode: response.FiscalDayReconciliationMode,
-                ClosingErrorCode: response.FiscalDayClosingErrorCode?.ToString());
+                ProcessingError: response.FiscalDayClosingErrorCode?.ToString());
         }
         catch (Exception ex)
         {
@@ -525,8 +525,8 @@ internal sealed class FiscalDayOperations : IFiscalDayOperations
             var reconciliationStatus = difference switch
             {
                 0 => ReconciliationStatus.InSync,
-                > 0 => ReconciliationStatus.LocalAhead,
-                _ => ReconciliationStatus.ServerAhead
+                > 0 => ReconciliationStatus.MissingOnServer,
+                _ => ReconciliationStatus.ExtraOnServer
             };
 
             _logger.LogDebug(
@@ -535,9 +535,9 @@ internal sealed class FiscalDayOperations : IFiscalDayOperations
 
             return new ReconciliationResult(
                 IsInSync: isInSync,
-                LocalReceiptCount: localCount,
-                ServerReceiptCount: serverCount,
-                Difference: difference,
+                LocalCount: localCount,
+                ServerCount: serverCount,
+                Discrepancy: difference,
                 Status: reconciliationStatus);
         }
         catch (Exception ex)

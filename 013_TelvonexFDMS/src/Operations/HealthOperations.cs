@@ -97,8 +97,8 @@ internal sealed class HealthOperations : IHealthOperations
             return Result<ServerAvailability>.Success(new ServerAvailability(
                 IsAvailable: true,
                 ResponseTimeMs: responseTimeMs,
-                LastCheckedAt: DateTime.UtcNow,
-                Status: status,
+                ServerTime: DateTime.UtcNow,
+                HealthStatus: status,
                 IsSlow: responseTimeMs >= 2000));
         }
         catch (Exception ex)
@@ -110,8 +110,8 @@ internal sealed class HealthOperations : IHealthOperations
             return Result<ServerAvailability>.Success(new ServerAvailability(
                 IsAvailable: false,
                 ResponseTimeMs: -1,
-                LastCheckedAt: null,
-                Status: HealthStatus.Unhealthy,
+                ServerTime: null,
+                HealthStatus: HealthStatus.Unhealthy,
                 IsSlow: false));
         }
     }

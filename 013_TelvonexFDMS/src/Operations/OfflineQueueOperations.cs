@@ -183,7 +183,9 @@ internal sealed class OfflineQueueOperations : IOfflineQueueOperations
         // Every receipt the store reports as retryable is reset to Pending with an immediate retry
         // time. It is saved one at a time, so a failure partway leaves earlier receipts already
         // reset.
-        var receipts = await _stateStore.GetRetryableOfflineReceiptsAsync(receiptId, cancellationToken);
+        // Permanently failed rows stay gate-blocked (IFdmsStateStore contract); the store query still returns them.
+        var receipts = (await _stateStore.GetRetryableOfflineReceiptsAsync(receiptId, cancellationToken))
+            .Where(r => !r.IsPermanentFailure).ToList();
         
         foreach (var receipt in receipts)
         {
@@ -266,9 +268,9 @@ internal sealed class OfflineQueueOperations : IOfflineQueueOperations
         // Failed receipt that is not permanent falls through to Pending.
         var state = receipt.Status switch
         {
-            OfflineReceiptStatus.Completed when issues.Any(i => i.IsBlocking) => ReceiptDeliveryState.BlockedValidation,
-            OfflineReceiptStatus.Completed => ReceiptDeliveryState.Completed,
-            OfflineReceiptStatus.Failed when receipt.IsPermanentFailure => ReceiptDeliveryState.Flagged,
+            OfflineReceiptStatus.Completed when issues.Any(i => i.IsBlocking) => ReceiptDeliveryState.StoredInvalid,
+            OfflineReceiptStatus.Completed => ReceiptDeliveryState.Submitted,
+            OfflineReceiptStatus.Failed when receipt.IsPermanentFailure => ReceiptDeliveryState.Rejected,
             _ => ReceiptDeliveryState.Pending
         };
 

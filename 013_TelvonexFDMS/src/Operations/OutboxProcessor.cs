@@ -63,15 +63,15 @@ internal sealed class OutboxProcessor(
 
     public async Task<OutboxStatus> GetStatusAsync(CancellationToken ct = default)
     {
-        var status = await stateStore.GetOfflineQueueStatusAsync(ct: ct);
+        var status = await stateStore.GetOfflineQueueStatusAsync(null, ct);
         return new OutboxStatus(status.PendingCount, status.FailedCount, status.CompletedCount, status.LastSuccessAt);
     }
 
     public async Task<IReadOnlyList<OutboxEntry>> GetFailedAsync(CancellationToken ct = default)
     {
-        var receipts = await stateStore.GetRetryableOfflineReceiptsAsync(ct: ct);
+        var receipts = await stateStore.GetRetryableOfflineReceiptsAsync(null, ct);
         return receipts
-            .Where(r => r.Status == OfflineReceiptStatus.PermanentFailure)
+            .Where(r => r.Status == OfflineReceiptStatus.Failed && r.IsPermanentFailure)
             .Select(ToOutboxEntry)
             .ToList();
     }
@@ -236,7 +236,7 @@ internal sealed class OutboxProcessor(
                     offlineReceipt.Id);
             }
 
-            offlineReceipt.Status = OfflineReceiptStatus.Submitted;
+            offlineReceipt.Status = OfflineReceiptStatus.Completed;
             offlineReceipt.CompletedAt = DateTime.UtcNow;
 
             await stateStore.SaveOfflineReceiptAsync(offlineReceipt, ct);
@@ -344,7 +344,7 @@ internal sealed class OutboxProcessor(
 
     private async Task MarkPermanentFailureAsync(OfflineReceipt receipt, string reason, CancellationToken ct)
     {
-        receipt.Status = OfflineReceiptStatus.PermanentFailure;
+        receipt.Status = OfflineReceiptStatus.Failed;
         receipt.IsPermanentFailure = true;
         receipt.LastError = reason;
         receipt.CompletedAt = DateTime.UtcNow;
@@ -374,18 +374,18 @@ internal sealed class OutboxProcessor(
     private static OutboxEntry ToOutboxEntry(OfflineReceipt r) => new(
         Id: r.Id.ToString(),
         DeviceId: r.DeviceId,
-        ReceiptData: r.ReceiptData,
-        AttemptCount: r.AttemptCount,
+        ReceiptJson: r.ReceiptData,
+        RetryCount: r.AttemptCount,
         NextRetryAt: r.NextRetryAt,
-        LastError: r.LastError,
+        FailureReason: r.LastError,
         Status: r.Status switch
         {
-            OfflineReceiptStatus.Submitted => OutboxEntryStatus.Submitted,
-            OfflineReceiptStatus.PermanentFailure => OutboxEntryStatus.PermanentFailure,
+            OfflineReceiptStatus.Completed => OutboxEntryStatus.Submitted,
+            OfflineReceiptStatus.Failed when r.IsPermanentFailure => OutboxEntryStatus.Failed,
             _ => OutboxEntryStatus.Pending,
         },
-        AssignedReceiptId: ReadAssignedReceiptId(r),
-        ReservedGlobalNo: r.ReservedGlobalNo,
+        ReceiptId: ReadAssignedReceiptId(r),
+        ReceiptGlobalNo: r.ReservedGlobalNo,
         FiscalDayNo: r.FiscalDayNo);
 
     /// <summary>

@@ -324,10 +324,10 @@ internal sealed class ReceiptOperations : IReceiptOperations
             configure(builder);
             var taxRateSubstitutions = new List<TaxRateSubstitution>();
             var receipt = builder.Build(
-                deviceOperatingMode: 0,
-                invoiceType: 0,
+                counter: 0,
+                globalNo: 0,
                 cachedTaxes: cachedTaxes,
-                taxRateSubstitutions: taxRateSubstitutions);
+                substitutions: taxRateSubstitutions);
 
             // Reject a receipt that referenced a tax rate the device does not have registered,
             // unless the caller opted into silent substitution.
@@ -657,7 +657,7 @@ internal sealed class ReceiptOperations : IReceiptOperations
             return new BatchSubmissionResult(
                 batchId: response.OperationId,
                 submittedAt: DateTime.UtcNow,
-                status: BatchStatus.Submitted);
+                status: BatchStatus.Queued);
         }
         catch (Exception ex)
         {
@@ -693,10 +693,10 @@ internal sealed class ReceiptOperations : IReceiptOperations
             // Completed or Failed keeps waiting on it.
             var status = response.Status switch
             {
-                FileProcessingStatus.Queued => BatchStatus.Submitted,
-                FileProcessingStatus.Processing => BatchStatus.Processing,
-                FileProcessingStatus.Completed => BatchStatus.Completed,
-                FileProcessingStatus.Failed => BatchStatus.Failed,
+                FileProcessingStatus.WaitingForPreviousFile => BatchStatus.Queued,
+                FileProcessingStatus.FileProcessingInProgress => BatchStatus.Processing,
+                FileProcessingStatus.FileProcessingIsSuccessful => BatchStatus.Completed,
+                FileProcessingStatus.FileProcessingWithErrors => BatchStatus.Failed,
                 _ => BatchStatus.Processing
             };
 
@@ -738,10 +738,10 @@ internal sealed class ReceiptOperations : IReceiptOperations
             // Validation builds the receipt again from scratch. Nothing is reserved, signed or
             // recorded, so no counter is used up and the device lock is not taken.
             var receipt = builder.Build(
-                deviceOperatingMode: 1,
-                invoiceType: 1,
+                counter: 1,
+                globalNo: 1,
                 cachedTaxes: cachedTaxes,
-                taxRateSubstitutions: substitutions);
+                substitutions: substitutions);
 
             var taxRateReport = ReportTaxRateSubstitutions(deviceId, substitutions, cachedTaxes);
             if (taxRateReport.IsFailure)

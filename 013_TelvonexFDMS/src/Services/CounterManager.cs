@@ -178,7 +178,7 @@ internal sealed class CounterManager : ICounterManager
                 "FISCAL_DAY_NOT_OPEN",
                 $"Cannot fiscalise: fiscal day {state.CurrentFiscalDayNo} is {state.FiscalDayStatus} on ZIMRA, so " +
                 "a receipt signed now would not be accepted for it. Open a new fiscal day first.",
-                ErrorCategory.Fiscalization,
+                ErrorCategory.FiscalDay,
                 new Dictionary<string, object>
                 {
                     ["fiscalDayNo"] = state.CurrentFiscalDayNo,

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 using Telvonex.FDMS.Contracts.Abstractions;
 using Telvonex.FDMS.Contracts.Configuration;
 using Telvonex.FDMS.Contracts.Models;
-using Telvonex.FDMS.Extensions;
+using DeviceConfigurationExtensions = Telvonex.FDMS.Contracts.Builders.IFdmsSdkBuilder;
 using Telvonex.FDMS.Handlers;
 using Polly;
 using Polly.Extensions.Http;

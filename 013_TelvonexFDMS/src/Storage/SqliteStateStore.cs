@@ -16,7 +16,7 @@ internal sealed class SqliteStateStore : RelationalStateStore
         string storagePath,
         string fileName,
         ILogger<SqliteStateStore> logger)
-        : base(CreateAndInitializeContext(storagePath, fileName, logger), logger, useTransientFaultHandling: true)
+        : base(CreateAndInitializeContext(storagePath, fileName, logger), logger, ownsContext: true)
     {
         _logger = logger;
     }

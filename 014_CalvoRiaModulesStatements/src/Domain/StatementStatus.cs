@@ -21,6 +21,7 @@ public enum StatementWorkflowStatus
 
     // Backward-compatible aliases retained for older call sites.
     Generated_ReadyForUpload = Generated_ReadyForDistribution,
+    Generated = Generated_ReadyForDistribution,
     /// <summary>
     /// Aliases share their targets' numeric values, so ToString and switch arms cannot tell an
     /// alias from its target.

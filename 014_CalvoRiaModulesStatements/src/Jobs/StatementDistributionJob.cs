@@ -112,7 +112,7 @@ public class StatementDistributionJob
 
         // Scheduled channel runs pass no email override (emailTo: null).
         var result = channel is { } ch
-            ? await handler.ExecuteScheduledAsync(ch, emailTo: null, cancellationToken)
+            ? await handler.ExecuteScheduledAsync(ch, null, cancellationToken)
             : await handler.ExecuteAsync(cancellationToken);
 
         // Handler errors throw so Hangfire retries after 60, 300 and 900 seconds and then fails

@@ -43,7 +43,7 @@ public class DistributionPreflightService : IDistributionPreflightService
         // Channel state is read with an empty tenant id, so this checks one shared setting and not
         // a per-tenant one.
         var soltevikEnabled = await _channelConfigurationService.IsChannelEnabledAsync(
-            tenantId: string.Empty,
+            accountNumber: string.Empty,
             DistributionChannel.Soltevik,
             ct);
         if (!soltevikEnabled)
@@ -62,7 +62,7 @@ public class DistributionPreflightService : IDistributionPreflightService
                  })
         {
             var stubEnabled = await _channelConfigurationService.IsChannelEnabledAsync(
-                tenantId: string.Empty,
+                accountNumber: string.Empty,
                 stubChannel,
                 ct);
             if (stubEnabled)
@@ -84,7 +84,7 @@ public class DistributionPreflightService : IDistributionPreflightService
             // cache returns null; a cached blank string is not replaced by configuration and fails
             // the check below.
             var soltevikShortCode = _tenantConfigRepository.GetCachedShortCode()
-                ?? _configuration[SoltevikConfigurationKeys.GetFullKey(nameof(SoltevikConfigurationSettings.ServiceProviderShortCode))];
+                ?? _configuration[SoltevikConfigurationKeys.GetFullKey(nameof(SoltevikSettings.ServiceProviderShortCode))];
             if (string.IsNullOrWhiteSpace(soltevikShortCode))
             {
                 errors.Add(Error.Validation(
@@ -97,8 +97,8 @@ public class DistributionPreflightService : IDistributionPreflightService
         // ERP account range: StatementStartAccount and StatementEndAccount must be set
         // together or both left blank. Leaving both blank is only valid when the active
         // provider supports an unbounded account range.
-        var statementStart = _configuration[ErpConfigurationKeys.GetFullKey(nameof(ErpConfigurationSettings.StatementStartAccount))];
-        var statementEnd = _configuration[ErpConfigurationKeys.GetFullKey(nameof(ErpConfigurationSettings.StatementEndAccount))];
+        var statementStart = _configuration[ErpConfigurationKeys.GetFullKey(ErpConfigurationKeys.StatementStartAccount)];
+        var statementEnd = _configuration[ErpConfigurationKeys.GetFullKey(ErpConfigurationKeys.StatementEndAccount)];
         var basicSet = !string.IsNullOrWhiteSpace(statementStart);
         var rangeSet = !string.IsNullOrWhiteSpace(statementEnd);
 

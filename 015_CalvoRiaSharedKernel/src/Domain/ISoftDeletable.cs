@@ -10,4 +10,6 @@ public interface ISoftDeletable
     public DateTimeOffset? Deleted { get; set; }
 
     public Guid? DeletedBy { get; set; }
+
+    public long? DeletedTimestamp { get; set; }
 }

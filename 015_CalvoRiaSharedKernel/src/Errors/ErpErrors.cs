@@ -46,6 +46,9 @@ public static class ErpErrors
 /// </summary>
 public sealed class ErpProviderHeldException : Exception
 {
+    public ErpProviderHeldException(ErpHold hold, Exception? innerException = null)
+        : base(hold.ToString(), innerException) => Hold = hold;
+
     public ErpHold Hold { get; }
 }
 

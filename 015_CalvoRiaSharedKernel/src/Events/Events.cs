@@ -1,5 +1,3 @@
-using Telvonex.GalviTia.Core;
-
 namespace CalvoRia.SharedKernel.Events;
 
 /// <summary>

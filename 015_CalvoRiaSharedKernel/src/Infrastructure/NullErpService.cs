@@ -80,4 +80,10 @@ internal sealed class NullErpService : IErpService
     public Task<ErrorOr<ErpBillingPeriodDto>> GetLatestBillingPeriodAsync(
         CancellationToken cancellationToken = default)
         => Task.FromResult<ErrorOr<ErpBillingPeriodDto>>(NotConfigured);
+
+    // A Noop fallback (ERP turned off) has no statements: the stream is empty.
+    public IAsyncEnumerable<ErpStatementSummaryDto> GetStatementsStreamAsync(
+        ErpStatementFilterDto filter,
+        CancellationToken cancellationToken = default)
+        => AsyncEnumerable.Empty<ErpStatementSummaryDto>();
 }

@@ -28,5 +28,10 @@ public enum ServiceLifecycleMode
     /// <summary>
     /// Heartbeat monitoring mode.
     /// </summary>
-    Heartbeat = 4
+    Heartbeat = 4,
+
+    /// <summary>
+    /// Detect the mode at start (same process, process, Windows service or heartbeat).
+    /// </summary>
+    Auto = 5
 }

@@ -232,9 +232,9 @@ public sealed class MasterDataSyncHandler(
             Name: string.IsNullOrWhiteSpace(d.Name) ? d.AccountNumber.Trim() : d.Name.Trim(),
             Currency: d.CurrencyCode.Trim().ToUpperInvariant(),
             Fund: d.Fund,
-            TaxNumber: string.IsNullOrWhiteSpace(d.TaxNumber) ? null : d.TaxNumber.Trim(),
+            Tin: string.IsNullOrWhiteSpace(d.TaxNumber) ? null : d.TaxNumber.Trim(),
             Email: string.IsNullOrWhiteSpace(d.Email) ? null : d.Email.Trim(),
-            PhoneNumber: string.IsNullOrWhiteSpace(d.Telephone) ? null : d.Telephone.Trim(),
+            Phone: string.IsNullOrWhiteSpace(d.Telephone) ? null : d.Telephone.Trim(),
             BalanceForward: d.IsBalanceForward,
             IsActive: true);
     }

@@ -116,7 +116,7 @@ public sealed class PlatformPusher
                 }
 
                 record.Hash = p.Hash;
-                record.Detail = p.Detail;
+                record.Detail = p.Detail ?? string.Empty; // Detail is NOT NULL; a product with no fund stores ""
                 record.IsActive = p.Active;
                 record.PushedAtUtc = now;
             }

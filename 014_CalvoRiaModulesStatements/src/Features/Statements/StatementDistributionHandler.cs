@@ -112,7 +112,7 @@ public class StatementDistributionHandler
             // statement instead.
             ready = ready.Where(w => !_dbContext.StatementDistributions.Any(d =>
                 d.StatementWorkflowId == w.Id && (int)d.Channel == (int)only
-                && d.Status == DistributionStatus.Success));
+                && d.Status == DistributionStatus.Completed));
         }
 
         var workflows = await ready.ToListAsync(cancellationToken);
@@ -506,9 +506,9 @@ public class StatementDistributionHandler
             progress?.Report(new OperationProgress(
                 OperationStatus.Running,
                 messageOverride ?? $"Distributed {succeeded} of {workflows.Count} ({failed} failed, {skipped} skipped, {deferred} deferred)",
-                Percent: workflows.Count > 0 ? (int)(processedSoFar * 100L / workflows.Count) : null,
-                Processed: processedSoFar,
-                Total: workflows.Count));
+                Percentage: workflows.Count > 0 ? (int)(processedSoFar * 100L / workflows.Count) : null,
+                ItemsProcessed: processedSoFar,
+                ItemsTotal: workflows.Count));
         }
     }
 
@@ -583,7 +583,7 @@ public class StatementDistributionHandler
                 if (await _dbContext.StatementDistributions.AnyAsync(
                         d => d.StatementWorkflowId == workflow.Id
                              && d.Channel == channelConfig.Channel
-                             && d.Status == DistributionStatus.Success,
+                             && d.Status == DistributionStatus.Completed,
                         cancellationToken))
                 {
                     succeededCount++;
@@ -627,7 +627,7 @@ public class StatementDistributionHandler
                 // Successful delivery is terminal in every scope — re-running the same
                 // (workflow, channel) would send a second bill, second notification, or second
                 // export. A failed attempt is retried.
-                if (attempt?.Status == DistributionStatus.Success)
+                if (attempt?.Status == DistributionStatus.Completed)
                 {
                     _logger.LogInformation(
                         "Statement already distributed via {Channel}, skipping",
@@ -705,8 +705,8 @@ public class StatementDistributionHandler
                         }
                         // A channel may set neither flag. Then the statement requeues as
                         // DeferredNoCoolOff, and the batch neither pauses nor stops.
-                        anyDeferredCoolOff |= result.Deferral == DeferralKind.CoolOff;
-                        anyDeferredTransient |= result.Deferral == DeferralKind.TransientBackend;
+                        anyDeferredCoolOff |= result.Deferral == DeferralKind.Policy;
+                        anyDeferredTransient |= result.Deferral == DeferralKind.Unreachable;
 
                         _logger.LogWarning(
                             "Channel {Channel} deferred distribution for account {AccountNumber}: {Reason}",
@@ -715,7 +715,7 @@ public class StatementDistributionHandler
                     else
                     {
                         attempt.Status = result.IsSuccess
-                            ? DistributionStatus.Success
+                            ? DistributionStatus.Completed
                             : DistributionStatus.Failed;
                         attempt.CompletedAt = result.IsSuccess
                             ? DateTimeOffset.UtcNow
@@ -879,7 +879,7 @@ public class StatementDistributionHandler
                 if (!await _dbContext.StatementDistributions.AnyAsync(
                         d => d.StatementWorkflowId == workflow.Id
                              && d.Channel == channelConfig.Channel
-                             && d.Status == DistributionStatus.Success,
+                             && d.Status == DistributionStatus.Completed,
                         cancellationToken))
                 {
                     return true;
@@ -933,15 +933,15 @@ public class StatementDistributionHandler
             AccountNumber: workflow.AccountNumber,
             PeriodYear: periodYear,
             PeriodMonth: periodMonth,
-            GeneratedStatementJson: workflow.GeneratedStatementJson ?? string.Empty,
+            StatementHtml: workflow.GeneratedStatementJson ?? string.Empty,
             StatementPdf: extracted.StatementPdf,
             OutstandingBalance: extracted.OutstandingBalance,
             CurrentCharges: extracted.CurrentCharges,
-            GeneratedAt: extracted.StatementDate ?? DateTimeOffset.UtcNow,
+            StatementDate: extracted.StatementDate ?? DateTimeOffset.UtcNow,
             CustomerName: extracted.CustomerName,
             CustomerEmail: extracted.CustomerEmail,
             CustomerMobile: extracted.CustomerMobile,
-            StatementCurrencyCode: statementCurrency,
+            CurrencyCode: statementCurrency,
             DueDate: extracted.DueDate,
             ErpPeriod: extracted.ErpPeriod);
     }
@@ -1037,7 +1037,7 @@ public class StatementDistributionHandler
             var buildResult = SoltevikBillBuilder.Build(request, shortCode, billPolicy);
             // Bills that fail to build are left out here and meet the same build step again in the
             // per-bill path.
-            if (buildResult.Status == SoltevikBillBuildStatus.Success)
+            if (buildResult.Status == SoltevikBillBuildStatus.Built)
             {
                 pending.Add((buildResult.BillNumber!, buildResult.Bill!));
             }

@@ -10,7 +10,7 @@ namespace CalvoRia.Modules.Statements.Services.Channels;
 /// </summary>
 public class EmailDistributionChannel : IDistributionChannel
 {
-    public DistributionChannelType ChannelType => DistributionChannelType.Email;
+    public DistributionChannel ChannelType => DistributionChannel.Email;
 
     /// <summary>
     /// This returns a result with Success false instead of an ErrorOr error, so callers see a
@@ -22,7 +22,7 @@ public class EmailDistributionChannel : IDistributionChannel
     {
         return Task.FromResult<ErrorOr<ChannelDistributionResult>>(
             new ChannelDistributionResult(
-                Success: false,
+                IsSuccess: false,
                 ErrorMessage: "Email distribution is not yet implemented"));
     }
 

@@ -9,7 +9,7 @@ namespace CalvoRia.Modules.Statements.Services.Channels;
 /// </summary>
 public class SmsDistributionChannel : IDistributionChannel
 {
-    public DistributionChannelType ChannelType => DistributionChannelType.Sms;
+    public CalvoRia.SharedKernel.Configuration.DistributionChannel ChannelType => CalvoRia.SharedKernel.Configuration.DistributionChannel.Sms;
 
     public Task<ErrorOr<ChannelDistributionResult>> DistributeAsync(
         StatementDistributionRequest request,

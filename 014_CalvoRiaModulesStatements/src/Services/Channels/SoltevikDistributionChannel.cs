@@ -61,7 +61,7 @@ public class SoltevikDistributionChannel : IDistributionChannel
         _logger = logger;
     }
 
-    public DistributionChannelType ChannelType => DistributionChannelType.Soltevik;
+    public DistributionChannel ChannelType => DistributionChannel.Soltevik;
 
     public async Task<ErrorOr<ChannelDistributionResult>> DistributeAsync(
         StatementDistributionRequest request,
@@ -87,12 +87,12 @@ public class SoltevikDistributionChannel : IDistributionChannel
                 }
 
                 return new ChannelDistributionResult(
-                    SimulatedSuccess: false,
-                    Error: null,
-                    BillNumber: null,
-                    DeferredReason: reason,
+                    IsSuccess: false,
+                    ErrorMessage: null,
+                    ReferenceId: null,
+                    DeferReason: reason,
                     Deferred: true,
-                    DeferralKind: DeferralKind.Capability);
+                    Deferral: DeferralKind.Policy);
             }
 
             // Get shortcode from tenant config cache or fallback to configuration
@@ -105,8 +105,8 @@ public class SoltevikDistributionChannel : IDistributionChannel
             {
                 _logger.LogError("ServiceProviderShortCode is not configured. Cannot generate bill number.");
                 return new ChannelDistributionResult(
-                    SimulatedSuccess: false,
-                    Error: "ServiceProviderShortCode is not configured.");
+                    IsSuccess: false,
+                    ErrorMessage: "ServiceProviderShortCode is not configured.");
             }
 
             var policy = await _billPolicyProvider.GetAsync(cancellationToken);
@@ -123,9 +123,9 @@ public class SoltevikDistributionChannel : IDistributionChannel
                         "Skipping bill for account {AccountNumber}: {Reason}",
                         request.AccountNumber, build.Message);
                     return new ChannelDistributionResult(
-                        SimulatedSuccess: false,
-                        Error: null,
-                        BillNumber: null,
+                        IsSuccess: false,
+                        ErrorMessage: null,
+                        ReferenceId: null,
                         Skipped: true,
                         SkipReason: build.Message);
 
@@ -135,8 +135,8 @@ public class SoltevikDistributionChannel : IDistributionChannel
                         "Failed to build Soltevik bill for account {AccountNumber}: {Error}",
                         request.AccountNumber, build.Message);
                     return new ChannelDistributionResult(
-                        SimulatedSuccess: false,
-                        Error: $"Bill build failed: {build.Message}");
+                        IsSuccess: false,
+                        ErrorMessage: $"Bill build failed: {build.Message}");
 
                 default:
                     var billNumber = build.BillNumber!;
@@ -169,8 +169,8 @@ public class SoltevikDistributionChannel : IDistributionChannel
                             "Failed to submit bill to Soltevik: {Error}", error);
 
                         return new ChannelDistributionResult(
-                            SimulatedSuccess: false,
-                            Error: error);
+                            IsSuccess: false,
+                            ErrorMessage: error);
                     }
 
                     _logger.LogInformation(
@@ -178,8 +178,8 @@ public class SoltevikDistributionChannel : IDistributionChannel
                         billNumber, request.AccountNumber);
 
                     return new ChannelDistributionResult(
-                        SimulatedSuccess: true,
-                        BillNumber: billNumber)
+                        IsSuccess: true,
+                        ReferenceId: billNumber)
                     {
                         Metadata = new Dictionary<string, object>
                         {
@@ -204,11 +204,11 @@ public class SoltevikDistributionChannel : IDistributionChannel
             }
 
             return new ChannelDistributionResult(
-                SimulatedSuccess: false,
-                Error: null,
+                IsSuccess: false,
+                ErrorMessage: null,
                 Deferred: true,
-                DeferredReason: ex.Message,
-                DeferralKind: DeferralKind.Outage);
+                DeferReason: ex.Message,
+                Deferral: DeferralKind.Unreachable);
         }
         catch (SoltevikRateLimitedException ex)
         {
@@ -221,10 +221,10 @@ public class SoltevikDistributionChannel : IDistributionChannel
             // No DeferralKind is set here, unlike outage and capability deferrals. RetryAfter
             // carries the pacing hint instead.
             return new ChannelDistributionResult(
-                SimulatedSuccess: false,
-                Error: null,
+                IsSuccess: false,
+                ErrorMessage: null,
                 Deferred: true,
-                DeferredReason: ex.Message,
+                DeferReason: ex.Message,
                 RetryAfter: ex.RetryAfter);
         }
         catch (Exception ex)
@@ -235,8 +235,8 @@ public class SoltevikDistributionChannel : IDistributionChannel
                 request.AccountNumber);
 
             return new ChannelDistributionResult(
-                SimulatedSuccess: false,
-                Error: ex.Message);
+                IsSuccess: false,
+                ErrorMessage: ex.Message);
         }
     }
 

@@ -38,5 +38,9 @@ public enum WorkflowJobType
     /// <summary>
     /// Workflow archival job that archives old completed/failed workflows.
     /// </summary>
-    WorkflowArchival = 6
+    WorkflowArchival = 6,
+
+    // Names the statement jobs use for the same job types.
+    StatementMonthlyGeneration = StatementGeneration,
+    StatementDistributionArchival = WorkflowArchival
 }

@@ -12,3 +12,9 @@ public interface IEventPublisher
     /// </summary>
     public void Publish<TEvent>(TEvent integrationEvent) where TEvent : IIntegrationEvent;
 }
+
+/// <summary>
+/// Publishes into the outbox of one module's <typeparamref name="TDbContext"/>, so the event is
+/// saved with that context's next SaveChanges.
+/// </summary>
+public interface IEventPublisher<TDbContext> : IEventPublisher;

@@ -1,18 +1,6 @@
 namespace CalvoRia.SharedKernel.Contracts.Plugins;
 
 /// <summary>
-/// How an ERP provider's customer account numbers are formatted.
-/// </summary>
-public enum AccountNumberKind
-{
-    /// <summary>Zero-padded numeric strings ‚Äî the default assumption.</summary>
-    Numeric,
-
-    /// <summary>Arbitrary-length alphanumeric strings.</summary>
-    Alphanumeric,
-}
-
-/// <summary>
 /// Per-ERP-provider capabilities. When a provider has no registered value, account numbers
 /// are treated as numeric and unbounded account ranges as unsupported.
 /// </summary>

@@ -28,4 +28,7 @@ public enum ScheduleGroup
     /// </para>
     /// </summary>
     SoltevikFeeds,
+
+    /// <summary>Engine-managed schedules no tenant can switch off or re-time; server-local time.</summary>
+    Automation,
 }

@@ -27,6 +27,6 @@ public sealed record ScheduledJobDefinition
     public bool CanToggle { get; init; } = true;
     public string? ToggleNote { get; init; }
     public bool RequiresRestart { get; init; }
-    public ScheduleZoneSource Zone { get; init; } = ScheduleZoneSource.GlobalSchedule;
+    public ScheduleZoneSource Zone { get; init; } = ScheduleZoneSource.ServerLocal;
     public string? SharedScheduleNote { get; init; }
 }

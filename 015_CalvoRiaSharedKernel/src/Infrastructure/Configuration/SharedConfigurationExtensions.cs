@@ -37,7 +37,7 @@ public static class SharedConfigurationExtensions
         return Path.Combine(dataDir, "config.db");
     }
 
-    public static string NormalizeSqliteConnectionString(string? raw, string dataDir, string defaultFile)
+    public static string NormalizeSqliteConnectionString(this string? raw, string dataDir, string defaultFile)
     {
         string candidate;
         if(string.IsNullOrWhiteSpace(raw))
@@ -79,7 +79,7 @@ public static class SharedConfigurationExtensions
     /// Resolves the data directory from IConfiguration.
     /// Defaults to ProgramData service-owned directory unless overridden by config.
     /// </summary>
-    public static string ResolveDataDirectory(IConfiguration config)
+    public static string ResolveDataDirectory(this IConfiguration config)
     {
         var dataDir = config["DataDirectory"];
         string dir;
@@ -132,7 +132,7 @@ public static class SharedConfigurationExtensions
         return dir;
     }
 
-    public static string ResolveLogsDirectory(string dataDir)
+    public static string ResolveLogsDirectory(this string dataDir)
     {
         var logsDir = Path.Combine(dataDir, "logs");
         Directory.CreateDirectory(logsDir);

@@ -29,7 +29,8 @@ public sealed class SensitiveDataDestructuringPolicy : IDestructuringPolicy
     {
         result = null;
 
-        if (value == null || !value.GetType().IsClass || value.GetType() == typeof(string))
+        // Collections are left to Serilog, which renders them as sequences.
+        if (value == null || !value.GetType().IsClass || value.GetType() == typeof(string) || value is System.Collections.IEnumerable)
         {
             return false;
         }
@@ -39,6 +40,9 @@ public sealed class SensitiveDataDestructuringPolicy : IDestructuringPolicy
 
         foreach (var prop in properties)
         {
+            // Indexers need arguments; reading one without them throws.
+            if (prop.GetIndexParameters().Length > 0) continue;
+
             var propValue = prop.GetValue(value);
 
             if (IsSensitive(prop.Name))

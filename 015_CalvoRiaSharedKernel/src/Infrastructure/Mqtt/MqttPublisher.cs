@@ -2,7 +2,6 @@ using CalvoRia.SharedKernel.Contracts.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using System.Net.Sockets;
 using System.Text;
@@ -35,7 +34,7 @@ public sealed class MqttPublisher : IMqttPublisher, IDisposable
         _secretProtection = secretProtection;
         _logger = logger;
 
-        var mqttFactory = new MqttFactory();
+        var mqttFactory = new MqttClientFactory();
         _mqttClient = mqttFactory.CreateMqttClient();
 
         // Subscribe to disconnection events for reconnection logic

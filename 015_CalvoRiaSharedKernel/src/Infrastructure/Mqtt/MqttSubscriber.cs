@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MQTTnet;
-using MQTTnet.Client;
 using System.Text;
 using System.Text.Json;
 
@@ -36,7 +35,7 @@ public sealed class MqttSubscriber : IMqttSubscriber, IDisposable
         _logger = logger;
         _serviceProvider = serviceProvider;
 
-        var mqttFactory = new MqttFactory();
+        var mqttFactory = new MqttClientFactory();
         _mqttClient = mqttFactory.CreateMqttClient();
 
         _mqttClient.ApplicationMessageReceivedAsync += OnMessageReceivedAsync;
@@ -139,7 +138,7 @@ public sealed class MqttSubscriber : IMqttSubscriber, IDisposable
         try
         {
             var topic = args.ApplicationMessage.Topic;
-            var payload = Encoding.UTF8.GetString(args.ApplicationMessage.PayloadSegment);
+            var payload = Encoding.UTF8.GetString(args.ApplicationMessage.Payload);
 
             _logger.LogDebug(
                 "Received MQTT message on topic {Topic} (QoS {QoS}, Retain {Retain}, Length {Length} bytes)",
@@ -220,7 +219,9 @@ public sealed class MqttSubscriber : IMqttSubscriber, IDisposable
 
             var optionsBuilder = new MqttClientOptionsBuilder()
                 .WithTcpServer(_settings.BrokerHost, _settings.BrokerPort, System.Net.Sockets.AddressFamily.Unspecified)
-                .WithClientId(_settings.ClientId)
+                // Its own client id: the publisher connects with ClientId, and a broker drops the
+                // older of two sessions that share one.
+                .WithClientId(_settings.ClientId + "-sub")
                 .WithTimeout(TimeSpan.FromSeconds(_settings.ConnectionTimeoutSeconds));
 
             if (_settings.UseTls)

@@ -8,9 +8,9 @@ namespace CalvoRia.SharedKernel.Contracts.Infrastructure.Channels;
 /// </summary>
 public record ChannelDistributionResult(
     bool IsSuccess,
-    string? ReferenceId,
-    string? ViewLink,
-    string? ErrorMessage,
+    string? ReferenceId = null,
+    string? ViewLink = null,
+    string? ErrorMessage = null,
     bool Skipped = false,
     string? SkipReason = null,
     // DEFERRAL — the provider is intentionally not attempting this channel right

@@ -11,7 +11,7 @@ public interface IDistributionChannel
     /// <summary>
     /// Gets the channel type identifier.
     /// </summary>
-    DistributionChannelType ChannelType { get; }
+    CalvoRia.SharedKernel.Configuration.DistributionChannel ChannelType { get; }
     
     /// <summary>
     /// Distributes a statement via this channel.

@@ -1,4 +1,3 @@
-using CalvoRia.SharedKernel.Infrastructure.Persistence.Configs.ChannelSettings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
