@@ -54,6 +54,9 @@ internal sealed class FiscalizationServiceRegistrar : IModuleServiceRegistrar
             options.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
             options.AddInterceptors(sp.GetRequiredService<OutboxTriggerInterceptor<FiscalizationDbContext>>());
         });
+        // Read by the workflow summary provider and the monitoring page; scoped, as the context
+        // needs the scoped current user.
+        services.AddDbContextFactory<FiscalizationDbContext>(lifetime: ServiceLifetime.Scoped);
 
         // Maps the interface to the same scoped context instance, so both share one change tracker
         // per scope.
@@ -81,8 +84,12 @@ internal sealed class FiscalizationServiceRegistrar : IModuleServiceRegistrar
 
         // IsEnabled with no usable certificate is quietly downgraded, so the disabled services get
         // registered instead.
+        // The jobs and pages read the flag from FdmsConfig, so they see the downgrade too.
         if (fdmsEnabled && !storeCertAvailable && !fileCertAvailable)
+        {
             fdmsEnabled = false;
+            services.PostConfigure<FdmsConfig>(config => config.IsEnabled = false);
+        }
 
         if (fdmsEnabled)
         {
@@ -108,6 +115,10 @@ internal sealed class FiscalizationServiceRegistrar : IModuleServiceRegistrar
                     sdk.ForProduction();
                 else
                     sdk.ForTest();
+                // A configured Fdms:ApiUrl (e.g. a local gateway) overrides the environment's URL.
+                var fdmsApiUrl = configuration.GetValue<string>(FdmsConfigurationKeys.GetFullKey(FdmsConfigurationKeys.ApiUrl));
+                if (!string.IsNullOrWhiteSpace(fdmsApiUrl))
+                    sdk.WithBaseUrl(fdmsApiUrl);
 
                 sdk.WithDevice(fdmsDeviceModel, fdmsDeviceVersion);
 

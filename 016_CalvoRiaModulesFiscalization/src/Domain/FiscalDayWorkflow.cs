@@ -201,6 +201,21 @@ public class FiscalDayWorkflow : AuditableEntity
     }
 
     /// <summary>
+    /// Puts a failed open back to PendingOpen, the one status Open is reached from, for a retry.
+    /// </summary>
+    public ErrorOr<Success> MarkPendingOpen()
+    {
+        var validationResult = ValidateStatusTransition(FiscalDayWorkflowStatus.PendingOpen);
+        if (validationResult.IsError)
+            return validationResult.Errors;
+
+        Status = FiscalDayWorkflowStatus.PendingOpen;
+        ConcurrencyToken++;
+
+        return Result.Success;
+    }
+
+    /// <summary>
     /// Marks the fiscal day as pending closure.
     /// </summary>
     /// <returns>Success or validation error.</returns>

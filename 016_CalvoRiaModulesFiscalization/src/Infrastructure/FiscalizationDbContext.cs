@@ -48,8 +48,8 @@ public class FiscalizationDbContext : DbContext, IFiscalizationDbContext
         // The status is stored as the enum member name, so renaming a member breaks rows that are
         // already stored.
         entity.Property(e => e.Status).IsRequired().HasConversion<string>();
-        entity.Property(e => e.DeviceId).HasMaxLength(100);
-        entity.Property(e => e.FdmsDayId).HasMaxLength(200);
+        entity.Property(e => e.DeviceId).HasMaxLength(100).IsRequired(false);
+        entity.Property(e => e.FdmsDayId).HasMaxLength(200).IsRequired(false);
         entity.Property(e => e.LastErrorMessage).HasMaxLength(2000);
         entity.Property(e => e.ClosureReportJson).HasColumnType("TEXT");
         entity.Property(e => e.RetryCount).HasDefaultValue(0);
@@ -105,7 +105,7 @@ public class FiscalizationDbContext : DbContext, IFiscalizationDbContext
         // OccurrenceCount and LastSeenTimestamp on the existing row rather than insert a new one.
         entity.HasIndex(e => e.ServiceCode).IsUnique();
 
-        entity.Property(e => e.Description).HasMaxLength(500);
+        entity.Property(e => e.Description).HasMaxLength(500).IsRequired(false);
         entity.Property(e => e.LastResolvedTaxName).HasMaxLength(200);
         entity.Property(e => e.LastResolvedTaxId);
         entity.Property(e => e.LastResolvedVia).HasConversion<string>().HasMaxLength(50);
@@ -140,8 +140,8 @@ public class FiscalizationDbContext : DbContext, IFiscalizationDbContext
         entity.Property(e => e.GlobalReceiptNumber).IsRequired();
         entity.Property(e => e.FiscalDate).IsRequired();
         
-        entity.Property(e => e.TaxResolutionSummary).HasMaxLength(2000);
-        entity.Property(e => e.SignedReceiptJson);
+        entity.Property(e => e.TaxResolutionSummary).HasMaxLength(2000).IsRequired(false);
+        entity.Property(e => e.SignedReceiptJson).IsRequired(false);
 
         // A transaction can be recorded as fiscalized only once; a second insert with the same
         // TransactionId fails on this index.

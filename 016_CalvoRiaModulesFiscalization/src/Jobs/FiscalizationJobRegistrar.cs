@@ -2,6 +2,7 @@ using CalvoRia.SharedKernel.Contracts.Modules;
 using CalvoRia.SharedKernel.Configuration;
 using Hangfire;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
 
 namespace CalvoRia.Modules.Fiscalization.Jobs;
 
@@ -10,7 +11,7 @@ namespace CalvoRia.Modules.Fiscalization.Jobs;
 /// Implements <see cref="IRecurringJobRegistrar"/> for discovery by the Hangfire
 /// job registration service.
 /// </summary>
-public class FiscalizationJobRegistrar : IRecurringJobRegistrar
+public class FiscalizationJobRegistrar(IOptions<FdmsConfig> fdmsOptions) : IRecurringJobRegistrar
 {
     /// <summary>
     /// Register fiscal day open, close, and outbox processing jobs.
@@ -20,7 +21,7 @@ public class FiscalizationJobRegistrar : IRecurringJobRegistrar
     {
         // If the key is missing, this reads as false, so FDMS jobs are registered only when the
         // setting is explicitly true.
-        var isEnabled = configuration.GetValue<bool>($"{FdmsConfigurationKeys.GetFullKey("IsEnabled")}");
+        var isEnabled = fdmsOptions.Value.IsEnabled;
 
         if (!isEnabled)
         {

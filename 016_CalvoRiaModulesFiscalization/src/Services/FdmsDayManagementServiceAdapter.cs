@@ -192,7 +192,7 @@ public class FdmsDayManagementServiceAdapter : IFdmsDayManagementService
 
         // Any status other than Opened counts as closed, so a device reporting an intermediate or
         // failed close state reads as not open.
-        return statusResult.Value == FiscalDayStatus.Opened;
+        return statusResult.Value == FiscalDayStatus.FiscalDayOpened;
     }
 
     /// <summary>

@@ -113,13 +113,12 @@ public sealed class FdmsDeviceOverviewService
             RegisteredTaxes = taxCatalog.IsError ? [] : taxCatalog.Value,
             ServerDay = serverDayRead.day,
             StatusAge = serverDayRead.day is null ? null : TimeSpan.Zero,
+            Queue = await ReadQueueAsync(deviceId, cancellationToken),
+            ServerUnreachableReason = configError,
+            Server = await CheckServerAsync(cancellationToken),
+            Connection = DescribeConnection(config),
+            Counters = await ReadCountersAsync(deviceId, cancellationToken),
         };
-
-        overview.Queue = await ReadQueueAsync(deviceId, cancellationToken);
-        overview.ServerUnreachableReason = configError;
-        overview.Server = await CheckServerAsync(cancellationToken);
-        overview.Connection = DescribeConnection(config);
-        overview.Counters = await ReadCountersAsync(deviceId, cancellationToken);
 
         return overview;
     }

@@ -43,8 +43,8 @@ public sealed record FiscalDayOpenState(bool IsOpen, DateTimeOffset? OpenedAt)
         // and both close states still count as an open day.
         if (!Enum.TryParse(fiscalDayStatus, ignoreCase: false, out FiscalDayStatus status) ||
             status is not (FiscalDayStatus.FiscalDayOpened
-                or FiscalDayStatus.CloseFiscalDayOffline
-                or FiscalDayStatus.CloseFiscalDayOnline))
+                or FiscalDayStatus.FiscalDayCloseInitiated
+                or FiscalDayStatus.FiscalDayCloseFailed))
         {
             return Closed;
         }

@@ -37,8 +37,8 @@ public sealed class FiscalReceiptPdfGenerator : IFiscalReceiptPdfGenerator
     private static readonly Dictionary<ReceiptType, string> Titles = new()
     {
         [ReceiptType.FiscalInvoice] = "FISCAL TAX INVOICE",
-        [ReceiptType.CreditNoteFiscalInvoice] = "FISCAL CREDIT NOTE",
-        [ReceiptType.DebitNoteFiscalInvoice] = "FISCAL DEBIT NOTE",
+        [ReceiptType.CreditNote] = "FISCAL CREDIT NOTE",
+        [ReceiptType.DebitNote] = "FISCAL DEBIT NOTE",
     };
 
     private readonly IFiscalizationHistoryRepository _history;
@@ -194,7 +194,7 @@ public sealed class FiscalReceiptPdfGenerator : IFiscalReceiptPdfGenerator
             {
                 // Any note that is not a credit note is labelled "Debits". The reference block
                 // only appears when CreditDebitNote is set.
-                var verb = receipt.ReceiptType == ReceiptType.CreditNoteFiscalInvoice ? "Credits" : "Debits";
+                var verb = receipt.ReceiptType == ReceiptType.CreditNote ? "Credits" : "Debits";
                 col.Item().Background("#f4f4f4").BorderLeft(3).BorderColor("#1a1a1a").Padding(8).Column(c =>
                 {
                     c.Item().Text($"{verb} receipt global no {reference.ReceiptGlobalNo?.ToString() ?? "—"}").Bold();

@@ -15,8 +15,3 @@ public interface IFiscalReceiptPdfGenerator
         string transactionId,
         CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// The PDF is returned as raw bytes, paired with the lifetime receipt number.
-/// </summary>
-public record FiscalReceiptDocument(byte[] Pdf, long GlobalReceiptNo);

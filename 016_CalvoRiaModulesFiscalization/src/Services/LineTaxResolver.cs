@@ -73,7 +73,7 @@ public static class LineTaxResolver
                 return Ambiguous(line, $"declares {percent}%", exact);
 
             var chosen = exact[0];
-            return new TaxResolution(chosen.TaxId, chosen.TaxName, chosen.TaxPercent, TaxSource.Exact, false);
+            return new TaxResolution(chosen.TaxId, chosen.TaxName, chosen.TaxPercent, TaxSource.Declared, false);
         }
 
         // 3. No declared percentage, but a VAT amount — derive it, then snap within tolerance.
@@ -104,7 +104,7 @@ public static class LineTaxResolver
                 chosen.TaxId,
                 chosen.TaxName,
                 chosen.TaxPercent,
-                TaxSource.Derived,
+                TaxSource.Deduced,
                 chosen.TaxPercent != derived);
         }
 

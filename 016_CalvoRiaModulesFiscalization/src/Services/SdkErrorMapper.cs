@@ -49,10 +49,10 @@ public static class SdkErrorMapper
             // Request validation and programming errors are things the device will not stop
             // happening by itself.
             ErrorCategory.Validation
-                or ErrorCategory.ProgrammingError
+                or ErrorCategory.Config
                 => ErrorOr.Error.Validation(code, description),
 
-            ErrorCategory.Conflict
+            ErrorCategory.Concurrency
                 => ErrorOr.Error.Conflict(code, description),
 
             // ZIMRA signals "no such resource" with an error code rather than an HTTP 404, so it

@@ -143,6 +143,7 @@ namespace CalvoRia.Modules.Fiscalization.Features.FiscalDay
                                 "Retrying failed fiscal day open for {FiscalDate}",
                                 targetDate);
                             existingDay.IncrementRetry();
+                            existingDay.MarkPendingOpen();
                         }
                     }
                     else

@@ -120,15 +120,3 @@ public class ServiceTaxObservationRepository : IServiceTaxObservationRepository
             .ToListAsync(cancellationToken);
     }
 }
-
-/// <summary>
-/// One distinct SaleLine.TaxCode value as seen on a line being fiscalised, together with
-/// the outcome of resolving it.
-/// </summary>
-public sealed record ServiceTaxSighting(
-    string ServiceCode,
-    string Description,
-    decimal? DeclaredRate,
-    TaxSource? ResolvedVia,
-    string ResolvedTaxName,
-    int? ResolvedTaxId);
