@@ -102,7 +102,7 @@ internal sealed class PaymentsServiceRegistrar : IModuleServiceRegistrar
         services.AddSingleton<ISoltevikCapabilities, SoltevikCapabilitiesProvider>();
 
         services.Configure<AccountSyncSettings>(configuration.GetSection("AccountSync"));
-        services.AddKeyedScoped<IErpDebtorBalanceFeed, UnsupportedErpDebtorBalanceFeed>(ActiveErpProvider.Unknown.ToString());
+        services.AddKeyedScoped<IErpDebtorBalanceFeed, UnsupportedErpDebtorBalanceFeed>(ActiveErpProvider.None.ToString());
         services.AddScoped<ErpDebtorBalanceFeedAdapter>();
         services.AddScoped<IErpDebtorBalanceFeed>(sp => sp.GetRequiredService<ErpDebtorBalanceFeedAdapter>());
 
@@ -117,12 +117,12 @@ internal sealed class PaymentsServiceRegistrar : IModuleServiceRegistrar
             sp.GetRequiredService<ILogger<CompositeUpdateManifestSource>>()));
 
         services.Configure<CurrencyRateSyncSettings>(configuration.GetSection("CurrencyRateSync"));
-        services.AddKeyedScoped<IErpCurrencyRateFeed, UnsupportedErpCurrencyRateFeed>(ActiveErpProvider.Unknown.ToString());
+        services.AddKeyedScoped<IErpCurrencyRateFeed, UnsupportedErpCurrencyRateFeed>(ActiveErpProvider.None.ToString());
         services.AddScoped<ErpCurrencyRateFeedAdapter>();
         services.AddScoped<IErpCurrencyRateFeed>(sp => sp.GetRequiredService<ErpCurrencyRateFeedAdapter>());
 
         services.Configure<ProcessorSettlementSyncSettings>(configuration.GetSection("ProcessorSettlementSync"));
-        services.AddKeyedScoped<IErpSettlementPoster, UnsupportedErpSettlementPoster>(ActiveErpProvider.Unknown.ToString());
+        services.AddKeyedScoped<IErpSettlementPoster, UnsupportedErpSettlementPoster>(ActiveErpProvider.None.ToString());
         services.AddScoped<ErpSettlementPosterAdapter>();
         services.AddScoped<IErpSettlementPoster>(sp => sp.GetRequiredService<ErpSettlementPosterAdapter>());
         services.AddScoped<IProcessorSettlementDbContext>(provider =>
@@ -179,6 +179,7 @@ internal sealed class PaymentsServiceRegistrar : IModuleServiceRegistrar
         services.AddScoped<ProcessorSettlementSyncJob>();
         services.AddScoped<PaymentArchivalJob>();
         services.AddScoped<TenantConfigRefreshJob>();
+        services.AddScoped<SyncStatusPushJob>();
         services.AddScoped<IRecurringJobRegistrar, PaymentsJobRegistrar>();
 
         services.AddScoped<DevelopmentDataSeeder>();

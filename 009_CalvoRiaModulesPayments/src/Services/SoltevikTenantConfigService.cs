@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 using CalvoRia.Modules.Payments.Infrastructure.Soltevik;
 using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Persistence;
+using Telvonex.Observability;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 

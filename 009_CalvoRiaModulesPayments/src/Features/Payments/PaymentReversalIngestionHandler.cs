@@ -1,0 +1,90 @@
+using CalvoRia.Modules.Payments.Application;
+using CalvoRia.Modules.Payments.Domain;
+using CalvoRia.SharedKernel.Contracts.Infrastructure;
+using CalvoRia.SharedKernel.Extensions;
+using ErrorOr;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace CalvoRia.Modules.Payments.Features.Payments;
+
+/// <summary>
+/// Fetches payment reversals from Soltevik after the stored cursor (<c>PaymentReversalIngestion:LastProcessedReversalId</c>)
+/// and applies each to its payment's workflow: the reversal is recorded and the workflow becomes Reversed, which stops
+/// any stage still due. A reversal for a payment this engine never ingested, or one already applied, is skipped.
+/// </summary>
+public class PaymentReversalIngestionHandler(
+    IPaymentDbContext dbContext,
+    ISoltevikService soltevikService,
+    ILogger<PaymentReversalIngestionHandler> logger)
+{
+    public const string CursorKey = "PaymentReversalIngestion:LastProcessedReversalId";
+
+    public async Task<ErrorOr<Success>> ExecuteAsync(CancellationToken cancellationToken = default)
+    {
+        var cursor = await dbContext.JobConfigurations.FirstOrDefaultAsync(c => c.Key == CursorKey, cancellationToken);
+        Guid? after = Guid.TryParse(cursor?.Value, out var parsed) ? parsed : null;
+
+        var fetched = await soltevikService.GetPaymentReversalsAsync(after, cancellationToken);
+        if (fetched.IsError)
+            return fetched.Errors;
+
+        var reversals = fetched.Value.ToList();
+        if (reversals.Count == 0)
+            return Result.Success;
+
+        var applied = 0;
+        foreach (var reversal in reversals)
+        {
+            var workflows = await dbContext.PaymentWorkflows
+                .Where(w => w.SoltevikPaymentId == reversal.UniqueNo || w.SoltevikPaymentId == reversal.PaymentId.ToString())
+                .ToListAsync(cancellationToken);
+            var workflow = workflows.FirstOrDefault();
+            if (workflow is null)
+            {
+                logger.LogWarning("Reversal {ReversalId} names payment {PaymentId} ({UniqueNo}), which this engine has not ingested; skipped",
+                    reversal.Id, reversal.PaymentId, reversal.UniqueNo);
+                continue;
+            }
+
+            if (workflow.SoltevikReversalRequestId is not null)
+                continue;
+
+            var oldStatus = workflow.Status;
+            workflow.SoltevikReversalRequestId = reversal.Id;
+            workflow.ReversalCategory = reversal.Category;
+            workflow.ReversalReason = reversal.Reason;
+            workflow.ReversedAtTimestamp = reversal.ReversedAt.ToUnixTimeMilliseconds();
+            workflow.Status = PaymentWorkflowStatus.Reversed;
+            dbContext.PaymentWorkflowHistories.Add(new PaymentWorkflowHistory
+            {
+                PaymentWorkflowId = workflow.Id,
+                Timestamp = DateTimeOffset.UtcNow,
+                JobName = nameof(PaymentReversalIngestionHandler),
+                Message = $"Payment reversed on Soltevik ({reversal.Category}): {reversal.Reason}",
+                OldStatus = oldStatus,
+                NewStatus = PaymentWorkflowStatus.Reversed
+            });
+            applied++;
+        }
+
+        var last = reversals.Max(r => r.Id).ToString();
+        if (cursor is null)
+        {
+            dbContext.JobConfigurations.Add(new JobConfiguration
+            {
+                Key = CursorKey, Value = last, LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds(), ConcurrencyToken = 1
+            });
+        }
+        else
+        {
+            cursor.Value = last;
+            cursor.LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds();
+            cursor.ConcurrencyToken++;
+        }
+
+        await dbContext.SaveChangesAsync(cancellationToken);
+        logger.LogInformation("Applied {Applied} of {Count} payment reversals", applied, reversals.Count);
+        return Result.Success;
+    }
+}
