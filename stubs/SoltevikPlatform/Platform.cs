@@ -179,7 +179,9 @@ public sealed class Platform(IConfiguration configuration)
             if (bill.Amount is not > 0)
                 return new BillResult("", false, "A bill needs a positive amount.", "Rejected", ErrorCode: "NonPositive");
             Bills.Add(bill);
-            return new BillResult($"{Section["Tenant:ShortCode"]}-{Bills.Count:D6}", true, "Created", "Issued", true);
+            // The engine numbers its bills (BillData.BillNo); a bill without one gets the platform's own number.
+            var billNo = bill.BillData?.GetValueOrDefault("BillNo") is { ValueKind: JsonValueKind.String } given ? given.GetString()! : $"{Section["Tenant:ShortCode"]}-{Bills.Count:D6}";
+            return new BillResult(billNo, true, "Created", "Issued", true);
         }
     }
 

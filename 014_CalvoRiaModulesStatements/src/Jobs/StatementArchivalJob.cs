@@ -123,8 +123,11 @@ public class StatementArchivalJob
             return;
         }
 
-        // All rows go in one SaveChanges call, so a single failing row, such as one still
-        // referenced by children under Restrict, makes the whole batch fail.
+        // All rows go in one SaveChanges call; the children that reference a workflow under
+        // Restrict (history, distributions) are removed with it.
+        var purgeIds = workflowsToPurge.Select(w => w.Id).ToList();
+        _dbContext.StatementWorkflowHistories.RemoveRange(_dbContext.StatementWorkflowHistories.IgnoreQueryFilters().Where(h => purgeIds.Contains(h.StatementWorkflowId)));
+        _dbContext.StatementDistributions.RemoveRange(_dbContext.StatementDistributions.IgnoreQueryFilters().Where(d => purgeIds.Contains(d.StatementWorkflowId)));
         _dbContext.StatementWorkflows.RemoveRange(workflowsToPurge);
         await _dbContext.SaveChangesAsync(cancellationToken);
 

@@ -216,11 +216,11 @@ public class ChannelConfigurationService : IChannelConfigurationService
     {
         var section = $"StatementDistribution:Channels:{channel}";
         
-        // Unset keys default to disabled, a priority equal to the enum's numeric value, and 3
-        // retries. For example, a channel with value 2 and no Priority key gets priority 2.
+        // Unset keys default to the channel's default (as the job registrar reads it), a priority
+        // equal to the enum's numeric value, and 3 retries.
         var config = new ChannelConfiguration(
             Channel: channel,
-            IsEnabled: _configuration.GetValue<bool>($"{section}:Enabled", false),
+            IsEnabled: StatementDistributionConfigurationKeys.IsChannelEnabled(_configuration, channel),
             Priority: _configuration.GetValue<int>($"{section}:Priority", (int)channel),
             MaxRetryAttempts: _configuration.GetValue<int>($"{section}:MaxRetryAttempts", 3),
             EmailAddress: null,
