@@ -89,7 +89,7 @@ public static class SyncWebApp
         CalvoRia.WebApp.Infrastructure.LoopbackHostFiltering.AddLoopbackHostFiltering(builder.Services);
 
         // Production overrides from %ProgramData%: optional, layered in right after the base appsettings.
-        var productionOverride = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Contoso Software", "CalvoRia", "appsettings.Production.json");
+        var productionOverride = Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Contoso Software", "CalvoRia", "appsettings.Production.json");
         // Checked once at startup: a file created later is never picked up until restart, even
         // with reloadOnChange.
         if (File.Exists(productionOverride))

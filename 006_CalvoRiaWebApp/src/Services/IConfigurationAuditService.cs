@@ -1,7 +1,5 @@
 using System.Text.Json;
-using CalvoRia.SharedKernel.Common;
 using CalvoRia.SharedKernel.Configuration;
-using CalvoRia.SharedKernel.Primitives;
 using Microsoft.Data.Sqlite;
 
 namespace CalvoRia.WebApp.Services;

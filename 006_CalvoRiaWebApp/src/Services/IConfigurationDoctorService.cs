@@ -1,5 +1,5 @@
-using CalvoRia.SharedKernel.Common;
 using CalvoRia.SharedKernel.Configuration;
+using CalvoRia.WebApp.Services.ConfigurationDoctor;
 using Microsoft.Data.Sqlite;
 
 namespace CalvoRia.WebApp.Services;

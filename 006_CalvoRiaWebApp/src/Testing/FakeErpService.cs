@@ -47,11 +47,11 @@ namespace CalvoRia.WebApp.Testing
         private static readonly decimal StandardRatePercent = 15.5m;
 
         /// <summary>
-        /// Always Testing, matching the key this service is registered under.
+        /// Always Fake, matching the key this service is registered under.
         /// </summary>
         public Task<ErrorOr<ActiveErpProvider>> GetActiveProviderAsync(
             CancellationToken cancellationToken = default)
-            => Task.FromResult<ErrorOr<ActiveErpProvider>>(ActiveErpProvider.Testing);
+            => Task.FromResult<ErrorOr<ActiveErpProvider>>(ActiveErpProvider.Fake);
 
         public Task<ErpTransactionResultDto?> FindTransactionBySoltevikIdAsync(
             string soltevikPaymentId, CancellationToken cancellationToken = default)

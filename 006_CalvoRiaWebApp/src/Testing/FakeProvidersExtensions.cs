@@ -17,10 +17,10 @@ namespace CalvoRia.WebApp.Testing
             if (!configuration.GetValue<bool>(EnabledKey))
                 return services;
 
-            // Keyed by Testing -- and nothing else, which is what makes this safe. The other
+            // Keyed by Fake -- and nothing else, which is what makes this safe. The other
             // providers keep their own registrations, so selecting any of them still resolves
             // the genuine service. Only the configured active provider can resolve THIS one.
-            services.AddKeyedScoped<IErpService, FakeErpService>(ActiveErpProvider.Testing.ToString());
+            services.AddKeyedScoped<IErpService, FakeErpService>(ActiveErpProvider.Fake.ToString());
 
             // The fake Soltevik stands where the real one was. If the real one were left
             // registered against ISoltevikService, every chain would resolve to whichever

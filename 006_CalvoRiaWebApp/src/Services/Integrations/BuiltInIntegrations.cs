@@ -60,7 +60,7 @@ public static class BuiltInIntegrations
             // This id is built from the workflow type, so it matches the Hangfire job. The
             // statement flow instead takes its id from ScheduledJobCatalog, and the two must not
             // be swapped.
-            JobId = WorkflowJobId(WorkflowJobType.ReceiptProcessing),
+            JobId = WorkflowJobId(WorkflowJobType.PaymentProcessor),
             Name = $"Receipts to {erpName}",
             Direction = FlowDirection.OutOfEngine,
         },
@@ -174,7 +174,7 @@ public static class BuiltInIntegrations
             },
             new IntegrationFlow
             {
-                JobId = WorkflowJobId(WorkflowJobType.PaymentReversalProcessing),
+                JobId = WorkflowJobId(WorkflowJobType.PaymentReversalIngestion),
                 Name = "Payment reversals",
                 Direction = FlowDirection.IntoEngine,
             },

@@ -36,10 +36,9 @@ public class StatementDashboardService : IStatementDashboardService
 
             var stats = await query.ToListAsync(ct);
 
-            var notStarted = stats.Where(s => s.Status == StatementWorkflowStatus.Requested).Sum(s => s.Count);
-            // Retrying and FailedTerminal together make up the failed count, so a job still being
-            // retried already counts as failed.
-            var failed = stats.Where(s => s.Status == StatementWorkflowStatus.Retrying || s.Status == StatementWorkflowStatus.FailedTerminal).Sum(s => s.Count);
+            var notStarted = stats.Where(s => s.Status == StatementWorkflowStatus.PendingGeneration).Sum(s => s.Count);
+            // Failed generation and failed distribution together make up the failed count.
+            var failed = stats.Where(s => s.Status == StatementWorkflowStatus.Failed_Generation || s.Status == StatementWorkflowStatus.Failed_Distribution).Sum(s => s.Count);
             var generated = stats.Where(s => s.Status == StatementWorkflowStatus.Generated).Sum(s => s.Count);
             // Total sums every status, including ones outside the three buckets, so it can exceed
             // notStarted + failed + generated.
@@ -62,7 +61,7 @@ public class StatementDashboardService : IStatementDashboardService
             await using var dbContext = await _dbContextFactory.CreateDbContextAsync(ct);
             
             var failures = await dbContext.StatementWorkflows
-                .Where(w => w.Status == StatementWorkflowStatus.Retrying || w.Status == StatementWorkflowStatus.InProgress)
+                .Where(w => w.Status == StatementWorkflowStatus.Failed_Generation || w.Status == StatementWorkflowStatus.Failed_Distribution)
                 .Where(w => w.LastErrorMessage != null)
                 .OrderByDescending(w => w.LastAttemptedAtTimestamp)
                 .Take(count)

@@ -15,6 +15,16 @@ namespace CalvoRia.WebApp.Services.Monitoring
         private readonly IReadOnlyList<IWorkflowSummaryProvider> _summaryProviders;
         private readonly ILogger<WorkflowMonitoringService> _logger;
 
+        private static readonly Modules.Payments.Domain.PaymentWorkflowStatus[] FailedPaymentStatuses =
+        [
+            Modules.Payments.Domain.PaymentWorkflowStatus.ErpCreationFailed,
+            Modules.Payments.Domain.PaymentWorkflowStatus.FiscalizationFailed,
+            Modules.Payments.Domain.PaymentWorkflowStatus.GatewayUpdateFailed,
+            Modules.Payments.Domain.PaymentWorkflowStatus.Failed_SoltevikUpdate,
+            Modules.Payments.Domain.PaymentWorkflowStatus.Failed_Fiscalisation,
+            Modules.Payments.Domain.PaymentWorkflowStatus.Failed_FiscalizationConflict,
+        ];
+
         public WorkflowMonitoringService(
             IDbContextFactory<PaymentsDbContext> paymentsFactory,
             IDbContextFactory<StatementsDbContext> statementsFactory,
@@ -309,12 +319,9 @@ namespace CalvoRia.WebApp.Services.Monitoring
                 // Get recent failed payment workflows
                 using (var paymentsContext = await _paymentsFactory.CreateDbContextAsync(cancellationToken))
                 {
-                    // Payments also count HaltedAndReported as a failure. Statements and fiscal
-                    // days only match Failed and FailedAndHalted.
+                    // Payments, statements and fiscal days each match the failed states of their own enum.
                     var paymentFailures = await paymentsContext.PaymentWorkflows
-                        .Where(w => w.Status == SharedKernel.Enums.WorkflowStatus.Failed || 
-                                    w.Status == SharedKernel.Enums.WorkflowStatus.FailedAndHalted ||
-                                    w.Status == SharedKernel.Enums.WorkflowStatus.HaltedAndReported)
+                        .Where(w => FailedPaymentStatuses.Contains(w.Status))
                         .OrderByDescending(w => w.LastAttemptedAtTimestamp)
                         .Take(count)
                         .Select(w => new FailedWorkflowInfo
@@ -335,8 +342,8 @@ namespace CalvoRia.WebApp.Services.Monitoring
                 using (var statementsContext = await _statementsFactory.CreateDbContextAsync(cancellationToken))
                 {
                     var statementFailures = await statementsContext.StatementWorkflows
-                        .Where(w => w.Status == SharedKernel.Enums.WorkflowStatus.Failed || 
-                                    w.Status == SharedKernel.Enums.WorkflowStatus.FailedAndHalted)
+                        .Where(w => w.Status == Modules.Statements.Domain.StatementWorkflowStatus.Failed_Generation || 
+                                    w.Status == Modules.Statements.Domain.StatementWorkflowStatus.Failed_Distribution)
                         .OrderByDescending(w => w.LastAttemptedAtTimestamp)
                         .Take(count)
                         .Select(w => new FailedWorkflowInfo
@@ -360,8 +367,8 @@ namespace CalvoRia.WebApp.Services.Monitoring
                     // time, so their recency is when the day was created rather than when it was
                     // last retried.
                     var fiscalDayFailures = await fiscalizationContext.FiscalDayWorkflows
-                        .Where(w => w.Status == SharedKernel.Enums.WorkflowStatus.Failed || 
-                                    w.Status == SharedKernel.Enums.WorkflowStatus.FailedAndHalted)
+                        .Where(w => w.Status == Modules.Fiscalization.Domain.FiscalDayWorkflowStatus.FailedOpen || 
+                                    w.Status == Modules.Fiscalization.Domain.FiscalDayWorkflowStatus.FailedClose)
                         .OrderByDescending(w => w.CreatedTimestamp)
                         .Take(count)
                         .Select(w => new FailedWorkflowInfo

@@ -93,7 +93,7 @@ public class ProcessLifecycleManager : IServiceLifecycleManager
                 return new ServiceStatus
                 {
                     State = ServiceState.Stopped,
-                    Mode = ServiceLifecycleMode.ExternalExe,
+                    Mode = ServiceLifecycleMode.Process,
                     CanStart = canStart,
                     CanStop = false,
                     CanRestart = false,
@@ -112,7 +112,7 @@ public class ProcessLifecycleManager : IServiceLifecycleManager
                 State = ServiceState.Running,
                 ProcessId = process.Id,
                 Uptime = uptime,
-                Mode = ServiceLifecycleMode.ExternalExe,
+                Mode = ServiceLifecycleMode.Process,
                 CanStart = false,
                 CanStop = true,
                 CanRestart = canStart,

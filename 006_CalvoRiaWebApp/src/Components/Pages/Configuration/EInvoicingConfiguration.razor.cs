@@ -36,7 +36,7 @@ public partial class EInvoicingConfiguration : ComponentBase
     } = null!;
 
     [Inject]
-    private Sync.SharedKernel.Contracts.Modules.IModuleRegistry ModuleRegistry
+    private CalvoRia.SharedKernel.Contracts.Modules.IModuleRegistry ModuleRegistry
     {
         get;
         set;
@@ -138,7 +138,7 @@ public partial class EInvoicingConfiguration : ComponentBase
             // Status is built locally instead of re-fetched, and the detail reminds staff the code
             // stays valid on the platform until revoked there.
             _status = new EInvoicingLinkStatus(
-                EInvoicingLinkState.Unlinked,
+                EInvoicingLinkState.NotLinked,
                 null,
                 null,
                 null,
@@ -199,7 +199,7 @@ public partial class EInvoicingConfiguration : ComponentBase
         state switch
         {
             EInvoicingLinkState.Linked => "Linked",
-            EInvoicingLinkState.CredentialRejected => "Credential rejected",
+            EInvoicingLinkState.Revoked => "Credential rejected",
             EInvoicingLinkState.Unreachable => "Platform unreachable",
             _ => "Not linked"
         };
@@ -208,7 +208,7 @@ public partial class EInvoicingConfiguration : ComponentBase
         state switch
         {
             EInvoicingLinkState.Linked => Badge.BadgeVariant.Success,
-            EInvoicingLinkState.CredentialRejected => Badge.BadgeVariant.Danger,
+            EInvoicingLinkState.Revoked => Badge.BadgeVariant.Danger,
             EInvoicingLinkState.Unreachable => Badge.BadgeVariant.Warning,
             _ => Badge.BadgeVariant.Neutral
         };

@@ -369,14 +369,14 @@ public class FdmsConfiguration : ComponentBase
             .ToDictionary(e => e.Key, StringComparer.OrdinalIgnoreCase);
         
         // Find enabled state from settings (no fallback to certificate presence)
-        var enabledSetting = settings?.FirstOrDefault(s => s.Key == Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("IsEnabled"));
+        var enabledSetting = settings?.FirstOrDefault(s => s.Key == CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("IsEnabled"));
         // Enabled only when the setting is explicitly configured and its value is exactly "true".
         // Casing is compared as-is, so "True" counts as disabled, and an unset setting counts as
         // disabled even if its default is "true".
         fdmsEnabled = enabledSetting?.IsConfigured == true && enabledSetting.Value == "true";
         
         // Get API URL from settings
-        var apiUrlSetting = settings?.FirstOrDefault(s => s.Key == Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("ApiUrl"));
+        var apiUrlSetting = settings?.FirstOrDefault(s => s.Key == CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("ApiUrl"));
         // Unlike IsEnabled, the API URL falls back to the definition's default value when the
         // setting is not configured, so the test can run against the default endpoint.
         fdmsApiUrl = apiUrlSetting?.IsConfigured == true 
@@ -384,7 +384,7 @@ public class FdmsConfiguration : ComponentBase
             : apiUrlSetting?.DefaultValue;
         
         // Get Device ID from settings
-        var deviceIdSetting = settings?.FirstOrDefault(s => s.Key == Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceId"));
+        var deviceIdSetting = settings?.FirstOrDefault(s => s.Key == CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceId"));
         // If the setting is unconfigured or unparsable, deviceId is left unchanged rather than
         // reset to 0. After a reload it can therefore still hold the previously parsed value.
         if (deviceIdSetting?.IsConfigured == true && int.TryParse(deviceIdSetting.Value, out var parsedDeviceId))
@@ -453,8 +453,8 @@ public class FdmsConfiguration : ComponentBase
                 testResult = await ConnectionTestService.TestFdmsAsync(
                     fdmsApiUrl ?? string.Empty,
                     deviceId,
-                    Configuration.GetValue<string>(Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceName")) ?? string.Empty,
-                    Configuration.GetValue<string>(Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceModelVersionNo")) ?? string.Empty,
+                    Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceName")) ?? string.Empty,
+                    Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceModelVersionNo")) ?? string.Empty,
                     certificate);
             }
 
@@ -489,7 +489,7 @@ public class FdmsConfiguration : ComponentBase
         // The certificate path and password are read from IConfiguration, not from the settings
         // list loaded for the page. A value saved on this page only takes effect here once the
         // configuration source reflects it.
-        var certPath = Configuration.GetValue<string>(Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificateFilePath"));
+        var certPath = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificateFilePath"));
 
         if (string.IsNullOrEmpty(certPath))
         {
@@ -517,7 +517,7 @@ public class FdmsConfiguration : ComponentBase
 
         try
         {
-            var certPassword = Configuration.GetValue<string>(Sync.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificatePassword"));
+            var certPassword = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificatePassword"));
             // An empty configured password is passed as null, so a PKCS#12 file with no password
             // can be opened.
             return string.IsNullOrEmpty(certPassword)

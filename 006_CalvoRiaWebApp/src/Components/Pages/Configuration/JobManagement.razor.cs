@@ -1,6 +1,7 @@
 namespace CalvoRia.WebApp.Components.Pages.Configuration;
 
 using Telvonex.Axiom.Components.Feedback;
+using Alert = Telvonex.Axiom.Components.Feedback.Alert;
 using Telvonex.Axiom.Components.Layout;
 using Telvonex.Axiom.Components.Primitives;
 using Telvonex.Axiom.Scheduling;
@@ -117,7 +118,7 @@ public class JobManagement : ComponentBase, IDisposable
             // three sections between renders.
             builder.AddContent(96, RenderGroup(ScheduleGroup.Business, "Business schedules", "Payment intake, statements and the fiscal day"));
             builder.AddContent(97, RenderGroup(ScheduleGroup.Pipeline, "Pipeline schedules", "Internal stages that move workflows through the engine"));
-            builder.AddContent(98, RenderGroup(ScheduleGroup.Feeds, "Soltevik feeds", "ERP account balances and exchange rates pushed to Soltevik, and this engine's heartbeat to Soltevik's fleet page. Their on/off and schedule changes take effect after a service restart."));
+            builder.AddContent(98, RenderGroup(ScheduleGroup.SoltevikFeeds, "Soltevik feeds", "ERP account balances and exchange rates pushed to Soltevik, and this engine's heartbeat to Soltevik's fleet page. Their on/off and schedule changes take effect after a service restart."));
 
             builder.OpenComponent<Alert>(99);
             builder.AddComponentParameter(100, "Variant", Alert.AlertVariant.Info);

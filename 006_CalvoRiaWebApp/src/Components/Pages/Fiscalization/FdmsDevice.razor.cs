@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telvonex.Axiom.Components.Feedback;
+using Telvonex.Axiom.Components.Navigation;
+using Alert = Telvonex.Axiom.Components.Feedback.Alert;
 using Telvonex.Axiom.Components.Layout;
 using Telvonex.Axiom.Components.Primitives;
 using Telvonex.FDMS.Contracts.Operations;

@@ -1,5 +1,7 @@
 using CalvoRia.SharedKernel.Contracts.Monitoring;
+using CalvoRia.WebApp.Components.Layout;
 using CalvoRia.WebApp.Components.Shared;
+using Telvonex.Axiom.Components.Layout;
 using CalvoRia.WebApp.Services;
 using CalvoRia.WebApp.Services.Monitoring;
 using CalvoRia.WebApp.Services.Monitoring.Models;

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Diagnostics.HealthChecks;
+
 namespace CalvoRia.WebApp.Services.Monitoring.Models;
 
 /// <summary>

@@ -1,7 +1,9 @@
-// Stand-in for Telvonex.Axiom Feedback.ToastService: the circuit's toast queue; the Toasts component shows it and
-// each toast goes away after its lifetime.
-namespace Telvonex.Axiom.Components.Feedback;
+namespace CalvoRia.WebApp.Components.Shared;
 
+/// <summary>
+/// The circuit's short notices (success, error, info). The Toasts component shows them; each goes
+/// away after <see cref="Lifetime"/> or when dismissed.
+/// </summary>
 public sealed class ToastService
 {
     public enum ToastKind { Info, Success, Warning, Error }
