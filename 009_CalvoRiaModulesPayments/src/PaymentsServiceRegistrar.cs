@@ -1,4 +1,5 @@
 using CalvoRia.Modules.Payments.Application;
+using CalvoRia.Modules.Payments.Domain;
 using CalvoRia.Modules.Payments.Features.Payments;
 using CalvoRia.Modules.Payments.Features.Payments.Handlers;
 using CalvoRia.Modules.Payments.Infrastructure;
@@ -18,6 +19,7 @@ using CalvoRia.SharedKernel.Events;
 using CalvoRia.SharedKernel.Infrastructure;
 using CalvoRia.SharedKernel.Infrastructure.Configuration;
 using CalvoRia.SharedKernel.Contracts.Monitoring;
+using CalvoRia.SharedKernel.Contracts.Operations;
 using CalvoRia.SharedKernel.Services;
 using CalvoRia.SharedKernel.Telemetry;
 using Microsoft.EntityFrameworkCore;
@@ -146,6 +148,17 @@ internal sealed class PaymentsServiceRegistrar : IModuleServiceRegistrar
         services.TryAddSingleton(TimeProvider.System);
         services.AddSingleton<IErpFailureReporter, ErpFailureReporter>();
         services.AddScoped<PaymentWorkflowRunner>();
+        services.AddKeyedScoped<IManualOperation<IReadOnlyDictionary<string, string>>, ProcessWorkflowStepOperation>(ProcessWorkflowStepOperation.OperationType);
+        services.AddKeyedScoped<IManualOperation<IReadOnlyDictionary<string, string>>, ProcessAllPendingOperation>(ProcessAllPendingOperation.OperationType);
+        services.AddKeyedScoped<IManualOperation<IReadOnlyDictionary<string, string>>, PaymentSyncOperation>(PaymentSyncOperation.OperationType);
+        foreach (var (operation, stage) in new (string, PaymentWorkflowStatus[])[]
+        {
+            ("BulkErpCreation", [PaymentWorkflowStatus.Received, PaymentWorkflowStatus.ErpCreationFailed]),
+            ("BulkFiscalization", [PaymentWorkflowStatus.ReceiptCreated, PaymentWorkflowStatus.FiscalizationFailed]),
+            ("BulkCompletion", [PaymentWorkflowStatus.Processing, PaymentWorkflowStatus.Failed_SoltevikUpdate, PaymentWorkflowStatus.Failed_Fiscalisation]),
+        })
+            services.AddKeyedScoped<IManualOperation<IReadOnlyDictionary<string, string>>>(operation, (sp, _) =>
+                ActivatorUtilities.CreateInstance<PaymentStageOperation>(sp, [stage]));
         services.AddScoped<EventDispatcher>();
         services.AddScoped<ProcessOutboxHandler>();
         services.AddScoped<IIntegrationEventHandler<PaymentIngestedEvent>, ErpTransactionCreatorHandler>();

@@ -104,6 +104,20 @@ public sealed class ScheduleJobList : ComponentBase
     [Parameter] public bool CanEdit { get; set; }
     [Parameter] public Func<JobScheduleRow, (string Name, string Href)?>? OwnerOf { get; set; }
     [Parameter] public EventCallback OnChanged { get; set; }
+    [Inject] private JobScheduleViewService Schedules { get; set; } = null!;
+
+    /// <summary>A row action: runs it, then lets the page reload the rows.</summary>
+    private void ActionButton(RenderTreeBuilder builder, int sequence, string text, Action action)
+    {
+        builder.OpenRegion(sequence);
+        builder.OpenComponent<Telvonex.Axiom.Components.Primitives.Button>(0);
+        builder.AddComponentParameter(1, "Size", Telvonex.Axiom.Components.Primitives.Button.ButtonSize.Xs);
+        builder.AddComponentParameter(2, "Variant", Telvonex.Axiom.Components.Primitives.Button.ButtonVariant.Ghost);
+        builder.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { action(); return OnChanged.InvokeAsync(); }));
+        builder.AddComponentParameter(4, "ChildContent", (RenderFragment)(b => b.AddContent(0, text)));
+        builder.CloseComponent();
+        builder.CloseRegion();
+    }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -118,6 +132,7 @@ public sealed class ScheduleJobList : ComponentBase
             builder.CloseElement();
             builder.AddContent(6, $" · {row.Sentence}");
             if (row.NextRun is { } next) builder.AddContent(7, $" · next {RunTimeText.Clock(next, Now, row.Zone)} ({RunTimeText.Relative(next, Now)})");
+            if (row.LastRun is { } last) builder.AddContent(14, $" · last {RunTimeText.Clock(last, Now, row.Zone)} ({RunTimeText.Relative(last, Now)})");
             builder.OpenComponent<JobStateBadge>(8);
             builder.AddComponentParameter(9, nameof(JobStateBadge.State), row.Status.State);
             builder.AddComponentParameter(10, nameof(JobStateBadge.Text), row.Status.Text);
@@ -128,6 +143,19 @@ public sealed class ScheduleJobList : ComponentBase
                 builder.AddAttribute(12, "href", owner.Href);
                 builder.AddContent(13, owner.Name);
                 builder.CloseElement();
+            }
+            if (CanEdit)
+            {
+                var jobId = row.Definition.JobId;
+                if (row.IsRegistered)
+                {
+                    ActionButton(builder, 15, "Run now", () => Schedules.Trigger(jobId));
+                    ActionButton(builder, 16, "Pause", () => Schedules.Pause(jobId));
+                }
+                else
+                {
+                    ActionButton(builder, 17, "Resume", Schedules.Resume);
+                }
             }
             builder.CloseElement();
         }

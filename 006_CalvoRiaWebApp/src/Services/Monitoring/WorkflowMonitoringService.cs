@@ -143,7 +143,7 @@ namespace CalvoRia.WebApp.Services.Monitoring
                     {
                         FiscalDate = fd.FiscalDate,
                         Status = fd.Status.ToString(),
-                        FdmsDayNumber = fd.FdmsDayId != null ? Convert.ToInt32(fd.FdmsDayId) : null,
+                        FdmsDayNumber = DayNumber(fd.FdmsDayId),
                         TransactionCount = fd.TransactionCount,
                         TotalAmount = fd.TotalAmount,
                         TotalVat = fd.TotalVat,
@@ -212,6 +212,9 @@ namespace CalvoRia.WebApp.Services.Monitoring
                 return new FiscalDayStatusSummary();
             }
         }
+
+        /// <summary>016 records the opened day's date as its FDMS day id, which is no number; that leaves the number empty.</summary>
+        private static int? DayNumber(string? fdmsDayId) => int.TryParse(fdmsDayId, out var number) ? number : null;
 
         /// <summary>
         /// Results mix payments, statements and fiscal days. WorkflowType is set from a fixed

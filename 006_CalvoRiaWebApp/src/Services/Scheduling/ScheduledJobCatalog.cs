@@ -25,8 +25,35 @@ public sealed class ScheduledJobCatalog(IEnumerable<ScheduledJobDefinition> modu
         EnabledWhen = [],
     };
 
+    /// <summary>
+    /// The recurring jobs the Payments, Fiscalization and Statements registrars add under the ids the shared
+    /// configuration keys name; they bring no definitions of their own, so the page lists them with Hangfire's schedule.
+    /// </summary>
+    public static IReadOnlyList<ScheduledJobDefinition> EngineJobs { get; } =
+    [
+        Engine(WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.PaymentIngestion), "Payment Ingestion", "Fetches new payments from Soltevik.", ScheduleGroup.Pipeline),
+        Engine(WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.PaymentReversalIngestion), "Reversal Ingestion", "Fetches payment reversals from Soltevik.", ScheduleGroup.Pipeline),
+        Engine(WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.PaymentProcessor), "Payment Processor", "Runs the stage each unfinished payment is due for: ERP receipt, fiscalisation, completion.", ScheduleGroup.Pipeline),
+        Engine(SoltevikSyncConfigurationKeys.AccountSyncJobId, "Account Sync", "Pushes ERP account balances to Soltevik.", ScheduleGroup.SoltevikFeeds),
+        Engine(SoltevikSyncConfigurationKeys.CurrencyRateSyncJobId, "Currency Rate Sync", "Pushes the ERP's exchange rates to Soltevik.", ScheduleGroup.SoltevikFeeds),
+        Engine(SoltevikSyncConfigurationKeys.ProcessorSettlementSyncJobId, "Processor Settlement Sync", "Posts processor settlements to the ERP.", ScheduleGroup.SoltevikFeeds),
+        Engine(SoltevikSyncConfigurationKeys.SyncStatusPushJobId, "Sync Status Push", "This engine's heartbeat to Soltevik's fleet page.", ScheduleGroup.SoltevikFeeds),
+        Engine("tenant-config-refresh", "Tenant Config Refresh", "Reads the tenant's configuration from Soltevik.", ScheduleGroup.Business),
+        Engine(FdmsConfigurationKeys.FiscalDayOpenJobId, "Fiscal Day Open", "Opens the FDMS fiscal day.", ScheduleGroup.Business),
+        Engine(FdmsConfigurationKeys.FiscalDayCloseJobId, "Fiscal Day Close", "Closes the FDMS fiscal day.", ScheduleGroup.Business),
+        Engine("fdms-outbox-processing", "FDMS Outbox", "Sends queued receipts to ZIMRA.", ScheduleGroup.Business),
+        .. Enum.GetValues<DistributionChannel>().Select(c => Engine(StatementDistributionConfigurationKeys.ChannelJobId(c), $"Statement Distribution · {ChannelLabel(c)}", "Delivers generated statements.", ScheduleGroup.Business)),
+        Engine(WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.WorkflowArchival) + WorkflowJobDefaults.WorkflowArchivalPaymentsSuffix, "Payment Archival", "Archives finished payment workflows.", ScheduleGroup.Business),
+        Engine(WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.WorkflowArchival) + WorkflowJobDefaults.WorkflowArchivalStatementsSuffix, "Statement Archival", "Archives finished statement workflows.", ScheduleGroup.Business),
+    ];
+
+    private static ScheduledJobDefinition Engine(string jobId, string name, string summary, ScheduleGroup group) => new()
+    {
+        JobId = jobId, DisplayName = name, Summary = summary, Group = group, CronKey = string.Empty, DefaultCron = string.Empty, EnabledWhen = [],
+    };
+
     public IReadOnlyList<ScheduledJobDefinition> All { get; } =
-        [StatementGeneration, .. moduleDefinitions.Where(d => d.JobId != StatementGeneration.JobId)];
+        [StatementGeneration, .. moduleDefinitions.Where(d => d.JobId != StatementGeneration.JobId), .. EngineJobs];
 
     public ScheduledJobDefinition? Find(string jobId) =>
         All.FirstOrDefault(d => string.Equals(d.JobId, jobId, StringComparison.OrdinalIgnoreCase));
@@ -73,8 +100,20 @@ public sealed record JobScheduleRow
 }
 
 /// <summary>Joins job definitions with the recurring jobs Hangfire holds and the configured schedules.</summary>
-public sealed class JobScheduleViewService(JobStorage storage, IConfiguration configuration)
+public sealed class JobScheduleViewService(JobStorage storage, IConfiguration configuration, IRecurringJobManager jobs, IServiceProvider services)
 {
+    /// <summary>Starts a scheduled job now, outside its schedule.</summary>
+    public void Trigger(string jobId) => jobs.Trigger(jobId);
+
+    /// <summary>Takes a job off Hangfire's schedule; <see cref="Resume"/> puts back what the modules' settings schedule.</summary>
+    public void Pause(string jobId) => jobs.RemoveIfExists(jobId);
+
+    public void Resume()
+    {
+        foreach (var registrar in services.GetServices<CalvoRia.SharedKernel.Contracts.Modules.IRecurringJobRegistrar>())
+            registrar.RegisterJobs(jobs, configuration);
+    }
+
     public Task<List<JobScheduleRow>> GetRowsAsync(IEnumerable<ScheduledJobDefinition> definitions, CancellationToken cancellationToken = default)
     {
         using var connection = storage.GetConnection();

@@ -1,4 +1,7 @@
+using CalvoRia.WebApp.Components.Pages.Configuration;
+using CalvoRia.WebApp.Components.Pages.Fiscalization;
 using CalvoRia.WebApp.Services.Integrations;
+using Telvonex.SagePastel.Bridge.Web.Components;
 using CalvoRia.WebApp.Services.Monitoring.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -56,17 +59,66 @@ public abstract class IntegrationPanel : ComponentBase
             }
         }
         builder.CloseElement();
+        builder.OpenRegion(14);
+        BuildPage(builder);
+        builder.CloseRegion();
+    }
+
+    /// <summary>The page this panel hosts below the facts (the tab the legacy URL redirects to).</summary>
+    protected virtual void BuildPage(RenderTreeBuilder builder) { }
+
+    protected static void Host<TPage>(RenderTreeBuilder builder) where TPage : IComponent
+    {
+        builder.OpenComponent<TPage>(0);
+        builder.CloseComponent();
     }
 }
 
 public sealed class ErpConnectionPanel : IntegrationPanel { protected override string Heading => "ERP connection"; }
-public sealed class ErpSettingsPanel : IntegrationPanel { protected override string Heading => "ERP settings"; }
-public sealed class SageConnectionPanel : IntegrationPanel { protected override string Heading => "Sage Pastel Bridge"; }
+public sealed class ErpSettingsPanel : IntegrationPanel
+{
+    protected override string Heading => "ERP settings";
+    protected override void BuildPage(RenderTreeBuilder builder) => Host<ErpConfiguration>(builder);
+}
+
+public sealed class SageConnectionPanel : IntegrationPanel
+{
+    protected override string Heading => "Sage Pastel Bridge";
+
+    /// <summary>The bridge status page is registered on Windows only (SyncWebApp), so it is hosted there only.</summary>
+    protected override void BuildPage(RenderTreeBuilder builder)
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        builder.OpenComponent<SageBridgeStatusPage>(0);
+        builder.AddComponentParameter(1, nameof(SageBridgeStatusPage.Embedded), true);
+        builder.CloseComponent();
+    }
+}
+
 public sealed class SoltevikConnectionPanel : IntegrationPanel { protected override string Heading => "Soltevik connection"; }
-public sealed class SoltevikSettingsPanel : IntegrationPanel { protected override string Heading => "Soltevik settings"; }
+public sealed class SoltevikSettingsPanel : IntegrationPanel
+{
+    protected override string Heading => "Soltevik settings";
+    protected override void BuildPage(RenderTreeBuilder builder) => Host<DistributionConfiguration>(builder);
+}
+
 public sealed class TelvonexConnectPlannedPanel : IntegrationPanel { protected override string Heading => "Planned flows"; }
 public sealed class EInvoicingSupplyPanel : IntegrationPanel { protected override string Heading => "E-invoicing supply"; }
-public sealed class EInvoicingLinkPanel : IntegrationPanel { protected override string Heading => "E-invoicing link"; }
-public sealed class FdmsDevicePanel : IntegrationPanel { protected override string Heading => "Fiscal device"; }
+public sealed class EInvoicingLinkPanel : IntegrationPanel
+{
+    protected override string Heading => "E-invoicing link";
+    protected override void BuildPage(RenderTreeBuilder builder) => Host<EInvoicingConfiguration>(builder);
+}
+
+public sealed class FdmsDevicePanel : IntegrationPanel
+{
+    protected override string Heading => "Fiscal device";
+    protected override void BuildPage(RenderTreeBuilder builder) => Host<FdmsDevice>(builder);
+}
+
 public sealed class FdmsConnectionPanel : IntegrationPanel { protected override string Heading => "FDMS connection"; }
-public sealed class FdmsSettingsPanel : IntegrationPanel { protected override string Heading => "FDMS settings"; }
+public sealed class FdmsSettingsPanel : IntegrationPanel
+{
+    protected override string Heading => "FDMS settings";
+    protected override void BuildPage(RenderTreeBuilder builder) => Host<FdmsConfiguration>(builder);
+}

@@ -18,7 +18,7 @@ using ApplicationServices = CalvoRia.WebApp.Services;
 
 namespace CalvoRia.WebApp.Components.Pages.Configuration;
 
-[Route("/configuration/distribution")]
+// Served as the soltevik Settings tab (SoltevikSettingsPanel); /configuration/distribution is LegacyConfigurationRedirect's.
 [DistributionConfiguration.InteractiveServerRenderModeAttribute]
 public class DistributionConfiguration : ComponentBase
 {

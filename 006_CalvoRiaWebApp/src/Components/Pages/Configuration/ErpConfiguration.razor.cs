@@ -24,7 +24,7 @@ namespace CalvoRia.WebApp.Components.Pages.Configuration;
 /// <summary>
 /// ERP Configuration page with dynamic provider configuration display.
 /// </summary>
-[Route("/configuration/erp")]
+// Served as the ERPs' Settings tab (ErpSettingsPanel); /configuration/erp is LegacyConfigurationRedirect's.
 [InteractiveServerRenderMode]
 public class ErpConfiguration : ComponentBase
 {

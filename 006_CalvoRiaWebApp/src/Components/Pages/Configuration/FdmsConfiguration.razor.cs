@@ -13,7 +13,7 @@ using System.Text.Json;
 
 namespace CalvoRia.WebApp.Components.Pages.Configuration;
 
-[Microsoft.AspNetCore.Components.Route("/configuration/fdms")]
+// Served as the zimra-fdms Settings tab (FdmsSettingsPanel); /configuration/fdms is LegacyConfigurationRedirect's.
 [InteractiveServerRenderMode]
 public class FdmsConfiguration : ComponentBase
 {

@@ -25,9 +25,15 @@ namespace CalvoRia.WebApp.Components.Pages.Fiscalization
     /// The fiscalisation device the way ZIMRA keeps it, beside what this installation
     /// believes.
     /// </summary>
-    [Route("/fiscal/device")]
+    // Served as the zimra-fdms Overview tab (FdmsDevicePanel); /fiscal/device is LegacyConfigurationRedirect's.
+    [FdmsDevice.InteractiveServerRenderMode]
     public class FdmsDevice : ComponentBase
     {
+        private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+        {
+            public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
+        }
+
         [Inject]
         private ILogger<FdmsDevice> Logger { get; set; }
 
@@ -293,14 +299,14 @@ namespace CalvoRia.WebApp.Components.Pages.Fiscalization
                 builder.CloseElement();
             }
 
-            builder.OpenElement(4, "Telvonex.Axiom.Components.Forms.Button");
-            builder.AddAttribute(5, "Variant", "Telvonex.Axiom.Components.Forms.Button.ButtonVariant.Secondary");
-            builder.AddAttribute(6, "Disabled", _isBusy);
+            builder.OpenComponent<Button>(4);
+            builder.AddComponentParameter(5, "Variant", Button.ButtonVariant.Secondary);
+            builder.AddComponentParameter(6, "Disabled", _isBusy);
             // The button always reloads with a refresh from ZIMRA. That is the only way
             // `refreshConfig` becomes true.
-            builder.AddAttribute(7, "OnClick", (Func<Task>)(() => LoadAsync(refreshConfig: true)));
-            builder.AddContent(8, "Refresh from ZIMRA");
-            builder.CloseElement();
+            builder.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => LoadAsync(refreshConfig: true)));
+            builder.AddComponentParameter(8, "ChildContent", Text("Refresh from ZIMRA"));
+            builder.CloseComponent();
         };
 
         private RenderFragment RenderSwitchedOff => builder =>

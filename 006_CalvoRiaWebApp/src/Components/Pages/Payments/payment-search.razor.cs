@@ -194,8 +194,9 @@ namespace CalvoRia.WebApp.Components.Pages.Payments
             builder.AddAttribute(14, "placeholder", "Global Search...");
             builder.AddAttribute(15, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
             builder.AddAttribute(16, "value", BindConverter.FormatValue(_searchString));
-            // The binder only stores the text. A search runs only on Enter or Apply Filters.
-            builder.AddAttribute(17, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => _searchString = value, _searchString));
+            // The binder only stores the text. A search runs only on Enter or Apply Filters. It stores
+            // on input: a change event comes after Enter's keydown, so Enter would search the old text.
+            builder.AddAttribute(17, "oninput", EventCallback.Factory.CreateBinder(this, (string? value) => _searchString = value, _searchString));
             // This marks the value attribute as written by the onchange binder, the same way @bind
             // does. The renderer then keeps the element's value in step with the field.
             builder.SetUpdatesAttributeName("value");

@@ -18,6 +18,7 @@ namespace CalvoRia.WebApp.Components.Pages.Status;
 /// </summary>
 [Route("/status")]
 [Route("/admin/status")]
+[StatusPage.InteractiveServerRenderMode]
 public class StatusPage : ComponentBase, IDisposable
 {
     /// <summary>
@@ -546,5 +547,11 @@ public class StatusPage : ComponentBase, IDisposable
     {
         // Unsubscribes the same handler that OnInitialized added.
         Aggregator.SnapshotChanged -= OnSnapshotChanged;
+    }
+
+    /// <summary>Live updates, Refresh and the fix actions need the circuit.</summary>
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }
 }
