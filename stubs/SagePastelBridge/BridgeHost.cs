@@ -1,6 +1,7 @@
 // Stand-in for the Sage Pastel Bridge service host: reads bridge-config.json through 018's BridgeConfigLocator,
 // BridgeConfig and DpapiSecret, listens on Listen.Url and serves the routes of BridgeRoutes over an in-memory
 // ledger (seeded from sage-ledger.json beside the config file, when present). A wrong X-Bridge-Secret gets 401.
+// It holds no valid Sage SDK licence, so every SDK write (receipts, settlement journals, counter postings) gets 403.
 using System.Security.Cryptography;
 using System.Text;
 using Telvonex.SagePastel.Bridge.ConfigTool.Wizard;
@@ -62,8 +63,8 @@ public static class BridgeHost
             Adapter = string.IsNullOrWhiteSpace(config.Pastel.ReadOnlySqlConnectionString) ? "sdk" : "sql-read+sdk-write",
         });
         app.MapGet(BridgeRoutes.Currencies, () => ledger.Currencies());
-        app.MapPut(BridgeRoutes.Receipt, (string soltevikPaymentId, CreateTransactionRequest request) => Answer(ledger.CreateReceipt(soltevikPaymentId, request)));
-        app.MapPost(BridgeRoutes.PostReceipt, (string erpTransactionId) => Answer(ledger.PostReceipt(erpTransactionId)));
+        app.MapPut(BridgeRoutes.Receipt, (string soltevikPaymentId, CreateTransactionRequest request) => Answer(ledger.CreateReceipt(soltevikPaymentId, request))).SdkWrite();
+        app.MapPost(BridgeRoutes.PostReceipt, (string erpTransactionId) => Answer(ledger.PostReceipt(erpTransactionId))).SdkWrite();
         app.MapGet(BridgeRoutes.ReceiptByPayment, (string soltevikPaymentId) => Answer(ledger.FindByPayment(soltevikPaymentId)));
         app.MapGet(BridgeRoutes.FullReceipt, (string erpTransactionId) => Answer(ledger.FindReceipt(erpTransactionId)));
         app.MapGet(BridgeRoutes.Statement, (string accountNumber, int year, int month, string? currency) =>
@@ -72,11 +73,15 @@ public static class BridgeHost
         app.MapGet(BridgeRoutes.BillingPeriods, () => ledger.BillingPeriods(null));
         app.MapGet(BridgeRoutes.LatestBillingPeriod, (string? currency) =>
             Answer(ledger.BillingPeriods(currency).FirstOrDefault() is { } p ? p : Fail(404, "Sage.NoBillingPeriod", $"No billing period has entries in '{currency}'")));
-        app.MapPost(BridgeRoutes.SettlementJournal, (SettlementJournalRequest request) => Answer(ledger.PostJournal(request)));
+        app.MapPost(BridgeRoutes.SettlementJournal, (SettlementJournalRequest request) => Answer(ledger.PostJournal(request))).SdkWrite();
         app.MapGet(BridgeRoutes.SettlementLeg, (string reference, string currency) => Answer(ledger.FindJournalLeg(reference, currency)));
         app.MapCounterLedger(config, Path.Combine(Path.GetDirectoryName(location.Path)!, "sage-ledger.json"));
         return app;
     }
+
+    /// <summary>A Sage SDK write is refused (403) while the SDK licence is not valid, with 002's verdict wording.</summary>
+    internal static RouteHandlerBuilder SdkWrite(this RouteHandlerBuilder route) => route.AddEndpointFilter((context, next) => SageLedger.SdkLicenceValid ? next(context)
+        : ValueTask.FromResult<object?>(Results.Json(new BridgeError("Sage.LicenceInvalid", "Receipts cannot be posted: the Sage SDK licence is not valid"), statusCode: 403)));
 
     internal static Failure Fail(int status, string code, string description) => new(status, new BridgeError(code, description));
 

@@ -20,7 +20,7 @@ internal static class CounterLedgerEndpoints
         app.MapGet(CounterLedgerRoutes.Routes, () => Answer(book.Routes()));
         app.MapGet(CounterLedgerRoutes.Standing, (string accountNumber, string? currency) => Answer(book.Standing(accountNumber, currency)));
         app.MapGet(CounterLedgerRoutes.Changes, (string? cursor) => Answer(book.Changes(cursor)));
-        app.MapPost(CounterLedgerRoutes.Postings, (CounterPosting posting) => Answer(book.Post(posting)));
+        app.MapPost(CounterLedgerRoutes.Postings, (CounterPosting posting) => Answer(book.Post(posting))).SdkWrite();
         app.MapGet(CounterLedgerRoutes.Posting, (string reference) => Answer(book.Find(reference)));
     }
 

@@ -30,20 +30,20 @@ internal sealed class SageLedger
 
     private BridgeConfig.PastelSection Pastel => _config.Pastel;
 
+    // The stand-in has no Sage SDK to validate the licence keys against, so it never holds a valid licence.
+    public static bool SdkLicenceValid => false;
+
     public HealthResponse Health()
     {
-        var keysOk = Usable(Pastel.SdkLicenceKey1) && Usable(Pastel.SdkLicenceKey2);
         return new HealthResponse
         {
             Status = "ok",
             SqlReachable = true,
-            SdkLicenceValid = keysOk,
+            SdkLicenceValid = SdkLicenceValid,
             LastSuccessfulSdkCallUtc = _lastSdkCallUtc,
             Currencies = [.. Currencies()],
             CurrencyMode = Pastel.CurrencyMode.ToString(),
         };
-
-        static bool Usable(string value) => !string.IsNullOrWhiteSpace(value) && !DpapiSecret.IsUnusablePlaceholder(value);
     }
 
     /// <summary>One company database per currency lists its databases; otherwise the currencies the debtors hold.</summary>

@@ -9,7 +9,7 @@ namespace EInvoicing.Tests;
 public sealed class SageCounterLedgerTests
 {
     [Fact]
-    public async Task Counter_job_posts_through_the_Sage_counter_ledger_and_the_standing_shows_the_bills_settled()
+    public async Task Counter_booking_through_the_Sage_counter_ledger_is_held_behind_the_licence_and_the_standing_still_reads()
     {
         var dir = Directory.CreateTempSubdirectory("sage-bridge-").FullName;
         var configPath = Path.Combine(dir, "bridge-config.json");
@@ -45,10 +45,13 @@ public sealed class SageCounterLedgerTests
         };
         host.Store.AddDocument(EInvoicingTestHost.CompanyId, "d1", doc);
         await host.RunAsync<EInvoicingCounterJob>(j => j.ExecuteAsync());
-        Assert.Equal("Posted", (string?)host.PlatformView()["postings"]!["d1"]!["status"]);
+        // The stand-in holds no valid Sage SDK licence: the booking is refused and held for retry, nothing settles.
+        var posting = host.PlatformView()["postings"]!["d1"]!;
+        Assert.Equal("Held", (string?)posting["status"]);
+        Assert.Contains("the Sage SDK licence is not valid", (string?)posting["message"]);
 
         await host.RunAsync<EInvoicingStandingJob>(j => j.ExecuteAsync());
         var standing = host.PlatformView()["account-standings"]!["A1"]!;
-        Assert.Equal((0m, 0), ((decimal)standing["balance"]!, standing["bills"]!.AsArray().Count));
+        Assert.Equal((60m, 1), ((decimal)standing["balance"]!, standing["bills"]!.AsArray().Count));
     }
 }

@@ -10,6 +10,8 @@ namespace Sage.Tests;
 public sealed class BridgeFixture : IAsyncLifetime
 {
     public const string Secret = "s3cret-for-tests";
+    /// <summary>002's verdict on a bridge without a valid Sage SDK licence, which the stand-in never has.</summary>
+    public const string Licence = "Statements and balances work, but receipts cannot be posted: the Sage SDK licence is not valid";
     private WebApplication? _app;
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("sage-bridge-").FullName;
@@ -46,7 +48,7 @@ public sealed class BridgeFixture : IAsyncLifetime
             Pastel = new
             {
                 SqlServer = "sql01", CompanyDatabase = "SAGE_ZAR", CurrencyMode = "MultiCurrencyModule", HomeCurrencyCode = "ZAR",
-                ArGlAccountCode = "8400", SdkLicenceKey1 = DpapiSecret.Encrypt("KEY-1"), SdkLicenceKey2 = DpapiSecret.Encrypt("KEY-2"),
+                ArGlAccountCode = "8400",
             },
         }));
 

@@ -53,25 +53,29 @@ public sealed class BridgeStatusTests(BridgeFixture bridge) : IClassFixture<Brid
     }
 
     [Fact]
-    public async Task Live_bridge_with_the_right_secret_is_ready()
+    public async Task Live_bridge_with_the_right_secret_warns_only_of_the_Sage_licence()
     {
         var capture = await CaptureRunningAsync(Client(bridge.Url, BridgeFixture.Secret));
         Assert.Equal("ok", capture.Live!.Health!.Status);
+        Assert.False(capture.Live.Health.SdkLicenceValid);
         Assert.Equal(["USD", "ZAR"], capture.Live.Health.Currencies);
         Assert.NotEmpty(capture.Live.Version!.BridgeVersion);
 
         var verdict = SageBridgeVerdict.Build(capture);
-        Assert.True(verdict.AllWell);
-        Assert.Equal("THE BRIDGE IS READY", verdict.Headline);
+        Assert.Equal("1 THING NEEDS ATTENTION", verdict.Headline);
+        var concern = Assert.Single(verdict.Concerns);
+        Assert.Equal((ConcernLevel.Warning, BridgeFixture.Licence), (concern.Level, concern.Summary));
+        Assert.EndsWith("--licence", concern.Fix!.Command);
     }
 
     [Fact]
     public async Task Wrong_secret_is_a_problem_pointing_at_Syncs_settings()
     {
         var verdict = SageBridgeVerdict.Build(await CaptureRunningAsync(Client(bridge.Url, "not-the-secret")));
-        var concern = Assert.Single(verdict.Concerns);
-        Assert.Equal(ConcernLevel.Problem, concern.Level);
+        Assert.Equal([ConcernLevel.Problem, ConcernLevel.Warning], verdict.Concerns.Select(c => c.Level));
+        var concern = verdict.Concerns[0];
         Assert.Contains("shared secret does not match", concern.Summary);
+        Assert.Equal(BridgeFixture.Licence, verdict.Concerns[1].Summary);
         Assert.Equal(SageBridgeVerdict.SyncErpPage, concern.Fix!.Href);
     }
 
@@ -109,9 +113,10 @@ public sealed class BridgeStatusTests(BridgeFixture bridge) : IClassFixture<Brid
     {
         var capture = await CaptureRunningAsync(Client(bridge.Url, BridgeFixture.Secret));
         var localhost = bridge.Url.Replace("127.0.0.1", "localhost");
-        Assert.True(SageBridgeVerdict.Build(capture with { SyncBridgeUrl = localhost }).AllWell);
+        Assert.Equal([BridgeFixture.Licence], SageBridgeVerdict.Build(capture with { SyncBridgeUrl = localhost }).Concerns.Select(c => c.Summary));
         var other = SageBridgeVerdict.Build(capture with { SyncBridgeUrl = "http://127.0.0.1:1/" });
-        Assert.Contains("Sync calls the bridge at http://127.0.0.1:1/", Assert.Single(other.Concerns).Summary);
+        Assert.Equal(2, other.Concerns.Count);
+        Assert.Contains("Sync calls the bridge at http://127.0.0.1:1/", other.Concerns[0].Summary);
     }
 
     [Fact]
@@ -133,7 +138,7 @@ public sealed class BridgeStatusTests(BridgeFixture bridge) : IClassFixture<Brid
         cut.FindAll("button[role=tab]")[2].Click();
         var secrets = cut.Find("[role=tabpanel]").TextContent;
         Assert.Contains("plain text", secrets);
-        Assert.Contains("encrypted", secrets);
+        Assert.Contains("Sage SDK licence key 1", secrets);
         Assert.Contains("not set", secrets);
     }
 }

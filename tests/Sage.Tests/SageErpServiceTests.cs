@@ -31,27 +31,18 @@ public sealed class SageErpServiceTests(BridgeFixture bridge) : IClassFixture<Br
     };
 
     [Fact]
-    public async Task Payment_is_booked_as_a_receipt_posted_and_found_again()
+    public async Task Payment_is_refused_behind_the_Sage_licence_and_nothing_is_booked()
     {
         var erp = Resolve<IErpService>();
         Assert.Equal(ActiveErpProvider.Sage, (await erp.GetActiveProviderAsync()).Value);
 
         var created = await erp.CreateTransactionAsync(Payment("PAY-1", "ACC001", 500m));
-        Assert.False(created.IsError);
-        Assert.False(created.Value.IsPosted);
-        Assert.Equal(500m, created.Value.BookedAmount);
+        Assert.Equal(("Sage.LicenceInvalid", ErrorType.Failure), (created.FirstError.Code, created.FirstError.Type));
+        Assert.Contains("the Sage SDK licence is not valid", created.FirstError.Description);
+        Assert.Equal("Sage.LicenceInvalid", (await erp.PostTransactionAsync("000001")).FirstError.Code);
 
-        var posted = await erp.PostTransactionAsync(created.Value.ErpTransactionId);
-        Assert.True(posted.Value.Success);
-
-        var found = await erp.FindTransactionBySoltevikIdAsync("PAY-1");
-        Assert.Equal(created.Value.ErpReference, found!.ErpReference);
-
-        // The bridge allocated it oldest invoice first: October in full, the rest to November.
-        var full = await erp.GetFullTransactionAsync(created.Value.ErpTransactionId);
-        Assert.Equal("Mbeki Holdings", full.Value.Customer.Name);
-        Assert.Equal([("INV1001", 400m), ("INV1101", 100m)], full.Value.LineItems.Select(l => (l.AllocationTarget, l.Amount)));
-        Assert.Equal("RRN-PAY-1", full.Value.ReceiptInfo.ExternalReference);
+        Assert.Null(await erp.FindTransactionBySoltevikIdAsync("PAY-1"));
+        Assert.Equal(850m, (await erp.GenerateStatementAsync("ACC001", 2026, 11)).Value.Balance);
     }
 
     [Fact]
@@ -101,7 +92,7 @@ public sealed class SageErpServiceTests(BridgeFixture bridge) : IClassFixture<Br
     }
 
     [Fact]
-    public async Task Settlement_books_each_leg_once_and_finds_it_again()
+    public async Task Settlement_journal_is_refused_behind_the_Sage_licence_and_no_leg_is_booked()
     {
         var poster = Resolve<IErpSettlementPoster>();
         var id = Guid.NewGuid();
@@ -115,17 +106,11 @@ public sealed class SageErpServiceTests(BridgeFixture bridge) : IClassFixture<Br
             ],
         };
 
-        var first = (await poster.PostSettlementAsync(request)).Value;
-        Assert.All(first, l => Assert.StartsWith("GL:", l.ErpReference));
-        Assert.DoesNotContain(first, l => l.AlreadyExisted);
-
-        var again = (await poster.PostSettlementAsync(request)).Value;
-        Assert.Equal(first.Select(l => l.ErpReference), again.Select(l => l.ErpReference));
-        Assert.All(again, l => Assert.True(l.AlreadyExisted));
+        var refused = await poster.PostSettlementAsync(request);
+        Assert.Equal("Sage.LicenceInvalid", refused.FirstError.Code);
+        Assert.Contains("the Sage SDK licence is not valid", refused.FirstError.Description);
 
         var fee = await poster.FindSettlementLegAsync(new ErpSettlementLegLookup { Leg = SettlementLeg.Fee, Reference = request.Legs[1].Reference, Currency = "ZAR" });
-        Assert.Equal(first[1].ErpReference, fee.Value.ErpReference);
-        var missing = await poster.FindSettlementLegAsync(new ErpSettlementLegLookup { Reference = "nope", Currency = "ZAR" });
-        Assert.Equal("Erp.Settlement.LegNotFound", missing.FirstError.Code);
+        Assert.Equal("Erp.Settlement.LegNotFound", fee.FirstError.Code);
     }
 }
