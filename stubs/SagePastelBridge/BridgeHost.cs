@@ -31,7 +31,8 @@ public static class BridgeHost
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls(config.Listen.Url.TrimEnd('/'));
 
-        var ledger = new SageLedger(config, Path.Combine(Path.GetDirectoryName(location.Path)!, "sage-ledger.json"));
+        var seedPath = Path.Combine(Path.GetDirectoryName(location.Path)!, "sage-ledger.json");
+        var ledger = new SageLedger(config, seedPath);
         var app = builder.Build();
 
         app.Use(async (context, next) =>
@@ -75,7 +76,7 @@ public static class BridgeHost
             Answer(ledger.BillingPeriods(currency).FirstOrDefault() is { } p ? p : Fail(404, "Sage.NoBillingPeriod", $"No billing period has entries in '{currency}'")));
         app.MapPost(BridgeRoutes.SettlementJournal, (SettlementJournalRequest request) => Answer(ledger.PostJournal(request))).SdkWrite();
         app.MapGet(BridgeRoutes.SettlementLeg, (string reference, string currency) => Answer(ledger.FindJournalLeg(reference, currency)));
-        app.MapCounterLedger(config, Path.Combine(Path.GetDirectoryName(location.Path)!, "sage-ledger.json"));
+        app.MapCounterLedger(config, seedPath);
         return app;
     }
 
@@ -85,7 +86,7 @@ public static class BridgeHost
 
     internal static Failure Fail(int status, string code, string description) => new(status, new BridgeError(code, description));
 
-    private static IResult Answer(object result) => result is Failure f
+    internal static IResult Answer(object result) => result is Failure f
         ? Results.Json(f.Error, statusCode: f.Status)
         : Results.Json(result);
 }

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Text.Json;
 using Telvonex.SagePastel.Bridge.Contracts;
 using Telvonex.SagePastel.Bridge.Host.Hosting;
+using static SagePastelBridge.BridgeHost;
 
 namespace SagePastelBridge;
 
@@ -23,12 +24,7 @@ internal static class CounterLedgerEndpoints
         app.MapPost(CounterLedgerRoutes.Postings, (CounterPosting posting) => Answer(book.Post(posting))).SdkWrite();
         app.MapGet(CounterLedgerRoutes.Posting, (string reference) => Answer(book.Find(reference)));
     }
-
-    private static IResult Answer(object result) =>
-        result is CounterRefusal r ? Results.Json(new BridgeError(r.Code, r.Description), statusCode: r.Status) : Results.Json(result);
 }
-
-internal sealed record CounterRefusal(int Status, string Code, string Description);
 
 internal sealed record CounterAllocation(string BillId, decimal Amount);
 
@@ -86,9 +82,9 @@ internal sealed class CounterBook
         lock (_gate)
         {
             if (FindDebtor(account) is not { } debtor)
-                return new CounterRefusal(404, "Sage.UnknownAccount", $"No debtor '{account}'");
+                return Fail(404, "Sage.UnknownAccount", $"No debtor '{account}'");
             if (!string.IsNullOrWhiteSpace(currency) && !Same(currency, Currency(debtor)))
-                return new CounterRefusal(404, "Sage.NoBalanceInCurrency", $"Debtor '{account}' holds its balance in {Currency(debtor)}, not {currency}");
+                return Fail(404, "Sage.NoBalanceInCurrency", $"Debtor '{account}' holds its balance in {Currency(debtor)}, not {currency}");
 
             var open = _bills.Where(b => Same(b.Account, debtor.AccountNumber) && b.Open > 0).OrderBy(b => b.Date).ToList();
             var credit = _credit.GetValueOrDefault(debtor.AccountNumber);
@@ -106,7 +102,7 @@ internal sealed class CounterBook
         lock (_gate)
         {
             if (!int.TryParse(string.IsNullOrEmpty(cursor) ? "0" : cursor, NumberStyles.None, CultureInfo.InvariantCulture, out var from) || from > _changes.Count)
-                return new CounterRefusal(400, "Sage.BadCursor", $"Unknown change-log cursor '{cursor}'");
+                return Fail(400, "Sage.BadCursor", $"Unknown change-log cursor '{cursor}'");
             var page = _changes.Skip(from).Take(ChangePage).ToList();
             var next = from + page.Count;
             return new { Accounts = page.Distinct(StringComparer.OrdinalIgnoreCase).ToList(), Cursor = next.ToString(CultureInfo.InvariantCulture), HasMore = next < _changes.Count };
@@ -120,11 +116,11 @@ internal sealed class CounterBook
             if (_bookings.TryGetValue(p.Reference, out var done))
                 return new { p.Reference, ErpTransactionId = done.Id, AlreadyPosted = true };
             if (string.IsNullOrWhiteSpace(p.Reference) || p.Amount <= 0)
-                return new CounterRefusal(422, "Sage.Rejected", "A posting needs a reference and a positive amount");
+                return Fail(422, "Sage.Rejected", "A posting needs a reference and a positive amount");
             if (FindDebtor(p.AccountNumber) is not { } debtor)
-                return new CounterRefusal(422, "Sage.UnknownAccount", $"No debtor '{p.AccountNumber}' in {_pastel.CompanyDatabase}");
+                return Fail(422, "Sage.UnknownAccount", $"No debtor '{p.AccountNumber}' in {_pastel.CompanyDatabase}");
             if (!Same(p.Currency, Currency(debtor)))
-                return new CounterRefusal(422, "Sage.RateMissing", $"No exchange rate from {p.Currency} to {Currency(debtor)} for {p.Date:yyyy-MM-dd}");
+                return Fail(422, "Sage.RateMissing", $"No exchange rate from {p.Currency} to {Currency(debtor)} for {p.Date:yyyy-MM-dd}");
 
             var id = "CTR" + (++_next).ToString("D6", CultureInfo.InvariantCulture);
             switch (p.Kind)
@@ -134,7 +130,7 @@ internal sealed class CounterBook
                     if (!_pastel.Tax.ServiceTaxClasses.ContainsKey(code) && !_pastel.Tax.ServiceTaxClasses.ContainsKey("*"))
                     {
                         _next--;
-                        return new CounterRefusal(422, "Sage.UnknownService", $"Service code '{code}' is not on the ledger");
+                        return Fail(422, "Sage.UnknownService", $"Service code '{code}' is not on the ledger");
                     }
 
                     _bills.Add(new Bill(id, debtor.AccountNumber, p.Reference, p.Date.UtcDateTime, code, p.Description ?? code, p.Amount) { Open = p.Amount });
@@ -142,11 +138,11 @@ internal sealed class CounterBook
                 case "Receipt" or "Refund":
                     var route = _pastel.ReceiptRoutes.Count == 0 ? null : _pastel.ResolveRoute(debtor.AccountNumber, p.Currency, p.Provider, p.Location);
                     var allocations = p.Allocations ?? [];
-                    var refusal = route is { IsRefused: true } ? new CounterRefusal(422, "Sage.NoRoute", route.Refusal!)
-                        : allocations.Sum(a => a.Amount) > p.Amount ? new CounterRefusal(422, "Sage.OverAllocated", $"{p.Reference} allocates more than it receives")
+                    var refusal = route is { IsRefused: true } ? Fail(422, "Sage.NoRoute", route.Refusal!)
+                        : allocations.Sum(a => a.Amount) > p.Amount ? Fail(422, "Sage.OverAllocated", $"{p.Reference} allocates more than it receives")
                         : allocations.FirstOrDefault(a => _bills.FirstOrDefault(b => b.Id == a.BillId && Same(b.Account, debtor.AccountNumber)) is not { } bill
                             || bill.Open < a.Amount) is { } bad
-                            ? new CounterRefusal(422, "Sage.UnknownBill", $"{p.Reference}: bill '{bad.BillId}' of {debtor.AccountNumber} is not open for {bad.Amount}")
+                            ? Fail(422, "Sage.UnknownBill", $"{p.Reference}: bill '{bad.BillId}' of {debtor.AccountNumber} is not open for {bad.Amount}")
                         : null;
                     if (refusal is not null)
                     {
@@ -161,7 +157,7 @@ internal sealed class CounterBook
                     break;
                 default:
                     _next--;
-                    return new CounterRefusal(422, "Sage.Rejected", $"Unknown posting kind '{p.Kind}'");
+                    return Fail(422, "Sage.Rejected", $"Unknown posting kind '{p.Kind}'");
             }
 
             _bookings[p.Reference] = new Booking(id, p.Amount, p.Currency);
@@ -176,7 +172,7 @@ internal sealed class CounterBook
         {
             return _bookings.TryGetValue(reference, out var b)
                 ? new { Reference = reference, ErpTransactionId = b.Id, b.Amount, b.Currency }
-                : new CounterRefusal(404, "Sage.NotPosted", $"Nothing is posted under '{reference}'");
+                : Fail(404, "Sage.NotPosted", $"Nothing is posted under '{reference}'");
         }
     }
 

@@ -176,8 +176,8 @@ public interface IFdmsStateStore : IAsyncDisposable
     /// <summary>
     /// Returns the count of receipts in <see cref="OfflineReceiptStatus.Failed"/> status,
     /// split by <see cref="OfflineReceipt.IsPermanentFailure"/>.
-    /// <c>PermanentFailed</c> covers known FDMS/HTTP errors (400, 401, 422) that will never
-    /// self-heal; <c>TransientFailed</c> covers timeouts and 5xx where retrying may succeed.
+    /// <c>Permanent</c> covers known FDMS/HTTP errors (400, 401, 422) that will never
+    /// self-heal; <c>Transient</c> covers timeouts and 5xx where retrying may succeed.
     /// When <paramref name="deviceId"/> is supplied the counts are scoped to that device only.
     /// </summary>
     Task<(int Transient, int Permanent)> GetFailedReceiptCountsAsync(int? deviceId, CancellationToken cancellationToken = default);

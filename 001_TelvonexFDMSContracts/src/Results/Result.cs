@@ -27,6 +27,10 @@ public sealed class Result<T>
         ? _value!
         : throw new InvalidOperationException($"Result has no value: {string.Join(", ", Errors.Select(e => e.Code))}");
 
+    /// <summary>The value branch on success, the errors otherwise.</summary>
+    public TOut Match<TOut>(Func<T, TOut> onValue, Func<IReadOnlyList<Error>, TOut> onErrors)
+        => IsSuccess ? onValue(_value!) : onErrors(Errors);
+
     public static Result<T> Success(T value) => new(value, []);
 
     public static Result<T> Failure(params Error[] errors) => Failure((IEnumerable<Error>)errors);

@@ -20,11 +20,24 @@ public sealed class ManualOperationRunner(
 
     public async Task<OperationResult> RunAsync<TRequest>(string operationId, TRequest request, CancellationToken cancellationToken = default)
     {
-        var stopwatch = Stopwatch.StartNew();
         await using var scope = scopeFactory.CreateAsyncScope();
-        var operation = scope.ServiceProvider.GetService<IManualOperation<TRequest>>();
+        return await RunAsync(operationId, scope.ServiceProvider.GetService<IManualOperation<TRequest>>(), request,
+            $"No manual operation handles {typeof(TRequest).Name}.", cancellationToken);
+    }
+
+    /// <summary>Runs the operation a module registered under <paramref name="operationType"/> (keyed) with named parameters.</summary>
+    public async Task<OperationResult> RunAsync(string operationType, IReadOnlyDictionary<string, string> parameters, CancellationToken cancellationToken = default)
+    {
+        await using var scope = scopeFactory.CreateAsyncScope();
+        return await RunAsync($"{operationType}:{Guid.NewGuid():N}", scope.ServiceProvider.GetKeyedService<IManualOperation<IReadOnlyDictionary<string, string>>>(operationType),
+            parameters, $"No module offers the manual operation {operationType}.", cancellationToken);
+    }
+
+    private async Task<OperationResult> RunAsync<TRequest>(string operationId, IManualOperation<TRequest>? operation, TRequest request, string missing, CancellationToken cancellationToken)
+    {
+        var stopwatch = Stopwatch.StartNew();
         if (operation is null)
-            return await CompleteAsync(operationId, OperationResult.Failed($"No manual operation handles {typeof(TRequest).Name}.", stopwatch.Elapsed));
+            return await CompleteAsync(operationId, OperationResult.Failed(missing, stopwatch.Elapsed));
 
         var gate = operation.LockGroup is { } group ? _locks.GetOrAdd(group, _ => new SemaphoreSlim(1, 1)) : null;
         if (gate is not null && !await gate.WaitAsync(operation.IsExclusiveInLockGroup ? Timeout.InfiniteTimeSpan : TimeSpan.Zero, cancellationToken))
@@ -51,26 +64,6 @@ public sealed class ManualOperationRunner(
         finally
         {
             gate?.Release();
-        }
-    }
-
-    /// <summary>Runs the operation a module registered under <paramref name="operationType"/> (keyed) with named parameters.</summary>
-    public async Task<OperationResult> RunAsync(string operationType, IReadOnlyDictionary<string, string> parameters, CancellationToken cancellationToken = default)
-    {
-        var operationId = $"{operationType}:{Guid.NewGuid():N}";
-        await using var scope = scopeFactory.CreateAsyncScope();
-        var operation = scope.ServiceProvider.GetKeyedService<IManualOperation<IReadOnlyDictionary<string, string>>>(operationType);
-        if (operation is null)
-            return await CompleteAsync(operationId, OperationResult.Failed($"No module offers the manual operation {operationType}.", TimeSpan.Zero));
-        var progress = new HubProgress(p => _ = hub.Clients.Group(operationId).SendAsync(SyncOperationsHub.ProgressMethod, operationId, p));
-        try
-        {
-            return await CompleteAsync(operationId, await operation.ExecuteAsync(parameters, progress, cancellationToken));
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            logger.LogError(ex, "Manual operation {OperationType} failed", operationType);
-            return await CompleteAsync(operationId, OperationResult.Failed(ex.Message, TimeSpan.Zero));
         }
     }
 

@@ -340,7 +340,7 @@ internal sealed class DeviceOperations : IDeviceOperations
             var configResult = await GetConfigAsync(deviceId, cancellationToken);
             if (configResult.IsFailure)
             {
-                // Every exception inside GetConfigAsync is reported with the code CONFIG_FAILED,
+                // Every exception inside GetConfigAsync is reported with the code API_CONFIG_FAILED,
                 // so any network or server failure is turned into CERTIFICATE_NOT_CONFIGURED here,
                 // not only a missing certificate.
                 if (configResult.Errors.FirstOrDefault()?.Code == "API_CONFIG_FAILED")

@@ -514,11 +514,11 @@ internal sealed class FiscalDayOperations : IFiscalDayOperations
             }
 
             // Receipt global numbers are compared, not counts. A missing server value is treated
-            // as 0, so any local receipt makes the result LocalAhead.
+            // as 0, so any local receipt makes the result MissingOnServer.
             int serverCount = status.LastReceiptGlobalNo ?? 0;
             int localCount = state.LastReceiptGlobalNo;
             // A positive difference means local is ahead of the server. For example, local 12
-            // against server 10 gives +2 and LocalAhead.
+            // against server 10 gives +2 and MissingOnServer.
             int difference = localCount - serverCount;
             bool isInSync = difference == 0;
 

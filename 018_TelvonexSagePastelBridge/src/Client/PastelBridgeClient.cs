@@ -62,7 +62,7 @@ public sealed class PastelBridgeClient(HttpClient http) : IPastelBridgeClient
         string.IsNullOrWhiteSpace(value) ? string.Empty : $"{name}={Uri.EscapeDataString(value)}";
 
     /// <summary>Routes are relative (no leading slash) so a base URL with a path keeps it.</summary>
-    private async Task<ErrorOr<T>> SendAsync<T>(HttpMethod method, string route, object? body, CancellationToken ct)
+    public async Task<ErrorOr<T>> SendAsync<T>(HttpMethod method, string route, object? body, CancellationToken ct)
     {
         using var message = new HttpRequestMessage(method, route.TrimStart('/'));
         if (body is not null)

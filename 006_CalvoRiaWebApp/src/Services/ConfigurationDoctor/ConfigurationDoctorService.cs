@@ -37,7 +37,7 @@ public sealed class ConfigurationDoctorService(
                 missing ? "Required, but no value is set" : null);
         }).ToList();
 
-        var issues = defined.Where(d => evaluated.First(e => e.Key == d.Key).IsMissingRequired)
+        var issues = defined.Where((d, i) => evaluated[i].IsMissingRequired)
             .Select(d => new ConfigurationDoctorIssue("critical", d.Key, $"{d.DisplayName ?? d.Key} is required", d.Description, d.Category, SettingHref(d.Category, d.Key)))
             .ToList();
 

@@ -20,6 +20,7 @@ namespace CalvoRia.WebApp.Services.Monitoring
             Modules.Payments.Domain.PaymentWorkflowStatus.ErpCreationFailed,
             Modules.Payments.Domain.PaymentWorkflowStatus.FiscalizationFailed,
             Modules.Payments.Domain.PaymentWorkflowStatus.GatewayUpdateFailed,
+            Modules.Payments.Domain.PaymentWorkflowStatus.RequiresManualReview,
             Modules.Payments.Domain.PaymentWorkflowStatus.Failed_SoltevikUpdate,
             Modules.Payments.Domain.PaymentWorkflowStatus.Failed_Fiscalisation,
             Modules.Payments.Domain.PaymentWorkflowStatus.Failed_FiscalizationConflict,
@@ -322,7 +323,7 @@ namespace CalvoRia.WebApp.Services.Monitoring
                 // Get recent failed payment workflows
                 using (var paymentsContext = await _paymentsFactory.CreateDbContextAsync(cancellationToken))
                 {
-                    // Payments, statements and fiscal days each match the failed states of their own enum.
+                    // Each source matches the failed states of its own enum; payments also count RequiresManualReview (halted and reported).
                     var paymentFailures = await paymentsContext.PaymentWorkflows
                         .Where(w => FailedPaymentStatuses.Contains(w.Status))
                         .OrderByDescending(w => w.LastAttemptedAtTimestamp)

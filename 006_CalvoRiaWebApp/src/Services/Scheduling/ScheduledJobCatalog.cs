@@ -38,7 +38,7 @@ public sealed class ScheduledJobCatalog(IEnumerable<ScheduledJobDefinition> modu
         Engine(SoltevikSyncConfigurationKeys.CurrencyRateSyncJobId, "Currency Rate Sync", "Pushes the ERP's exchange rates to Soltevik.", ScheduleGroup.SoltevikFeeds),
         Engine(SoltevikSyncConfigurationKeys.ProcessorSettlementSyncJobId, "Processor Settlement Sync", "Posts processor settlements to the ERP.", ScheduleGroup.SoltevikFeeds),
         Engine(SoltevikSyncConfigurationKeys.SyncStatusPushJobId, "Sync Status Push", "This engine's heartbeat to Soltevik's fleet page.", ScheduleGroup.SoltevikFeeds),
-        Engine("tenant-config-refresh", "Tenant Config Refresh", "Reads the tenant's configuration from Soltevik.", ScheduleGroup.Business),
+        Engine(CalvoRia.Modules.Payments.Jobs.PaymentsJobRegistrar.TenantConfigRefreshJobId, "Tenant Config Refresh", "Reads the tenant's configuration from Soltevik.", ScheduleGroup.Business),
         Engine(FdmsConfigurationKeys.FiscalDayOpenJobId, "Fiscal Day Open", "Opens the FDMS fiscal day.", ScheduleGroup.Business),
         Engine(FdmsConfigurationKeys.FiscalDayCloseJobId, "Fiscal Day Close", "Closes the FDMS fiscal day.", ScheduleGroup.Business),
         Engine("fdms-outbox-processing", "FDMS Outbox", "Sends queued receipts to ZIMRA.", ScheduleGroup.Business),

@@ -1,10 +1,7 @@
 using System.Diagnostics;
-using CalvoRia.Modules.Payments.Application;
 using CalvoRia.Modules.Payments.Domain;
 using CalvoRia.SharedKernel.Contracts.Operations;
 using ErrorOr;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 
 namespace CalvoRia.Modules.Payments.Features.Payments;
 
@@ -59,20 +56,11 @@ public sealed class PaymentSyncOperation(PaymentIngestionHandler ingestion) : Pa
 }
 
 /// <summary>"BulkErpCreation", "BulkFiscalization", "BulkCompletion": the processor's run limited to the workflows waiting at one stage.</summary>
-public sealed class PaymentStageOperation(IPaymentDbContext dbContext, PaymentWorkflowRunner runner, IConfiguration configuration,
-    PaymentWorkflowStatus[] stage) : PaymentManualOperation
+public sealed class PaymentStageOperation(PaymentWorkflowRunner runner, PaymentWorkflowStatus[] stage) : PaymentManualOperation
 {
     protected override async Task<(ErrorOr<Success>, Dictionary<string, string>)> RunAsync(IReadOnlyDictionary<string, string> request, CancellationToken cancellationToken)
     {
-        var maxRetries = configuration.GetValue("Workflow:MaxRetries", 5);
-        var ids = await dbContext.PaymentWorkflows
-            .Where(w => stage.Contains(w.Status) && w.RetryCount < maxRetries && w.DeletedTimestamp == null)
-            .Select(w => w.Id)
-            .ToListAsync(cancellationToken);
-        var failed = 0;
-        foreach (var id in ids)
-            if ((await runner.RunAsync(id, cancellationToken)).IsError)
-                failed++;
-        return (Result.Success, new() { ["workflows"] = ids.Count.ToString(), ["failed"] = failed.ToString() });
+        var (count, failed) = await runner.RunStatusesAsync(stage, cancellationToken);
+        return (Result.Success, new() { ["workflows"] = count.ToString(), ["failed"] = failed.ToString() });
     }
 }

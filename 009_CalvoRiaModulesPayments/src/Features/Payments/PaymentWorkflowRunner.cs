@@ -33,9 +33,16 @@ public class PaymentWorkflowRunner(
     [AutomaticRetry(Attempts = 0)]
     public async Task RunPendingAsync(CancellationToken cancellationToken = default)
     {
+        var (count, failed) = await RunStatusesAsync(Runnable, cancellationToken);
+        logger.LogInformation("Payment processor ran {Count} workflows, {Failed} did not finish their stage", count, failed);
+    }
+
+    /// <summary>Runs the due stage of every workflow in one of <paramref name="statuses"/> that is not halted or archived.</summary>
+    internal async Task<(int Count, int Failed)> RunStatusesAsync(PaymentWorkflowStatus[] statuses, CancellationToken cancellationToken)
+    {
         var maxRetries = configuration.GetValue("Workflow:MaxRetries", 5);
         var ids = await dbContext.PaymentWorkflows
-            .Where(w => Runnable.Contains(w.Status) && w.RetryCount < maxRetries && w.DeletedTimestamp == null)
+            .Where(w => statuses.Contains(w.Status) && w.RetryCount < maxRetries && w.DeletedTimestamp == null)
             .OrderBy(w => w.LastAttemptedAtTimestamp)
             .Select(w => w.Id)
             .ToListAsync(cancellationToken);
@@ -48,7 +55,7 @@ public class PaymentWorkflowRunner(
                 failed++;
         }
 
-        logger.LogInformation("Payment processor ran {Count} workflows, {Failed} did not finish their stage", ids.Count, failed);
+        return (ids.Count, failed);
     }
 
     /// <summary>Runs the stage due for one workflow.</summary>

@@ -126,14 +126,13 @@ public class ProcessorSettlementSyncHandler(
             return;
         }
 
+        // Each leg credits the clearing account the payments were receipted against.
         var legs = new List<ErpSettlementLegRequest>
         {
-            Leg(posting, SettlementLeg.Net, posting.NetAmount, mapping!.BankGl, mapping.NetIncomeCode)
+            Leg(posting, SettlementLeg.Net, posting.NetAmount, mapping!.BankGl, mapping.ClearingGl, mapping.NetIncomeCode)
         };
         if (posting.FeeAmount > 0)
-            legs.Add(Leg(posting, SettlementLeg.Fee, posting.FeeAmount, mapping.CommissionGl, mapping.FeeIncomeCode));
-        // Each leg credits the clearing account the payments were receipted against.
-        legs = legs.Select(l => l with { CreditAccount = mapping.ClearingGl }).ToList();
+            legs.Add(Leg(posting, SettlementLeg.Fee, posting.FeeAmount, mapping.CommissionGl, mapping.ClearingGl, mapping.FeeIncomeCode));
 
         posting.Attempts++;
         posting.LastAttemptTimestamp = DateTimeExtensions.UtcNowMilliseconds();
@@ -162,12 +161,13 @@ public class ProcessorSettlementSyncHandler(
         posting.LastError = null;
     }
 
-    private static ErpSettlementLegRequest Leg(ProcessorSettlementPosting posting, SettlementLeg leg, decimal amount, string debit, string incomeCode) => new()
+    private static ErpSettlementLegRequest Leg(ProcessorSettlementPosting posting, SettlementLeg leg, decimal amount, string debit, string credit, string incomeCode) => new()
     {
         Leg = leg,
         Reference = SettlementLegReference.For(posting.SettlementId, leg),
         Amount = amount,
         DebitAccount = debit,
+        CreditAccount = credit,
         IncomeCode = incomeCode,
         Description = $"{posting.PaymentProcessorCode} {leg} {posting.TransferReference}"
     };

@@ -1,11 +1,9 @@
 using System.Text.Json;
 using CalvoRia.Modules.Statements.Domain;
-using CalvoRia.Modules.Statements.Infrastructure;
 using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Contracts.Plugins;
 using CalvoRia.SharedKernel.Events;
-using CalvoRia.SharedKernel.Infrastructure;
 using CalvoRia.SharedKernel.Models;
 using ErrorOr;
 using Microsoft.EntityFrameworkCore;
@@ -84,7 +82,6 @@ public partial class StatementGenerationHandler
             PeriodMonth = month,
             Currency = currency
         };
-        var publisher = new OutboxEventPublisher<StatementsDbContext>((StatementsDbContext)_dbContext);
         int processed = 0, generated = 0, failed = 0;
 
         try
@@ -132,7 +129,7 @@ public partial class StatementGenerationHandler
                             OldStatus = oldStatus,
                             NewStatus = workflow.Status
                         });
-                        publisher.Publish(new StatementGeneratedEvent(workflow.Id, year, month));
+                        _eventPublisher.Publish(new StatementGeneratedEvent(workflow.Id, year, month));
                         generated++;
                     }
                 }

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 using CalvoRia.Modules.Statements.Application;
 using CalvoRia.SharedKernel.Contracts.Plugins;
+using CalvoRia.Modules.Statements.Infrastructure;
 
 namespace CalvoRia.Modules.Statements.Features.Statements;
 
@@ -27,6 +28,7 @@ public partial class StatementGenerationHandler
     private readonly IConfiguration _configuration;
     private readonly IErpProviderCapabilities _erpCapabilities;
     private readonly ILogger<StatementGenerationHandler> _logger;
+    private readonly IEventPublisher<StatementsDbContext> _eventPublisher;
     private const int BatchSaveSize = 50;
 
     public StatementGenerationHandler(
@@ -35,7 +37,8 @@ public partial class StatementGenerationHandler
         IWorkflowErrorLogger errorLogger,
         IConfiguration configuration,
         IErpProviderCapabilities erpCapabilities,
-        ILogger<StatementGenerationHandler> logger)
+        ILogger<StatementGenerationHandler> logger,
+        IEventPublisher<StatementsDbContext> eventPublisher)
     {
         _dbContext = dbContext;
         _erpService = erpService;
@@ -43,6 +46,7 @@ public partial class StatementGenerationHandler
         _configuration = configuration;
         _erpCapabilities = erpCapabilities;
         _logger = logger;
+        _eventPublisher = eventPublisher;
     }
 
     /// <summary>

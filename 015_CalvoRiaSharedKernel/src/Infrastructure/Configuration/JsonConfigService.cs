@@ -48,7 +48,7 @@ public class JsonConfigService : IJsonConfigService
         JsonObject root = await ReadRootAsync(cancellationToken);
         string[] parts = key.Split(':');
         // Sensitive values come back plain, as HybridConfigurationRepository and the CLI expect.
-        return Decrypt(GetNested(root, parts));
+        return JsonDpapiConfigurationProvider.TryDecryptDpapi(GetNested(root, parts));
     }
 
     public async Task SetAsync(string key, string value, bool sensitive = false, CancellationToken cancellationToken = default)
@@ -223,24 +223,5 @@ public class JsonConfigService : IJsonConfigService
         // Stored as "<dpapi:" + base64 + ">" so readers can tell ciphertext from plain text.
         // JsonDpapiConfigurationProvider looks for the same markers.
         return DpapiPrefix + Convert.ToBase64String(encryptedBytes) + DpapiSuffix;
-    }
-
-    /// <summary>
-    /// Reverses <see cref="Encrypt"/>. Plain values, and blobs this machine cannot unprotect, are
-    /// returned as stored, the same as JsonDpapiConfigurationProvider does.
-    /// </summary>
-    private static string? Decrypt(string? storedValue)
-    {
-        if (storedValue is null || !storedValue.StartsWith(DpapiPrefix, StringComparison.Ordinal) || !storedValue.EndsWith(DpapiSuffix, StringComparison.Ordinal))
-            return storedValue;
-        try
-        {
-            byte[] encryptedBytes = Convert.FromBase64String(storedValue[DpapiPrefix.Length..^DpapiSuffix.Length]);
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine));
-        }
-        catch (Exception ex) when (ex is FormatException or CryptographicException)
-        {
-            return storedValue;
-        }
     }
 }

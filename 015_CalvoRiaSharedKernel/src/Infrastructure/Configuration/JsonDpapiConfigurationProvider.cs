@@ -133,7 +133,7 @@ public class JsonDpapiConfigurationProvider : ConfigurationProvider, IDisposable
         }
     }
 
-    private static string? TryDecryptDpapi(string? value)
+    internal static string? TryDecryptDpapi(string? value)
     {
         if(value is null)
         {
