@@ -3,6 +3,11 @@ using System.Net;
 using System.Text.Json;
 using CalvoRia.Modules.Fiscalization.Domain;
 using CalvoRia.Modules.Fiscalization.Infrastructure;
+using CalvoRia.Modules.Payments.Application;
+using CalvoRia.Modules.Payments.Domain;
+using CalvoRia.SharedKernel.Configuration.Jobs;
+using CalvoRia.WebApp.Services.Scheduling;
+using Microsoft.EntityFrameworkCore;
 using CalvoRia.SharedKernel.Configuration;
 using Telvonex.FDMS.Contracts.Models.Dtos;
 using CalvoRia.SharedKernel.Contracts.Operations;
@@ -97,6 +102,35 @@ public sealed class WebAppHostTests(WebAppHost host) : IClassFixture<WebAppHost>
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
         Assert.Equal("Unhealthy", dependencies["soltevik-api"]);
         Assert.Contains("fdms-config", dependencies.Keys);
+    }
+
+    [Fact]
+    public async Task Run_now_on_payment_archival_is_served_by_the_apps_hangfire_server()
+    {
+        var finished = PaymentWorkflow.Create("ARCHIVE-ME", "{}", "1001", 1m, "USD");
+        finished.Status = PaymentWorkflowStatus.Completed;
+        finished.LastModifiedTimestamp = DateTimeOffset.UtcNow.AddMonths(-7).ToUnixTimeMilliseconds();
+        using (var scope = host.App.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<IPaymentDbContext>();
+            db.PaymentWorkflows.Add(finished);
+            await db.SaveChangesAsync();
+        }
+
+        // The job carries [Queue("background")]: a server that does not serve that queue never runs it.
+        using (var scope = host.App.Services.CreateScope())
+            scope.ServiceProvider.GetRequiredService<JobScheduleViewService>().Trigger(
+                WorkflowJobsConfigurationKeys.GetHangfireJobId(WorkflowJobType.WorkflowArchival) + WorkflowJobDefaults.WorkflowArchivalPaymentsSuffix);
+
+        long? deleted = null;
+        for (var i = 0; i < 120 && deleted is null; i++)
+        {
+            await Task.Delay(500);
+            using var scope = host.App.Services.CreateScope();
+            deleted = await scope.ServiceProvider.GetRequiredService<IPaymentDbContext>().PaymentWorkflows.AsNoTracking()
+                .Where(w => w.Id == finished.Id).Select(w => w.DeletedTimestamp).SingleAsync();
+        }
+        Assert.NotNull(deleted);
     }
 
     [Fact]

@@ -27,7 +27,10 @@ namespace CalvoRia.WebApp.DependencyInjection;
 /// <summary>The registrations <see cref="SyncWebApp.Build"/> makes, one method per area.</summary>
 public static class WebAppServiceCollectionExtensions
 {
-    /// <summary>Razor components with interactive server rendering, SignalR, and Hangfire (client and server) on the SQLite file.</summary>
+    /// <summary>
+    /// Razor components with interactive server rendering, SignalR, and Hangfire (client and server) on the SQLite file;
+    /// the server serves the queues the jobs name.
+    /// </summary>
     public static IServiceCollection AddBlazorServices(this IServiceCollection services, string hangfireDbPath)
     {
         services.AddRazorComponents().AddInteractiveServerComponents();
@@ -38,7 +41,7 @@ public static class WebAppServiceCollectionExtensions
             .UseSimpleAssemblyNameTypeSerializer()
             .UseRecommendedSerializerSettings()
             .UseSQLiteStorage(hangfireDbPath, new SQLiteStorageOptions()));
-        services.AddHangfireServer();
+        services.AddHangfireServer(options => options.Queues = ["default", "background"]);
         return services;
     }
 
