@@ -57,7 +57,7 @@ public sealed class SageErpServiceTests(BridgeFixture bridge) : IClassFixture<Br
     {
         var statement = (await Resolve<IErpService>().GenerateStatementAsync("ACC002", 2026, 11)).Value;
         Assert.Equal(200m, statement.Balance);
-        Assert.Equal(120m, statement.TotalAmount);
+        Assert.Equal(200m, statement.TotalAmount);
         Assert.Equal(1, statement.TransactionCount);
         Assert.Equal("ZAR", statement.CurrencyCode);
         Assert.Equal(202611, statement.ErpPeriod);
@@ -70,6 +70,8 @@ public sealed class SageErpServiceTests(BridgeFixture bridge) : IClassFixture<Br
         await foreach (var row in Resolve<IErpService>().GetStatementsStreamAsync(new ErpStatementFilterDto { PeriodYear = 2026, PeriodMonth = 11, Currency = "ZAR" }))
             rows.Add(row);
         Assert.Equal(["ACC001", "ACC002"], rows.Select(r => r.AccountNumber));
+        // Amount due, its current part and the arrears: ACC001 brought 400 forward and was charged 450.
+        Assert.Equal((850m, 450m, 400m), (rows[0].TotalAmount, rows[0].CurrentBalance, rows[0].ArrearsBalance));
         Assert.All(rows, r => Assert.Equal(202611, r.ErpPeriod));
     }
 
