@@ -83,20 +83,22 @@ public class PaymentsJobsTests
     }
 
     [Fact]
-    public async Task Reversal_is_ingested_and_applied_to_its_workflow()
+    public async Task Reversal_that_arrives_before_its_payment_is_applied_once_the_payment_is_ingested()
     {
         await using var env = await PayEnv.StartAsync();
         var payment = env.Platform.AddPayment(new NewPayment("BILL-R", "1001", 5m, "USD"));
-        await env.RunAsync<PaymentIngestionJob>(job => job.ExecuteAsync());
         env.Platform.AddReversal(new NewReversal(payment.Id, "Chargeback", "Card holder disputed"));
 
+        await env.RunAsync<PaymentReversalIngestionJob>(job => job.ExecuteAsync());
+        await env.RunAsync<PaymentIngestionJob>(job => job.ExecuteAsync());
         await env.RunAsync<PaymentReversalIngestionJob>(job => job.ExecuteAsync());
 
         var workflow = await WorkflowAsync(env, payment);
         Assert.Equal(PaymentWorkflowStatus.Reversed, workflow.Status);
         Assert.Equal(("Chargeback", "Card holder disputed"), (workflow.ReversalCategory, workflow.ReversalReason));
         await env.RunQueuedAsync();
-        Assert.Equal(PaymentWorkflowStatus.Reversed, (await WorkflowAsync(env, payment)).Status);
+        workflow = await WorkflowAsync(env, payment);
+        Assert.Equal((PaymentWorkflowStatus.Reversed, null), (workflow.Status, workflow.ErpTransactionId));
     }
 
     private static async Task HeartbeatAsync(PayEnv env, string instanceId, string version = "2.1.0")

@@ -11,7 +11,8 @@ namespace CalvoRia.Modules.Payments.Features.Payments;
 /// <summary>
 /// Fetches payment reversals from Soltevik after the stored cursor (<c>PaymentReversalIngestion:LastProcessedReversalId</c>)
 /// and applies each to its payment's workflow: the reversal is recorded and the workflow becomes Reversed, which stops
-/// any stage still due. A reversal for a payment this engine never ingested, or one already applied, is skipped.
+/// any stage still due. A reversal already applied is skipped; one whose payment is not ingested yet is kept: the
+/// cursor never moves past the earliest such reversal, so it is fetched again and applied once its payment is in.
 /// </summary>
 public class PaymentReversalIngestionHandler(
     IPaymentDbContext dbContext,
@@ -34,6 +35,7 @@ public class PaymentReversalIngestionHandler(
             return Result.Success;
 
         var applied = 0;
+        var waiting = new List<Guid>();
         foreach (var reversal in reversals)
         {
             var workflows = await dbContext.PaymentWorkflows
@@ -42,8 +44,9 @@ public class PaymentReversalIngestionHandler(
             var workflow = workflows.FirstOrDefault();
             if (workflow is null)
             {
-                logger.LogWarning("Reversal {ReversalId} names payment {PaymentId} ({UniqueNo}), which this engine has not ingested; skipped",
+                logger.LogWarning("Reversal {ReversalId} names payment {PaymentId} ({UniqueNo}), which this engine has not ingested yet; kept for a later run",
                     reversal.Id, reversal.PaymentId, reversal.UniqueNo);
+                waiting.Add(reversal.Id);
                 continue;
             }
 
@@ -68,19 +71,24 @@ public class PaymentReversalIngestionHandler(
             applied++;
         }
 
-        var last = reversals.Max(r => r.Id).ToString();
-        if (cursor is null)
+        // As for payment ingestion: the cursor only moves over reversals that sort below the earliest waiting one.
+        var passed = reversals.Select(r => r.Id).Where(id => waiting.Count == 0 || id.CompareTo(waiting.Min()) < 0).ToList();
+        if (passed.Count > 0)
         {
-            dbContext.JobConfigurations.Add(new JobConfiguration
+            var last = passed.Max().ToString();
+            if (cursor is null)
             {
-                Key = CursorKey, Value = last, LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds(), ConcurrencyToken = 1
-            });
-        }
-        else
-        {
-            cursor.Value = last;
-            cursor.LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds();
-            cursor.ConcurrencyToken++;
+                dbContext.JobConfigurations.Add(new JobConfiguration
+                {
+                    Key = CursorKey, Value = last, LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds(), ConcurrencyToken = 1
+                });
+            }
+            else
+            {
+                cursor.Value = last;
+                cursor.LastUpdatedAtTimestamp = DateTimeExtensions.UtcNowMilliseconds();
+                cursor.ConcurrencyToken++;
+            }
         }
 
         await dbContext.SaveChangesAsync(cancellationToken);
