@@ -91,14 +91,13 @@ public class PaymentsJobsTests
 
         await env.RunAsync<PaymentReversalIngestionJob>(job => job.ExecuteAsync());
         await env.RunAsync<PaymentIngestionJob>(job => job.ExecuteAsync());
+        // The outbox posts the ingested payment to the ERP at once, before the next reversal ingestion.
+        await env.RunQueuedAsync();
         await env.RunAsync<PaymentReversalIngestionJob>(job => job.ExecuteAsync());
 
         var workflow = await WorkflowAsync(env, payment);
-        Assert.Equal(PaymentWorkflowStatus.Reversed, workflow.Status);
-        Assert.Equal(("Chargeback", "Card holder disputed"), (workflow.ReversalCategory, workflow.ReversalReason));
-        await env.RunQueuedAsync();
-        workflow = await WorkflowAsync(env, payment);
         Assert.Equal((PaymentWorkflowStatus.Reversed, null), (workflow.Status, workflow.ErpTransactionId));
+        Assert.Equal(("Chargeback", "Card holder disputed"), (workflow.ReversalCategory, workflow.ReversalReason));
     }
 
     private static async Task HeartbeatAsync(PayEnv env, string instanceId, string version = "2.1.0")
