@@ -153,6 +153,34 @@ public sealed class IntegrationPagesTests(WebAppHost host) : IClassFixture<WebAp
     }
 
     [Fact]
+    public async Task Erp_settings_refuse_a_provider_outside_the_allowed_values_and_audit_each_save()
+    {
+        const string key = "ErpSettings:ActiveProvider";
+        var cut = Context().Render<ErpConfiguration>();
+        void Save(string value)
+        {
+            cut.WaitForAssertion(() => cut.FindAll("tr").First(r => r.TextContent.Contains("Active ERP Provider")).Click());
+            cut.Find("dialog input").Input(value);
+            cut.FindAll("dialog button").First(b => b.TextContent == "Save").Click();
+        }
+
+        Save("Oracle");
+        cut.WaitForAssertion(() => Assert.Contains("Active ERP Provider must be one of: Dalrofen, Sage.", cut.Find("dialog").TextContent));
+        Assert.Null(await Get<IJsonConfigService>().GetAsync(key));
+        foreach (var provider in (string[])["Sage", "Dalrofen"])
+        {
+            Save(provider);
+            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("dialog")));
+            Assert.Equal(provider, Get<IConfiguration>()[key]);
+        }
+
+        var history = await Get<IConfigurationRepository>().GetAuditHistoryAsync(key);
+        Assert.Equal(2, history.Count);
+        Assert.Contains(history, h => h.OldValue == null && h.NewValue == "Sage");
+        Assert.Contains(history, h => h.OldValue == "Sage" && h.NewValue == "Dalrofen");
+    }
+
+    [Fact]
     public void E_invoicing_link_asks_for_the_activation_code_first()
     {
         // The page resolves these through IServiceProvider and its own scopes, which bUnit answers from its container.
