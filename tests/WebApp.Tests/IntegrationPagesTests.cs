@@ -3,12 +3,14 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Bunit;
+using CalvoRia.Modules.Fiscalization.Services;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Infrastructure.Configuration;
 using CalvoRia.WebApp.Components.Features.Configuration;
 using CalvoRia.WebApp.Components.Pages.Configuration;
 using CalvoRia.WebApp.Components.Pages.Status;
 using CalvoRia.WebApp.Components.Shared;
+using CalvoRia.WebApp.Services;
 using CalvoRia.WebApp.Services.Integrations;
 using CalvoRia.Modules.EInvoicing.Link;
 using CalvoRia.Modules.EInvoicing.Services;
@@ -108,7 +110,7 @@ public sealed class IntegrationPagesTests(WebAppHost host) : IClassFixture<WebAp
     }
 
     [Fact]
-    public void Fdms_certificate_panel_refuses_a_file_that_is_no_pfx_and_installs_a_device_pfx()
+    public void Fdms_certificate_panel_refuses_a_file_that_is_no_pfx_and_installs_a_password_protected_device_pfx()
     {
         var cut = Context().Render<FdmsConfiguration>();
         cut.WaitForAssertion(() => Assert.Contains("Upload PFX Certificate", cut.Markup));
@@ -121,13 +123,52 @@ public sealed class IntegrationPagesTests(WebAppHost host) : IClassFixture<WebAp
         using var cert = new CertificateRequest("CN=ZIMRA-SN-0001-0000012345", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         cut.WaitForAssertion(() => cut.FindComponent<InputFile>());
-        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(cert.Export(X509ContentType.Pfx), "device.pfx"));
+        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(cert.Export(X509ContentType.Pfx, "device-pass"), "device.pfx"));
+        cut.WaitForAssertion(() => cut.Find("[data-testid=cert-password-input]").Input("device-pass"));
+        cut.FindAll("button").First(b => b.TextContent == "Unlock").Click();
         cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains("Confirm & Save")).Click());
+        try
+        {
+            var configuration = Get<IConfiguration>();
+            cut.WaitForAssertion(() => Assert.Contains("Replace Certificate", cut.Markup));
+            Assert.Equal(cert.Thumbprint, configuration["Fdms:DeviceCertificateThumbprint"]);
+            Assert.True(File.Exists(configuration["Fdms:DeviceCertificateFilePath"]));
+            Assert.Equal("12345", configuration["Fdms:DeviceId"]);
 
-        var configuration = Get<IConfiguration>();
-        cut.WaitForAssertion(() => Assert.Equal(cert.Thumbprint, configuration["Fdms:DeviceCertificateThumbprint"]));
-        Assert.True(File.Exists(configuration["Fdms:DeviceCertificateFilePath"]));
-        Assert.Equal("12345", configuration["Fdms:DeviceId"]);
+            // The PFX went into the store and its password was blanked: the panel and the fdms health check's
+            // reader take the store entry, not the file.
+            Assert.Equal("", configuration["Fdms:DeviceCertificatePassword"]);
+            Assert.Contains("ZIMRA-SN-0001-0000012345", cut.Markup);
+            Assert.Contains("Present", cut.Markup);
+            var (thumbprint, password, store, file) = Get<FdmsConfigurationService>().GetCertificateConfiguration();
+            var read = Get<FdmsCertificateService>().LoadCertificate(thumbprint, password, store, file);
+            Assert.False(read.IsError, read.IsError ? read.FirstError.Description : null);
+            Assert.Equal(cert.Thumbprint, read.Value.Thumbprint);
+        }
+        finally
+        {
+            using var my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            my.Open(OpenFlags.ReadWrite);
+            my.RemoveRange(my.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false));
+        }
+    }
+
+    [Fact]
+    public async Task Fdms_settings_page_sets_the_vendor_and_tax_policy_that_fiscalising_reads()
+    {
+        var cut = Context().Render<FdmsConfiguration>();
+        foreach (var (name, value) in new[] { ("Vendor name", "Page Vendor (Pvt) Ltd"), ("Vendor TIN", "3000000003"), ("Unresolved tax policy", "2") })
+        {
+            cut.WaitForAssertion(() => cut.FindAll("tr").First(r => r.TextContent.Contains(name)).Click());
+            cut.Find("dialog input").Input(value);
+            cut.FindAll("dialog button").First(b => b.TextContent == "Save").Click();
+            cut.WaitForAssertion(() => Assert.Contains(value, cut.Find("table").TextContent));
+        }
+
+        cut.WaitForAssertion(() => Assert.Equal("2", Get<FdmsConfigurationService>().GetFdmsConfiguration().Value.UnresolvedTaxPolicy));
+        var config = Get<FdmsConfigurationService>().GetFdmsConfiguration().Value;
+        Assert.Equal(("Page Vendor (Pvt) Ltd", "3000000003"), (config.VendorName, config.VendorTIN));
+        Assert.DoesNotContain((await Get<IConfigurationDoctorService>().GetReportAsync()).UnknownKeys, k => k.Key.StartsWith("Fdms:"));
     }
 
     [Fact]

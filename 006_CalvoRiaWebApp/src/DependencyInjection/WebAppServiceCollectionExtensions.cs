@@ -1,3 +1,4 @@
+using CalvoRia.Modules.Fiscalization.Services;
 using CalvoRia.Modules.Payments.Infrastructure;
 using CalvoRia.SharedKernel.Contracts.Modules;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
@@ -60,6 +61,9 @@ public static class WebAppServiceCollectionExtensions
         services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")));
         services.TryAddSingleton<ISecretProtectionService, SecretProtectionService>();
         services.AddSingleton(sp => new CertificateStorageService(dataDirectory, sp.GetRequiredService<ILogger<CertificateStorageService>>()));
+        // The certificate panel and the FDMS connection test read the device certificate as the fdms health check does,
+        // also while fiscalisation (which registers it when enabled) is off.
+        services.TryAddScoped<FdmsCertificateService>();
         services.AddScoped<IConfigurationManagementService, ConfigurationManagementService>();
         services.AddSingleton<IConnectionTestService, ConnectionTestService>();
         services.AddSingleton<PendingRestartService>();

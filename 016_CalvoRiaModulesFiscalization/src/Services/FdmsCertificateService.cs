@@ -18,17 +18,19 @@ public class FdmsCertificateService(ILogger<FdmsCertificateService> logger)
         // this method reports failure through ErrorOr rather than throwing.
         try
         {
-            // Validate that at least one certificate source is provided (file path takes precedence)
+            // The store entry is used when there is one (the certificate panel imports the PFX there
+            // and keeps the file); the file is the fallback when the store cannot give it.
+            if (!string.IsNullOrEmpty(certificateThumbprint))
+            {
+                logger.LogInformation("Loading certificate from {StoreLocation} certificate store with thumbprint: {Thumbprint}", certificateStore, certificateThumbprint);
+                var fromStore = LoadCertificateFromStore(certificateThumbprint, certificateStore);
+                if (!fromStore.IsError || string.IsNullOrEmpty(certificateFilePath))
+                    return fromStore;
+            }
             if (!string.IsNullOrEmpty(certificateFilePath))
             {
                 logger.LogInformation("Loading certificate from file: {FilePath}", certificateFilePath);
-                // A file path wins whenever both sources are set; the thumbprint is then ignored.
                 return LoadCertificateFromFile(certificateFilePath, certificatePassword);
-            }
-            else if (!string.IsNullOrEmpty(certificateThumbprint))
-            {
-                logger.LogInformation("Loading certificate from {StoreLocation} certificate store with thumbprint: {Thumbprint}", certificateStore, certificateThumbprint);
-                return LoadCertificateFromStore(certificateThumbprint, certificateStore);
             }
             else
             {

@@ -70,8 +70,7 @@ public class FdmsConfigurationService
             !string.IsNullOrEmpty(thumbprint), store);
 
         var certificateFilePath = config.DeviceCertificateFilePath;
-        // An empty path becomes null so the loader moves on to the thumbprint instead of treating
-        // "" as a file.
+        // An empty path becomes null so the loader never falls back to "" as a file.
         return (thumbprint, password, store, string.IsNullOrEmpty(certificateFilePath) ? null : certificateFilePath);
     }
 

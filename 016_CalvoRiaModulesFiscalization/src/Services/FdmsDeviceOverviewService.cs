@@ -144,8 +144,9 @@ public sealed class FdmsDeviceOverviewService
     public static DeviceConnection DescribeConnection(FdmsConfig config)
     {
         string certificate;
-        // A certificate file path takes precedence over a thumbprint when both are set.
-        if (!string.IsNullOrWhiteSpace(config.DeviceCertificateFilePath))
+        // The store entry (thumbprint) is named when set, as the certificate is read from it when it is
+        // there; a file path alone is named as the file.
+        if (!string.IsNullOrWhiteSpace(config.DeviceCertificateFilePath) && string.IsNullOrWhiteSpace(config.DeviceCertificateThumbprint))
         {
             certificate = "File: " + config.DeviceCertificateFilePath;
         }

@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using Telvonex.Axiom.Components.Feedback;
 using Telvonex.Axiom.Components.Layout;
 using Telvonex.Axiom.Components.Primitives;
+using CalvoRia.Modules.Fiscalization.Services;
 using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Infrastructure.Certificates;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
@@ -50,6 +51,7 @@ public class CertificateUploadPanel : ComponentBase
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private ToastService Toast { get; set; } = default!;
     [Inject] private CertificateStorageService CertStorageService { get; set; } = default!;
+    [Inject] private FdmsCertificateService CertificateService { get; set; } = default!;
     [Inject] private ISecretProtectionService SecretProtectionService { get; set; } = default!;
     [Inject] private IConfigurationRepository ConfigRepository { get; set; } = default!;
     [Inject] private IConfigurationManagementService ConfigService { get; set; } = default!;
@@ -614,10 +616,18 @@ public class CertificateUploadPanel : ComponentBase
                 }
             }
 
-            // The certificate is opened only to read its metadata and is disposed at the end of
-            // the try block.
-            using var cert = X509CertificateLoader.LoadPkcs12FromFile(
-                certPath, resolvedPassword, X509KeyStorageFlags.DefaultKeySet);
+            // Read as the server reads it: the store entry when there is one, else the file. The
+            // certificate is opened only to read its metadata and is disposed at the end of the
+            // try block.
+            var thumbprintSetting = await ConfigRepository
+                .GetSettingAsync(FdmsConfigurationKeys.GetFullKey("DeviceCertificateThumbprint"));
+            var storeSetting = await ConfigRepository
+                .GetSettingAsync(FdmsConfigurationKeys.GetFullKey("DeviceCertificateStore"));
+            var loaded = CertificateService.LoadCertificate(thumbprintSetting?.Value, resolvedPassword,
+                string.IsNullOrEmpty(storeSetting?.Value) ? "CurrentUser" : storeSetting.Value, certPath);
+            if (loaded.IsError)
+                throw new InvalidOperationException(loaded.FirstError.Description);
+            using var cert = loaded.Value;
 
             _certInfo = new CertInfo(
                 Subject: cert.GetNameInfo(X509NameType.SimpleName, forIssuer: false),

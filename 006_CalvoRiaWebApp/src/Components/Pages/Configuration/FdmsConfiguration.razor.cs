@@ -24,6 +24,7 @@ public class FdmsConfiguration : ComponentBase
     
     [Inject] private Microsoft.Extensions.Configuration.IConfiguration Configuration { get; set; } = null!;
     [Inject] private IConnectionTestService ConnectionTestService { get; set; } = null!;
+    [Inject] private CalvoRia.Modules.Fiscalization.Services.FdmsCertificateService CertificateService { get; set; } = null!;
     [Inject] private IConfigurationDoctorService ConfigurationDoctor { get; set; } = null!;
     [Inject] private IConfigurationManagementService ConfigService { get; set; } = null!;
 
@@ -436,9 +437,9 @@ public class FdmsConfiguration : ComponentBase
 
         try
         {
-            // Build the device signing certificate (PKCS#12 from the
-            // configured file path / password) and pass it to the shared test
-            // service.
+            // Load the device signing certificate (the store entry when there
+            // is one, else the configured PKCS#12 file / password) and pass it
+            // to the shared test service.
             var certificate = LoadDeviceCertificate();
             if (certificate is null)
             {
@@ -479,19 +480,20 @@ public class FdmsConfiguration : ComponentBase
     }
 
     /// <summary>
-    /// Loads the ZIMRA device signing certificate (PKCS#12) from the
-    /// configured file path / password for a signed connection test.
+    /// Loads the ZIMRA device signing certificate, as the server does: the store
+    /// entry when there is one, else the configured PKCS#12 file / password.
     /// Returns null when misconfigured; in that case <see cref="testResult"/> is
     /// populated with an unhealthy result describing the problem.
     /// </summary>
     private System.Security.Cryptography.X509Certificates.X509Certificate2? LoadDeviceCertificate()
     {
-        // The certificate path and password are read from IConfiguration, not from the settings
+        // The certificate settings are read from IConfiguration, not from the settings
         // list loaded for the page. A value saved on this page only takes effect here once the
         // configuration source reflects it.
         var certPath = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificateFilePath"));
+        var thumbprint = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificateThumbprint"));
 
-        if (string.IsNullOrEmpty(certPath))
+        if (string.IsNullOrEmpty(certPath) && string.IsNullOrEmpty(thumbprint))
         {
             testResult = new TestResult(
                 Success: false,
@@ -503,7 +505,7 @@ public class FdmsConfiguration : ComponentBase
             return null;
         }
 
-        if (!System.IO.File.Exists(certPath))
+        if (string.IsNullOrEmpty(thumbprint) && !System.IO.File.Exists(certPath))
         {
             testResult = new TestResult(
                 Success: false,
@@ -518,11 +520,9 @@ public class FdmsConfiguration : ComponentBase
         try
         {
             var certPassword = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificatePassword"));
-            // An empty configured password is passed as null, so a PKCS#12 file with no password
-            // can be opened.
-            return string.IsNullOrEmpty(certPassword)
-                ? System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(certPath, (string?)null, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.DefaultKeySet)
-                : System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(certPath, certPassword, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.DefaultKeySet);
+            var certStore = Configuration.GetValue<string>(CalvoRia.SharedKernel.Configuration.FdmsConfigurationKeys.GetFullKey("DeviceCertificateStore"));
+            var certificate = CertificateService.LoadCertificate(thumbprint, certPassword, string.IsNullOrEmpty(certStore) ? "CurrentUser" : certStore, certPath);
+            return certificate.IsError ? throw new InvalidOperationException(certificate.FirstError.Description) : certificate.Value;
         }
         catch (Exception ex)
         {
