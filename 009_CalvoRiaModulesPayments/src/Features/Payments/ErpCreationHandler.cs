@@ -16,8 +16,7 @@ namespace CalvoRia.Modules.Payments.Features.Payments;
 /// Posts a received payment to the active ERP as a receipt (Received → ReceiptCreated) and publishes
 /// <see cref="ErpTransactionCreatedEvent"/>. A receipt the ERP already holds for the payment is reused. A refusal
 /// (validation, unknown account, duplicate) halts the workflow as ErpCreationFailed and is reported to Soltevik as
-/// permanent; other failures are retryable and reported as transient. Reversals are ingested first, so a reversal that
-/// reached Soltevik before its payment was ingested stops the payment here.
+/// permanent; other failures are retryable and reported as transient.
 /// </summary>
 public class ErpCreationHandler(
     IPaymentDbContext dbContext,
@@ -26,7 +25,6 @@ public class ErpCreationHandler(
     IWorkflowFailureRecorder failure,
     IErpFailureReporter failureReporter,
     IServiceHealthTracker health,
-    PaymentReversalIngestionHandler reversals,
     ILogger<ErpCreationHandler> logger)
 {
     private const string Stage = "ErpCreation";
@@ -37,7 +35,6 @@ public class ErpCreationHandler(
         var workflow = await dbContext.PaymentWorkflows.FindAsync([workflowId], cancellationToken);
         if (workflow is null)
             return Error.NotFound($"{Stage}.WorkflowNotFound", $"Workflow {workflowId} not found");
-        await reversals.ExecuteAsync(cancellationToken);
         if (workflow.Status is not (PaymentWorkflowStatus.Received or PaymentWorkflowStatus.ErpCreationFailed))
             return Error.Validation($"{Stage}.InvalidStatus", $"Workflow is in status {workflow.Status}, expected Received");
         if (health.IsCircuitOpen(ServiceKey))

@@ -7,12 +7,17 @@ namespace CalvoRia.Modules.Payments.Features.Payments.Handlers;
 /// <summary>Published when a payment's ERP receipt exists; its handler fiscalises the payment.</summary>
 public record ErpTransactionCreatedEvent(Guid WorkflowId, string ErpTransactionId) : IIntegrationEvent;
 
-/// <summary>Outbox: an ingested payment is posted to the ERP.</summary>
-public sealed class ErpTransactionCreatorHandler(ErpCreationHandler handler, ILogger<ErpTransactionCreatorHandler> logger)
+/// <summary>
+/// Outbox: an ingested payment is posted to the ERP. Reversals are ingested first, so a reversal that reached Soltevik
+/// before its payment was ingested stops the payment before it reaches the ERP.
+/// </summary>
+public sealed class ErpTransactionCreatorHandler(
+    ErpCreationHandler handler, PaymentReversalIngestionHandler reversals, ILogger<ErpTransactionCreatorHandler> logger)
     : IIntegrationEventHandler<PaymentIngestedEvent>
 {
     public async Task HandleAsync(PaymentIngestedEvent @event, CancellationToken cancellationToken = default)
     {
+        await reversals.ExecuteAsync(cancellationToken);
         var result = await handler.ExecuteForWorkflowAsync(@event.WorkflowId, cancellationToken);
         if (result.IsError)
             logger.LogWarning("ERP receipt for payment {PaymentId} not created: {Error}", @event.SoltevikPaymentId, result.FirstError.Description);
