@@ -184,6 +184,7 @@ internal sealed class PaymentsServiceRegistrar : IModuleServiceRegistrar
                 cooldownSeconds);
         });
         services.AddScoped<SoltevikTenantConfigService>();
+        services.AddHostedService<TenantConfigStartupFetch>();
 
         services.AddScoped<AccountSyncJob>();
         services.AddScoped<CurrencyRateSyncJob>();

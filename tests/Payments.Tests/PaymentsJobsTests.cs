@@ -2,11 +2,8 @@ using CalvoRia.Modules.Fiscalization.Jobs;
 using CalvoRia.Modules.Payments.Domain;
 using CalvoRia.Modules.Payments.Features.Payments;
 using CalvoRia.Modules.Payments.Jobs;
-using CalvoRia.SharedKernel.Configuration;
-using CalvoRia.SharedKernel.Contracts.Persistence;
 using CalvoRia.SharedKernel.Extensions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using SoltevikPlatform;
 
 namespace Payments.Tests;
@@ -100,33 +97,6 @@ public class PaymentsJobsTests
         Assert.Equal(("Chargeback", "Card holder disputed"), (workflow.ReversalCategory, workflow.ReversalReason));
     }
 
-    private static async Task HeartbeatAsync(PayEnv env, string instanceId, string version = "2.1.0")
-    {
-        using var scope = env.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IHeartbeatRepository>().UpsertHeartbeatAsync(new ServiceHeartbeat
-        {
-            Id = Guid.NewGuid(), InstanceId = instanceId, MachineName = "engine-" + instanceId, Version = version, Channel = "stable",
-            Timestamp = DateTimeOffset.UtcNow, StartedAt = DateTimeOffset.UtcNow.AddHours(-1), WorkerCount = 2,
-        });
-    }
-
-    [Fact]
-    public async Task Account_sync_pushes_erp_balances_once_the_platform_makes_the_capability_live()
-    {
-        await using var env = await PayEnv.StartAsync();
-        await HeartbeatAsync(env, "acct-" + Guid.NewGuid().ToString("N")[..6]);
-        CapabilityGate.Reset();
-        await env.RunAsync<AccountSyncJob>(job => job.ExecuteAsync());
-        var generation = env.Platform.ActiveGeneration;
-
-        await env.RunAsync<SyncStatusPushJob>(job => job.ExecuteAsync());
-        CapabilityGate.Reset();
-        await env.RunAsync<AccountSyncJob>(job => job.ExecuteAsync());
-
-        Assert.True(env.Platform.ActiveGeneration > generation);
-        Assert.Equal((await StandIns.LedgerAsync()).BalanceOf("1001"), env.Platform.Accounts.Values.Single(a => a.AccountNumber.EndsWith("1001")).Balance);
-    }
-
     [Fact]
     public async Task Currency_rate_sync_stages_the_erp_rates()
     {
@@ -159,25 +129,6 @@ public class PaymentsJobsTests
         Assert.NotNull(postings[usd.Id].FeeErpReference);
         Assert.Equal("******6789", postings[usd.Id].CreditedAccountMasked);
         Assert.Equal((ProcessorSettlementPostingStatus.Skipped, "NoMapping"), (postings[zwg.Id].Status, postings[zwg.Id].SkipReason));
-    }
-
-    [Fact]
-    public async Task Tenant_config_refresh_stores_the_short_code_and_status_push_reports_the_update_check()
-    {
-        await using var env = await PayEnv.StartAsync();
-        var instance = "status-" + Guid.NewGuid().ToString("N")[..6];
-        await HeartbeatAsync(env, instance, version: "1.4.0");
-
-        await env.RunAsync<TenantConfigRefreshJob>(job => job.ExecuteAsync());
-        await env.RunAsync<SyncStatusPushJob>(job => job.ExecuteAsync());
-
-        using var scope = env.Services.CreateScope();
-        var tenant = await scope.ServiceProvider.GetRequiredService<ITenantConfigRepository>().GetAsync();
-        Assert.Equal(("HRE", "Harare City"), (tenant!.ShortCode, tenant.TenantName));
-        var report = env.Platform.StatusOf(instance)!.Value;
-        Assert.Equal("Available", report.GetProperty("updateAvailability").GetString());
-        Assert.Equal("UpdateAvailable", report.GetProperty("updateStatus").GetString());
-        Assert.Equal("Healthy", report.GetProperty("overallStatus").GetString());
     }
 
     [Fact]

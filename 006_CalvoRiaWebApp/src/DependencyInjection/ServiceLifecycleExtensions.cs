@@ -41,6 +41,8 @@ internal static class ServiceLifecycleExtensions
 
         // Register Sync-specific heartbeat source
         services.AddSingleton<IHostHeartbeatSource, SyncHeartbeatSource>();
+        // The heartbeat it reads: Hangfire's job loop runs in this process, so the web app records it.
+        services.AddHostedService<JobHostHeartbeatService>();
 
         // Business logic
         services.AddSingleton<ServiceManagementService>();

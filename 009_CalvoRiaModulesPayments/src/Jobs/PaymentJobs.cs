@@ -4,6 +4,8 @@ using CalvoRia.Modules.Payments.Features.Settlements;
 using CalvoRia.Modules.Payments.Services;
 using ErrorOr;
 using Hangfire;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace CalvoRia.Modules.Payments.Jobs;
@@ -67,4 +69,14 @@ public class TenantConfigRefreshJob(SoltevikTenantConfigService service)
     [JobDisplayName("Tenant Config Refresh")]
     [DisableConcurrentExecution(timeoutInSeconds: 300)]
     public Task ExecuteAsync(CancellationToken cancellationToken = default) => service.FetchAndStoreAsync(cancellationToken);
+}
+
+/// <summary>Fetches the tenant setup (short code) once at start; the 6-hourly refresh keeps it current.</summary>
+public sealed class TenantConfigStartupFetch(IServiceScopeFactory scopes) : BackgroundService
+{
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        await using var scope = scopes.CreateAsyncScope();
+        await scope.ServiceProvider.GetRequiredService<SoltevikTenantConfigService>().FetchAndStoreAsync(stoppingToken);
+    }
 }

@@ -13,11 +13,13 @@ namespace CalvoRia.Modules.Payments.Jobs;
 /// <summary>
 /// Reports this engine's state to Soltevik from its latest heartbeat: health (Stale once the heartbeat is older than
 /// <c>SyncStatusPush:StaleThresholdSeconds</c>, else the worst component), workers, version, and the update the
-/// manifest check finds. Without a heartbeat there is nothing to report.
+/// manifest check finds. Without a heartbeat there is nothing to report. Soltevik decides from the report what goes
+/// live, so the capability view is reloaded once it is accepted.
 /// </summary>
 public class SyncStatusPushJob(
     IHeartbeatRepository heartbeats,
     ISoltevikService soltevikService,
+    ISoltevikCapabilities capabilities,
     IUpdateManifestSource manifestSource,
     IOptionsMonitor<SyncStatusPushSettings> settings,
     IConfiguration configuration,
@@ -80,5 +82,6 @@ public class SyncStatusPushJob(
 
         var result = await soltevikService.ReportSyncStatusAsync(report, cancellationToken);
         JobResult.ThrowIfError(result, "Sync status push", logger);
+        await capabilities.RefreshAsync(cancellationToken);
     }
 }
