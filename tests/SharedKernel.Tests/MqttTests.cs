@@ -70,16 +70,14 @@ public sealed class MqttTests(MosquittoBroker broker) : IClassFixture<MosquittoB
             ["Mqtt:Topics:Statements"] = topic,
         }).Build();
         var handler = new RecordingHandler("calvoria/test/+/statements");
-        var services = new ServiceCollection().AddLogging();
-        services.AddSharedDataProtection(Directory.CreateTempSubdirectory("kernel-keys-").FullName);
-        services.AddSingleton(new ReadinessGate());
-        services.AddSingleton<IMqttMessageHandler>(handler);
-        services.AddMqttPublisher(config);
-        await using var sp = services.BuildServiceProvider();
-
-        var hosted = sp.GetServices<IHostedService>().OfType<MqttSubscriberService>().Single();
-        await hosted.StartAsync(CancellationToken.None);
-        sp.GetRequiredService<ReadinessGate>().Open();
+        var builder = Host.CreateApplicationBuilder();
+        builder.Services.AddSharedDataProtection(Directory.CreateTempSubdirectory("kernel-keys-").FullName);
+        builder.Services.AddGalviTia(_ => { }); // its readiness gate opens once the host has started
+        builder.Services.AddSingleton<IMqttMessageHandler>(handler);
+        builder.Services.AddMqttPublisher(config);
+        using var host = builder.Build();
+        await host.StartAsync();
+        var sp = host.Services;
 
         var publisher = sp.GetRequiredService<IMqttPublisher>();
         Assert.IsType<MqttPublisher>(publisher);
@@ -92,7 +90,7 @@ public sealed class MqttTests(MosquittoBroker broker) : IClassFixture<MosquittoB
         Assert.True(sp.GetRequiredService<IMqttSubscriber>().IsConnected);
 
         await publisher.PublishAsync(topic, string.Empty, 1, retain: true); // clears the retained message
-        await hosted.StopAsync(CancellationToken.None);
+        await host.StopAsync();
     }
 
     [Fact]

@@ -24,13 +24,15 @@ public sealed class WebAppHost : IAsyncLifetime
 
     private readonly bool _fiscalisation;
     private readonly Action<IServiceCollection>? _services;
+    private readonly string[] _settings;
 
     public WebAppHost() : this(fiscalisation: true, s => s.AddScoped<IManualOperation<CountTo>, CountToOperation>()) { }
 
-    internal WebAppHost(bool fiscalisation, Action<IServiceCollection>? services = null)
+    internal WebAppHost(bool fiscalisation, Action<IServiceCollection>? services = null, params string[] settings)
     {
         _fiscalisation = fiscalisation;
         _services = services;
+        _settings = settings;
     }
 
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("calvoria-webapp-").FullName;
@@ -54,6 +56,7 @@ public sealed class WebAppHost : IAsyncLifetime
         {
             args.Add("--Fdms:IsEnabled=false");
         }
+        args.AddRange(_settings);
 
         App = SyncWebApp.Build([.. args], builder =>
         {

@@ -1,13 +1,20 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using CalvoRia.Modules.Fiscalization.Domain;
 using CalvoRia.Modules.Fiscalization.Infrastructure;
 using CalvoRia.Modules.Payments.Application;
 using CalvoRia.Modules.Payments.Domain;
+using CalvoRia.Modules.Statements.Infrastructure;
 using CalvoRia.SharedKernel.Configuration.Jobs;
+using CalvoRia.SharedKernel.Infrastructure.Mqtt;
 using CalvoRia.WebApp.Services.Scheduling;
+using DalrofenErp;
 using Microsoft.EntityFrameworkCore;
+using MQTTnet;
 using CalvoRia.SharedKernel.Configuration;
 using Telvonex.FDMS.Contracts.Models.Dtos;
 using CalvoRia.SharedKernel.Contracts.Operations;
@@ -174,6 +181,66 @@ public sealed class FiscalisationOffTests
         }
         finally
         {
+            await host.DisposeAsync();
+        }
+    }
+}
+
+public sealed class MqttOnTests
+{
+    [Fact]
+    public async Task With_mqtt_on_the_app_starts_its_subscriber_and_publishes_one_message_per_generated_statement()
+    {
+        var mosquitto = new[] { "/usr/sbin/mosquitto", "/usr/bin/mosquitto" }.FirstOrDefault(File.Exists);
+        Assert.True(mosquitto is not null, "mosquitto is not installed (.ci/run installs it)");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var broker = Process.Start(new ProcessStartInfo(mosquitto!, $"-p {port}") { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        var lastMonth = DateTime.UtcNow.AddMonths(-1);
+        await using var erp = DalrofenErpServer.Build(["--urls", "http://127.0.0.1:0"], new LedgerSeed
+        {
+            Accounts = [new AccountSeed("100001", "A. Moyo", "USD", 120m), new AccountSeed("100002", "C. Dube", "USD", 75m)],
+            BillingPeriods = [new PeriodSeed(lastMonth.Year * 100 + lastMonth.Month, "01")],
+        });
+        await erp.StartAsync();
+        var host = new WebAppHost(false, null, "--Mqtt:Enabled=true", "--Mqtt:BrokerHost=127.0.0.1", $"--Mqtt:BrokerPort={port}",
+            "--Mqtt:Topics:Payments=soltevik/payments/#", "--ErpSettings:ActiveProvider=Dalrofen", $"--ErpSettings:Dalrofen:GrpcServiceUrl={erp.Urls.First()}");
+        try
+        {
+            using var client = new MqttClientFactory().CreateMqttClient();
+            var received = new ConcurrentQueue<Guid>();
+            client.ApplicationMessageReceivedAsync += e =>
+            {
+                using var message = JsonDocument.Parse(e.ApplicationMessage.ConvertPayloadToString());
+                received.Enqueue(message.RootElement.GetProperty("workflowId").GetGuid());
+                return Task.CompletedTask;
+            };
+            for (var attempt = 0; ; attempt++)
+            {
+                try { await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build()); break; }
+                catch (Exception) when (attempt < 100) { await Task.Delay(50); }
+            }
+            await client.SubscribeAsync("default-tenant.debtors.statements");
+
+            await host.InitializeAsync();
+            var subscriber = host.App.Services.GetRequiredService<IMqttSubscriber>();
+            using (var scope = host.App.Services.CreateScope())
+                scope.ServiceProvider.GetRequiredService<JobScheduleViewService>().Trigger("workflow-job-statementgeneration");
+
+            using var scopeDb = host.App.Services.CreateScope();
+            var db = scopeDb.ServiceProvider.GetRequiredService<StatementsDbContext>();
+            for (var waited = 0; !subscriber.IsConnected || received.Count < 2 || await db.OutboxMessages.AnyAsync(m => m.ProcessedOnUtcTimestamp == null); waited += 100)
+            {
+                Assert.True(waited < 30_000, $"subscriber connected: {subscriber.IsConnected}, {received.Count} statement message(s) after 30 s");
+                await Task.Delay(100);
+            }
+            Assert.Equal(await db.StatementWorkflows.Select(w => w.Id).OrderBy(id => id).ToListAsync(), received.Order());
+        }
+        finally
+        {
+            broker.Kill();
             await host.DisposeAsync();
         }
     }

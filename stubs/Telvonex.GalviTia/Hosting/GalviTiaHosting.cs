@@ -1,5 +1,6 @@
 // Stand-in for Telvonex.GalviTia.Core.Hosting's registration (maker's library, not available): AddGalviTia with its
-// options and the background checker that runs every registered dependency check on DefaultInterval.
+// options, the background checker that runs every registered dependency check on DefaultInterval, and the
+// ReadinessGate, opened once the host has started.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -46,8 +47,22 @@ public static class GalviTiaServiceCollectionExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.TryAddSingleton<DependencyStatusAggregator>();
         services.AddHostedService<DependencyCheckService>();
+        services.TryAddSingleton<ReadinessGate>();
+        services.AddHostedService<ReadinessGateOpener>();
         return services;
     }
+}
+
+/// <summary>Opens the readiness gate once the application has started, so gated services begin their work then.</summary>
+internal sealed class ReadinessGateOpener(ReadinessGate gate, IHostApplicationLifetime lifetime) : IHostedService
+{
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        lifetime.ApplicationStarted.Register(gate.Open);
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
 
 internal sealed class DependencyCheckService(DependencyStatusAggregator aggregator, IOptions<GalviTiaOptions> options, ILogger<DependencyCheckService> logger)
