@@ -16,8 +16,7 @@ public class OutboxTests
     [Fact]
     public async Task Published_event_is_stored_with_the_save_then_dispatched_and_marked_processed()
     {
-        await using var connection = new SqliteConnection("Data Source=:memory:");
-        await connection.OpenAsync();
+        await using var connection = await OpenDatabaseAsync();
         var jobs = new RecordingJobClient();
         var received = new List<PaymentFiscalizedEvent>();
         await using var sp = BuildServices(connection, jobs, received);
@@ -55,8 +54,7 @@ public class OutboxTests
     [Fact]
     public async Task Message_of_an_unknown_event_type_is_closed_with_an_error()
     {
-        await using var connection = new SqliteConnection("Data Source=:memory:");
-        await connection.OpenAsync();
+        await using var connection = await OpenDatabaseAsync();
         await using var sp = BuildServices(connection, new RecordingJobClient(), []);
         await using var scope = sp.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<ProbeDbContext>();
@@ -71,13 +69,47 @@ public class OutboxTests
         Assert.Contains("Gone.Event", message.Error);
     }
 
+    [Fact]
+    public async Task Concurrent_runs_of_the_outbox_job_dispatch_each_pending_message_once()
+    {
+        await using var connection = await OpenDatabaseAsync();
+        var received = new List<PaymentFiscalizedEvent>();
+        await using var sp = BuildServices(connection, new RecordingJobClient(), received);
+        await using (var scope = sp.CreateAsyncScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ProbeDbContext>();
+            await db.Database.EnsureCreatedAsync();
+            for (var i = 0; i < 3; i++)
+                scope.ServiceProvider.GetRequiredService<IEventPublisher<ProbeDbContext>>()
+                    .Publish(new PaymentFiscalizedEvent(Guid.NewGuid(), "https://fdms.example/qr", $"VC-{i}"));
+            await db.SaveChangesAsync();
+        }
+
+        // As Hangfire's workers run the jobs enqueued after several saves: side by side, each from its own scope.
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(async () =>
+        {
+            await using var scope = sp.CreateAsyncScope();
+            await scope.ServiceProvider.GetRequiredService<ProcessOutboxJob<ProbeDbContext>>().ExecuteAsync(CancellationToken.None);
+        })));
+
+        Assert.Equal(["VC-0", "VC-1", "VC-2"], received.Select(e => e.VerificationCode).Order());
+    }
+
+    /// <summary>A database file each context opens its own connection to, as the modules' contexts do.</summary>
+    private static async Task<SqliteConnection> OpenDatabaseAsync()
+    {
+        var connection = new SqliteConnection($"Data Source={Path.Combine(Directory.CreateTempSubdirectory("outbox-").FullName, "outbox.db")}");
+        await connection.OpenAsync();
+        return connection;
+    }
+
     private static ServiceProvider BuildServices(SqliteConnection connection, RecordingJobClient jobs, List<PaymentFiscalizedEvent> received)
     {
         var services = new ServiceCollection().AddLogging();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         services.AddSingleton<IBackgroundJobClient>(jobs);
         services.AddSingleton<OutboxTriggerInterceptor<ProbeDbContext>>();
-        services.AddDbContext<ProbeDbContext>((sp, o) => o.UseSqlite(connection)
+        services.AddDbContext<ProbeDbContext>((sp, o) => o.UseSqlite(connection.ConnectionString)
             .AddInterceptors(sp.GetRequiredService<OutboxTriggerInterceptor<ProbeDbContext>>()));
         services.AddScoped<IEventPublisher<ProbeDbContext>, OutboxEventPublisher<ProbeDbContext>>();
         services.AddSingleton<IIntegrationEventTypeRegistry, IntegrationEventTypeRegistry>();
@@ -97,8 +129,8 @@ public class OutboxTests
     {
         public Task HandleAsync(PaymentFiscalizedEvent @event, CancellationToken cancellationToken = default)
         {
-            received.Add(@event);
-            return Task.CompletedTask;
+            lock (received) received.Add(@event);
+            return Task.Delay(50, cancellationToken); // a handler's own calls take a while
         }
     }
 

@@ -10,6 +10,10 @@ namespace CalvoRia.SharedKernel.Infrastructure;
 /// <typeparam name="TDbContext">The database context type</typeparam>
 public class ProcessOutboxJob<TDbContext> where TDbContext : DbContext
 {
+    // The job is enqueued after every save that adds outbox rows and Hangfire runs it on several workers,
+    // so runs of one context's job take turns here: two runs never fetch and dispatch the same pending rows.
+    private static readonly SemaphoreSlim RunGate = new(1, 1);
+
     private readonly TDbContext _dbContext;
     private readonly ProcessOutboxHandler _handler;
     private readonly ILogger<ProcessOutboxJob<TDbContext>> _logger;
@@ -28,6 +32,19 @@ public class ProcessOutboxJob<TDbContext> where TDbContext : DbContext
     /// Executes the outbox processing job
     /// </summary>
     public async Task ExecuteAsync(CancellationToken cancellationToken)
+    {
+        await RunGate.WaitAsync(cancellationToken);
+        try
+        {
+            await ProcessPendingAsync(cancellationToken);
+        }
+        finally
+        {
+            RunGate.Release();
+        }
+    }
+
+    private async Task ProcessPendingAsync(CancellationToken cancellationToken)
     {
         var dbContextName = typeof(TDbContext).Name;
         _logger.LogDebug("Starting outbox processing job for {DbContextName}", dbContextName);
