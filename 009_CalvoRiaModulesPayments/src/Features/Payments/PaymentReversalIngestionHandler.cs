@@ -72,7 +72,8 @@ public class PaymentReversalIngestionHandler(
         }
 
         // As for payment ingestion: the cursor only moves over reversals that sort below the earliest waiting one.
-        var passed = reversals.Select(r => r.Id).Where(id => waiting.Count == 0 || id.CompareTo(waiting.Min()) < 0).ToList();
+        Guid? ceiling = waiting.Count > 0 ? waiting.Min() : null;
+        var passed = reversals.Select(r => r.Id).Where(id => ceiling is null || id.CompareTo(ceiling.Value) < 0).ToList();
         if (passed.Count > 0)
         {
             var last = passed.Max().ToString();
