@@ -4,7 +4,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Bunit;
 using CalvoRia.Modules.Fiscalization.Services;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
+using CalvoRia.SharedKernel.Contracts.Persistence;
 using CalvoRia.SharedKernel.Infrastructure.Configuration;
 using CalvoRia.WebApp.Components.Features.Configuration;
 using CalvoRia.WebApp.Components.Pages.Configuration;
@@ -244,8 +246,9 @@ public sealed class IntegrationPagesTests(WebAppHost host) : IClassFixture<WebAp
     }
 
     [Fact]
-    public async Task Doctor_lists_a_key_no_definition_knows_and_deletes_it()
+    public async Task Doctor_lists_a_key_no_definition_knows_and_deletes_it_but_not_the_tenant_configuration()
     {
+        await Get<ITenantConfigRepository>().UpsertAsync(new TenantConfig { ShortCode = "CAL" });
         await Get<IJsonConfigService>().SetAsync("Legacy:OldSetting", "stale", sensitive: false);
         var cut = Context().Render<ConfigDoctor>();
         cut.WaitForAssertion(() => Assert.Contains("Legacy:OldSetting", cut.Markup));
@@ -253,5 +256,7 @@ public sealed class IntegrationPagesTests(WebAppHost host) : IClassFixture<WebAp
         cut.FindAll("tr").First(r => r.TextContent.Contains("Legacy:OldSetting")).QuerySelector("button")!.Click();
         cut.WaitForAssertion(() => Assert.DoesNotContain("Legacy:OldSetting", cut.Markup));
         Assert.Null(await Get<IJsonConfigService>().GetAsync("Legacy:OldSetting"));
+        Assert.DoesNotContain(TenantConfigConfigurationKeys.DataKey, cut.Markup);
+        Assert.Equal("CAL", (await Get<ITenantConfigRepository>().GetAsync())?.ShortCode);
     }
 }

@@ -1,3 +1,4 @@
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Contracts.Modules;
 using CalvoRia.SharedKernel.Infrastructure.Configuration;
@@ -42,7 +43,8 @@ public sealed class ConfigurationDoctorService(
             .ToList();
 
         var unknown = (await configFile.GetAllRawAsync(cancellationToken))
-            .Where(kv => defined.All(d => !string.Equals(d.Key, kv.Key, StringComparison.OrdinalIgnoreCase)))
+            .Where(kv => defined.All(d => !string.Equals(d.Key, kv.Key, StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(kv.Key, TenantConfigConfigurationKeys.DataKey, StringComparison.OrdinalIgnoreCase))
             .Select(kv => new UnknownConfigurationKey(kv.Key, kv.Value))
             .ToList();
 
