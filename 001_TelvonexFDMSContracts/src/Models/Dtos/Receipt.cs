@@ -352,14 +352,18 @@ public record Receipt
     }
 
     /// <summary>
-    /// Adds a cash payment for the sum of the line totals.
+    /// Adds a cash payment for the receipt total.
     /// </summary>
     public Receipt WithCashPayment()
     {
-        // Only line totals are summed, not ReceiptTaxes. With tax-exclusive lines of 100 and tax
-        // of 15, this adds a cash payment of 100, while WithCalculatedTotal gives 115. Call it
-        // after all lines are added. Calling it again appends a second payment.
+        // For tax-exclusive lines the tax amounts are added, so lines of 100 and tax of 15 give a
+        // cash payment of 115, matching WithCalculatedTotal. Call it after all lines (and taxes)
+        // are added. Calling it again appends a second payment.
         decimal total = ReceiptLines.Sum(l => l.ReceiptLineTotal);
+        if (!ReceiptLinesTaxInclusive)
+        {
+            total += ReceiptTaxes.Sum(t => t.TaxAmount);
+        }
         ReceiptPayments.Add(new Payment
         {
             MoneyTypeCode = MoneyType.Cash,
