@@ -37,15 +37,16 @@ public sealed record Error(
     {
         // Resolve the error category, preferring the server-supplied
         // ZIMRA code. Without one the error is an API error, flagged
-        // retryable only when the status is 422.
+        // retryable when the status is 422 or a 5xx server error.
         ErrorCategory category;
         bool retryable;
 
         if (string.IsNullOrEmpty(zimraCode))
         {
-            // Without a ZIMRA code, only 422 counts as retryable; a 500 with no code, for example,
-            // is not.
-            retryable = statusCode == (int)HttpStatusCode.UnprocessableEntity;
+            // Without a ZIMRA code, 422 counts as retryable, as in ZimraApiException.IsRetryable,
+            // and so do 5xx server errors.
+            retryable = statusCode == (int)HttpStatusCode.UnprocessableEntity
+                || statusCode >= (int)HttpStatusCode.InternalServerError && statusCode <= 599;
             category = ErrorCategory.Api;
         }
         else
