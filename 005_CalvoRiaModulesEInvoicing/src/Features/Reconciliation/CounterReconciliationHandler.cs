@@ -138,8 +138,8 @@ public sealed class CounterReconciliationHandler
         }
         else
         {
-            // Two platform totals that normalise to the same key make ToDictionary throw.
-            platformTotals = totals.Value.Totals.ToDictionary(t => Key(t.Provider, t.Currency), t => t.NetAmount);
+            // Platform totals that normalise to the same key are summed into one entry.
+            platformTotals = totals.Value.Totals.GroupBy(t => Key(t.Provider, t.Currency)).ToDictionary(g => g.Key, g => g.Sum(t => t.NetAmount));
         }
 
         // Keys from all three sources are merged, so a pair seen by only one of them still gets a
