@@ -27,6 +27,7 @@ public class Dashboard : ComponentBase, IDisposable
     private bool _isLoading = true;
     private bool _isExporting = false;
     private PeriodicTimer? _timer;
+    private bool _disposed;
     private bool _autoRefresh = true;
     /// <summary>
     /// Set at construction, so until the first successful load the footer shows when the component
@@ -525,6 +526,10 @@ public class Dashboard : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         await LoadDataAsync();
+        if (_disposed)
+        {
+            return;
+        }
         // The timer is created only after the first load completes, so the 30-second cadence
         // starts from that point rather than from component creation.
         _timer = new PeriodicTimer(TimeSpan.FromSeconds(30));
@@ -672,6 +677,7 @@ public class Dashboard : ComponentBase, IDisposable
     public void Dispose()
     {
         // Disposing the timer ends the auto-refresh loop, because its pending wait returns false.
+        _disposed = true;
         _timer?.Dispose();
     }
 
