@@ -78,9 +78,9 @@ public class SameProcessLifecycleManager : IServiceLifecycleManager
             // The service name is validated: only [A-Za-z0-9 \-_.] accepted; reject anything
             // else so it can never be used to inject commands into the relauncher.
             string? svc = _settings.ServiceName;
-            // An empty or null name skips this check. The relauncher then runs "sc start" with no
-            // service name, and the host is stopped anyway.
-            if (!string.IsNullOrEmpty(svc) && !System.Text.RegularExpressions.Regex.IsMatch(svc, @"^[A-Za-z0-9 \-_.]+$"))
+            // An empty or null name is rejected as well, because "sc start" needs a service name
+            // to bring the host back after it stops.
+            if (string.IsNullOrEmpty(svc) || !System.Text.RegularExpressions.Regex.IsMatch(svc, @"^[A-Za-z0-9 \-_.]+$"))
             {
                 _logger.LogError("Restart relauncher rejected invalid service name '{ServiceName}'.", svc);
                 return Task.FromResult<ErrorOr<Success>>(
