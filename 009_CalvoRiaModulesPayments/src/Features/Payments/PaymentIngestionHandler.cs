@@ -105,8 +105,8 @@ public class PaymentIngestionHandler
 
             // Filter payments that don't already have a PaymentWorkflow
             var incomingPaymentIds = newPaymentsList.Select(p => p.UniqueNo).ToList();
-            // Only workflows saved by earlier runs are found here. Two payments in this batch with
-            // the same UniqueNo both reach Create, and nothing in this loop stops the second one.
+            // Only workflows saved by earlier runs are found here. The loop adds each workflow it
+            // creates to the lookup, so a second payment in this batch with the same UniqueNo is skipped.
             var existingWorkflowIds = await _dbContext.PaymentWorkflows
                 .Where(w => incomingPaymentIds.Contains(w.SoltevikPaymentId))
                 .Select(w => new { w.SoltevikPaymentId, w.OriginalPaymentDataJson })
@@ -158,6 +158,7 @@ public class PaymentIngestionHandler
                         soltevikPayment.Currency);
 
                     _dbContext.PaymentWorkflows.Add(workflow);
+                    existingWorkflowLookup[soltevikPayment.UniqueNo] = soltevikPayment.Id;
 
                     // Add history entry for ingestion
                     var historyEntry = new PaymentWorkflowHistory
