@@ -77,8 +77,8 @@ public partial class PayslipDistributionHandler
 
         foreach (var workflow in pending)
         {
-            // Cancellation happens only between payslips. Changes tracked for earlier payslips are
-            // not saved, because the single save comes after the loop.
+            // Cancellation happens only between payslips. Each payslip's changes are saved right
+            // after it is processed, so earlier payslips keep their status.
             cancellationToken.ThrowIfCancellationRequested();
 
             var result = await ProcessDistributionAsync(workflow, maxRetries, cancellationToken);
@@ -93,11 +93,12 @@ public partial class PayslipDistributionHandler
             {
                 successCount++;
             }
+
+            await _db.SaveChangesAsync(CancellationToken.None);
         }
 
-        // This is one save for the whole run, so every status change and history row is persisted
-        // together. A failure here loses the whole batch of updates, even though emails have
-        // already gone out.
+        // Status changes and history rows are saved per payslip inside the loop. This save
+        // persists anything still tracked.
         await _db.SaveChangesAsync(cancellationToken);
 
         _logger.LogInformation("Payslip distribution completed: {Success} sent, {Failed} failed",
@@ -223,9 +224,11 @@ public partial class PayslipDistributionHandler
                     return failResult.Errors;
                 }
 
-                // The provider's own errors are returned, rather than a wrapper, so callers see
-                // the original codes.
-                return emailResult.Errors;
+                // The provider's own error codes are returned, rather than a wrapper, so callers
+                // see the original codes. Descriptions are redacted.
+                return emailResult.Errors
+                    .Select(e => Error.Custom(e.NumericType, e.Code, RedactEmailAddresses(e.Description)))
+                    .ToList();
             }
 
             // Mark as completed
