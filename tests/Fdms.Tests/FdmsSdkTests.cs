@@ -200,6 +200,14 @@ public sealed class FdmsSdkTests(GatewayFixture gateway) : IClassFixture<Gateway
         Assert.Equal(1, found?.ReservedGlobalNo);
         Assert.Equal(1, (await queue.GetStatusAsync(104)).CompletedCount);
         Assert.Equal(1, (await host.Sdk.FiscalDay.ReconcileAsync(104)).Value.ServerCount);
+
+        // A receipt queued an hour ago and claimed just now is being worked on, not stale.
+        var store = host.Services.GetRequiredService<IFdmsStateStore>();
+        var late = (await store.GetOfflineReceiptAsync((await queue.EnqueueAsync(104, Sale("Q-3"))).Value.ReceiptId))!;
+        late.CreatedAt = DateTime.UtcNow.AddHours(-1);
+        await store.SaveOfflineReceiptAsync(late);
+        Assert.True(await store.TryClaimOfflineReceiptAsync(late.Id));
+        Assert.Equal(0, await store.ResetStaleProcessingReceiptsAsync(TimeSpan.FromMinutes(5)));
     }
 
     [Fact]

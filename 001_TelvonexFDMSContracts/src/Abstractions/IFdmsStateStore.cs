@@ -202,8 +202,8 @@ public interface IFdmsStateStore : IAsyncDisposable
     Task<OfflineReceipt?> GetOfflineReceiptAsync(Guid receiptId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Resets receipts stuck in <see cref="OfflineReceiptStatus.Processing"/> whose
-    /// <see cref="OfflineReceipt.CreatedAt"/> is older than <paramref name="threshold"/>.
+    /// Resets receipts stuck in <see cref="OfflineReceiptStatus.Processing"/> whose claim time
+    /// (<see cref="OfflineReceipt.NextRetryAt"/>) is older than <paramref name="threshold"/>.
     /// Returns the number of rows reset.
     /// </summary>
     Task<int> ResetStaleProcessingReceiptsAsync(TimeSpan threshold, CancellationToken cancellationToken = default);

@@ -375,7 +375,7 @@ public abstract class RelationalStateStore : IFdmsStateStore, IAsyncDisposable
         {
             var cutoff = DateTime.UtcNow.Add(-threshold);
             var stale = await _dbContext.OfflineReceipts
-                .Where(r => r.Status == OfflineReceiptStatus.Processing && r.CreatedAt < cutoff)
+                .Where(r => r.Status == OfflineReceiptStatus.Processing && r.NextRetryAt < cutoff)
                 .ToListAsync(cancellationToken);
             foreach (var receipt in stale)
             {
@@ -436,7 +436,8 @@ public abstract class RelationalStateStore : IFdmsStateStore, IAsyncDisposable
     public Task<IReadOnlyList<OfflineReceipt>> GetProcessableOfflineReceiptsAsync(int batchSize, CancellationToken cancellationToken)
         => SerializedAsync<IReadOnlyList<OfflineReceipt>>(async () => await _dbContext.OfflineReceipts
             .Where(r => r.Status == OfflineReceiptStatus.Pending && r.NextRetryAt <= DateTime.UtcNow)
-            .OrderBy(r => r.ReservedGlobalNo)
+            .OrderBy(r => r.ReservedGlobalNo == null)
+            .ThenBy(r => r.ReservedGlobalNo)
             .ThenBy(r => r.CreatedAt)
             .Take(batchSize)
             .ToListAsync(cancellationToken), cancellationToken);
@@ -449,6 +450,8 @@ public abstract class RelationalStateStore : IFdmsStateStore, IAsyncDisposable
                 .FirstOrDefaultAsync(r => r.Id == receiptId && r.Status == OfflineReceiptStatus.Pending, cancellationToken);
             if (receipt is null) return false;
             receipt.Status = OfflineReceiptStatus.Processing;
+            // While Processing, NextRetryAt holds the claim time, which the stale reset measures against.
+            receipt.NextRetryAt = DateTime.UtcNow;
             await _dbContext.SaveChangesAsync(cancellationToken);
             return true;
         }, cancellationToken);

@@ -37,14 +37,15 @@ public class OfflineReceipt
     public int AttemptCount { get; set; }
 
     /// <summary>
-    /// Stale-processing reset, pending-count cutoffs and failed-receipt retention all measure age
-    /// from this value rather than from the last attempt.
+    /// Pending-count cutoffs and failed-receipt retention measure age from this value rather
+    /// than from the last attempt.
     /// </summary>
     public DateTime CreatedAt { get; set; }
 
     /// <summary>
     /// Null means eligible at once; a Failed row is only picked up again after this time has
     /// passed.
+    /// While Processing it holds the claim time.
     /// </summary>
     public DateTime? NextRetryAt { get; set; }
 
