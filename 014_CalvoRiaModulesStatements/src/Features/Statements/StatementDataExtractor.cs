@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace CalvoRia.Modules.Statements.Features.Statements;
@@ -34,7 +35,7 @@ public static class StatementDataExtractor
             if (root.TryGetProperty("ageAnalysis", out var ageAnalysis) &&
                 ageAnalysis.TryGetProperty("total", out var ageTotal) &&
                 ageTotal.TryGetProperty("amount", out var ageTotalAmount) &&
-                decimal.TryParse(ageTotalAmount.GetString(), out var total))
+                decimal.TryParse(ageTotalAmount.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var total))
             {
                 result.OutstandingBalance = total;
                 balanceSet = true;
@@ -47,7 +48,7 @@ public static class StatementDataExtractor
                 // Prefer amountDue, fall back to currentBalance
                 if (balances.TryGetProperty("amountDue", out var amountDue) &&
                     amountDue.TryGetProperty("amount", out var amountDueAmount) &&
-                    decimal.TryParse(amountDueAmount.GetString(), out var due))
+                    decimal.TryParse(amountDueAmount.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var due))
                 {
                     result.OutstandingBalance = due;
                     balanceSet = true;
@@ -55,7 +56,7 @@ public static class StatementDataExtractor
 
                 if (!balanceSet && balances.TryGetProperty("currentBalance", out var currentBalance) &&
                     currentBalance.TryGetProperty("amount", out var currentBalanceAmount) &&
-                    decimal.TryParse(currentBalanceAmount.GetString(), out var cb))
+                    decimal.TryParse(currentBalanceAmount.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var cb))
                 {
                     result.OutstandingBalance = cb;
                     balanceSet = true;
@@ -81,7 +82,7 @@ public static class StatementDataExtractor
             if (root.TryGetProperty("balances", out var balancesForCharges) &&
                 balancesForCharges.TryGetProperty("currentCharges", out var currentCharges) &&
                 currentCharges.TryGetProperty("amount", out var currentChargesAmount) &&
-                decimal.TryParse(currentChargesAmount.GetString(), out var charges))
+                decimal.TryParse(currentChargesAmount.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var charges))
             {
                 result.CurrentCharges = charges;
             }
