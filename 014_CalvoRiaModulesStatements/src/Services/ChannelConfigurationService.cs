@@ -39,8 +39,8 @@ public class ChannelConfigurationService : IChannelConfigurationService
             // Try account-specific settings first
             var accountSettings = await _channelSettingsRepository.GetByAccountAsync(accountNumber, cancellationToken);
 
-            // If an account has rows but all of them are disabled, the lookup falls through to
-            // global defaults instead of returning an empty list.
+            // If an account has rows but all of them are disabled, an empty list is returned
+            // instead of falling through to global defaults.
             if (accountSettings.Any())
             {
                 var enabledSettings = accountSettings
@@ -65,6 +65,8 @@ public class ChannelConfigurationService : IChannelConfigurationService
                         CustomerName: s.CustomerName
                     )).ToList();
                 }
+
+                return new List<ChannelConfiguration>();
             }
 
             // Fall back to global defaults
@@ -101,7 +103,7 @@ public class ChannelConfigurationService : IChannelConfigurationService
 
             if (accountSetting is not null)
             {
-                // A disabled account row is final here. Unlike GetEnabledChannelsAsync, it does
+                // A disabled account row is final here. Like GetEnabledChannelsAsync, it does
                 // not fall back to the global setting.
                 if (!accountSetting.IsEnabled)
                 {
