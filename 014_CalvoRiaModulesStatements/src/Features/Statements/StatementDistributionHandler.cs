@@ -741,7 +741,7 @@ public class StatementDistributionHandler
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 _logger.LogError(ex,
                     "Exception distributing via {Channel}",

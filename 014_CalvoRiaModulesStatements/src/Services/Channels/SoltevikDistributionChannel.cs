@@ -227,7 +227,7 @@ public class SoltevikDistributionChannel : IDistributionChannel
                 DeferReason: ex.Message,
                 RetryAfter: ex.RetryAfter);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // Anything unexpected fails only this statement, with the exception message as the
             // error.
