@@ -5,6 +5,7 @@ using CalvoRia.SharedKernel.Infrastructure.Configuration;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using System.Text.Json;
 
 namespace SharedKernel.Tests;
 
@@ -34,6 +35,12 @@ public sealed class ConfigurationStoreTests : IDisposable
 
         await store.DeleteAsync("Soltevik:ApiUrl");
         Assert.Null(await store.GetAsync("Soltevik:ApiUrl"));
+
+        // A file caught half-written is left as it is, not replaced by one holding only the new key.
+        var half = file[..(file.Length / 2)];
+        await File.WriteAllTextAsync(ConfigPath, half);
+        await Assert.ThrowsAnyAsync<JsonException>(() => store.SetAsync("Soltevik:ApiUrl", "http://127.0.0.1:5902/"));
+        Assert.Equal(half, await File.ReadAllTextAsync(ConfigPath));
     }
 
     [Fact]

@@ -58,7 +58,7 @@ public class JsonConfigService : IJsonConfigService
         await _semaphore.WaitAsync(cancellationToken);
         try
         {
-            JsonObject root = await ReadRootAsync(cancellationToken);
+            JsonObject root = await ReadRootForWriteAsync(cancellationToken);
             string[] parts = key.Split(':');
             // Any non-object value found along the path is replaced by a new object. For example,
             // setting "a:b" when "a" holds a string discards that string.
@@ -76,7 +76,7 @@ public class JsonConfigService : IJsonConfigService
         await _semaphore.WaitAsync(cancellationToken);
         try
         {
-            JsonObject root = await ReadRootAsync(cancellationToken);
+            JsonObject root = await ReadRootForWriteAsync(cancellationToken);
             string[] parts = key.Split(':');
             DeleteNested(root, parts);
             await WriteRootAsync(root, cancellationToken);
@@ -126,6 +126,20 @@ public class JsonConfigService : IJsonConfigService
         }
     }
 
+    /// <summary>
+    /// Like ReadRootAsync, but a read or parse error propagates so the file is not overwritten.
+    /// </summary>
+    private async Task<JsonObject> ReadRootForWriteAsync(CancellationToken cancellationToken)
+    {
+        if (!File.Exists(_filePath))
+        {
+            return new JsonObject();
+        }
+
+        string json = await File.ReadAllTextAsync(_filePath, cancellationToken);
+        return JsonNode.Parse(json)?.AsObject() ?? new JsonObject();
+    }
+
     private async Task WriteRootAsync(JsonObject root, CancellationToken cancellationToken)
     {
         string? dir = Path.GetDirectoryName(_filePath);
@@ -156,7 +170,7 @@ public class JsonConfigService : IJsonConfigService
         }
 
         // A JSON null under the key returns null, the same as a missing key.
-        return node?.GetValue<string>();
+        return node is JsonValue val && val.TryGetValue<string>(out var s) ? s : node?.ToJsonString();
     }
 
     private static void SetNested(JsonObject root, string[] parts, string? value)
