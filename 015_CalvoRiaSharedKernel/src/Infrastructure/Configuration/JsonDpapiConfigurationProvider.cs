@@ -80,7 +80,8 @@ public class JsonDpapiConfigurationProvider : ConfigurationProvider, IDisposable
             // Logs only when the source was given a LoggerFactory.
             _source.LoggerFactory?.CreateLogger<JsonDpapiConfigurationProvider>()
                 ?.LogWarning(ex, "Failed to read config.json at {Path}", _source.FilePath);
-            return new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+            // Keep the current values so a partly written file does not clear them.
+            return new Dictionary<string, string?>(Data, StringComparer.OrdinalIgnoreCase);
         }
     }
 
