@@ -14,7 +14,7 @@ public static class SharedConfigurationExtensions
     /// <summary>
     /// Resolves the path of a database file under the product root.
     /// The root is found by walking up from the working directory, then from the executable's
-    /// base directory; if neither finds it, the working directory is used.
+    /// base directory; if neither finds it, the shared ProgramData root is used.
     /// </summary>
     public static string ResolveProductRootDatabasePath(string defaultFile)
     {
@@ -22,7 +22,9 @@ public static class SharedConfigurationExtensions
         // directory lies outside the repository.
         var root = FindSyncProductRoot(Directory.GetCurrentDirectory())
             ?? FindSyncProductRoot(AppContext.BaseDirectory)
-            ?? Directory.GetCurrentDirectory();
+            ?? Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Telvonex Solutions", "CalvoRia");
 
         // Ensures the folder exists before SQLite opens a file there.
         Directory.CreateDirectory(root);
