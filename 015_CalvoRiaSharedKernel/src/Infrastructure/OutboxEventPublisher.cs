@@ -21,11 +21,10 @@ public class OutboxEventPublisher<TDbContext> : IEventPublisher<TDbContext>
     {
         ArgumentNullException.ThrowIfNull(integrationEvent);
 
-        // Serialization follows the compile-time TEvent, while the stored type name below follows
-        // the event's runtime type.
-        var jsonContent = JsonSerializer.Serialize(integrationEvent, _jsonOptions);
-        
+        // Serialization and the stored type name below both follow the event's runtime type.
         var eventType = integrationEvent.GetType();
+        var jsonContent = JsonSerializer.Serialize(integrationEvent, eventType, _jsonOptions);
+        
         // Written as "FullName, AssemblyName" without version or culture. This is a form
         // Type.GetType accepts, and it does not change when the assembly version does.
         var typeName = $"{eventType.FullName}, {eventType.Assembly.GetName().Name}";
