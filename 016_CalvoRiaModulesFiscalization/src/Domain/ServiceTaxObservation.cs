@@ -91,12 +91,12 @@ public class ServiceTaxObservation : AuditableEntity
         // to LastSeen.
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-        // A null description is stored as null here; only Observe falls back to keeping the
+        // A null description is stored as an empty string here; only Observe falls back to keeping the
         // earlier text.
         return new ServiceTaxObservation
         {
             ServiceCode = serviceCode,
-            Description = description!,
+            Description = description ?? string.Empty,
             OccurrenceCount = 1,
             LastDeclaredRate = declaredRate,
             LastResolvedVia = resolvedVia,
