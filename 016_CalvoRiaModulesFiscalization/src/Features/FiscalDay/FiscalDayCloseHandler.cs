@@ -39,10 +39,13 @@ public class FiscalDayCloseHandler(
 
         _logger.LogInformation("Starting fiscal day close process for {FiscalDate}", targetDate);
 
+        FiscalDayWorkflow? existingDay = null;
+        var pendingCloseSaved = false;
+
         try
         {
             // Step 1: Check if fiscal day is already closed in our workflow
-            var existingDay = await _dbContext.FiscalDayWorkflows
+            existingDay = await _dbContext.FiscalDayWorkflows
                 .FirstOrDefaultAsync(fd => fd.FiscalDate == targetDate, cancellationToken);
 
             if (existingDay is null)
@@ -80,9 +83,10 @@ public class FiscalDayCloseHandler(
 
             // Mark as pending close
             existingDay.MarkPendingClose();
-            // PendingClose is saved before any FDMS call. A crash or exception after this point
-            // leaves the day PendingClose, which the status gate rejects on later runs.
+            // PendingClose is saved before any FDMS call. A crash after this point leaves the day
+            // PendingClose, which the status gate rejects on later runs.
             await _dbContext.SaveChangesAsync(cancellationToken);
+            pendingCloseSaved = true;
 
             // Step 2: Check FDMS status
             var statusResult = await _fdmsService.GetFiscalDayStatusAsync(cancellationToken);
@@ -226,6 +230,18 @@ public class FiscalDayCloseHandler(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error closing fiscal day");
+            if (pendingCloseSaved && existingDay is not null)
+            {
+                try
+                {
+                    existingDay.MarkFailedClose(ex.Message);
+                    await _dbContext.SaveChangesAsync(CancellationToken.None);
+                }
+                catch (Exception saveEx)
+                {
+                    _logger.LogError(saveEx, "Failed to mark fiscal day {FiscalDate} as failed close", targetDate);
+                }
+            }
             return Error.Failure("FiscalDay.CloseError", ex.Message);
         }
     }
