@@ -242,7 +242,7 @@ public class FiscalizationDbContext : DbContext, IFiscalizationDbContext
                 // The property is looked up by name when the model is built, so any ISoftDeletable
                 // type without a DeletedTimestamp member throws then.
                 var property = System.Linq.Expressions.Expression.Property(parameter, "DeletedTimestamp");
-                var nullCheck = System.Linq.Expressions.Expression.Constant(null);
+                var nullCheck = System.Linq.Expressions.Expression.Constant(null, property.Type);
                 var expression = System.Linq.Expressions.Expression.Lambda(System.Linq.Expressions.Expression.Equal(property, nullCheck), parameter);
                 modelBuilder.Entity(entityType.ClrType).HasQueryFilter(expression);
             }
