@@ -36,7 +36,7 @@ public class ReceiptQrCodeService
         try
         {
             logger.LogDebug("Generating QR code for receipt {InvoiceNo}, device {DeviceId}",
-                receipt.InvoiceNo, deviceId);
+                receipt?.InvoiceNo, deviceId);
 
             // Validate required parameters
             var validationResult = ValidateInputs(receipt, deviceId, qrUrl, signature);
@@ -71,7 +71,7 @@ public class ReceiptQrCodeService
         catch (Exception ex)
         {
             logger.LogError(ex, "Unexpected error generating QR code for receipt {InvoiceNo}, device {DeviceId}",
-                receipt.InvoiceNo, deviceId);
+                receipt?.InvoiceNo, deviceId);
             // Any exception from formatting or hashing ends up here as a Failure error, so callers
             // of this method never see an exception.
             return Error.Failure("QrCode.GenerationFailed", $"Unexpected error generating QR code: {ex.Message}");
