@@ -21,6 +21,7 @@ public static class SecureConfigStore
     /// using the same file are not excluded.
     /// </summary>
     private static readonly object _lock = new();
+    private static bool _lastReadFailed;
     private static readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
     /// <summary>Test-only override — bypasses ProgramData path to use a writable temp directory.</summary>
@@ -90,6 +91,8 @@ public static class SecureConfigStore
             // same folder.
             EnsureDirectoryExists();
             var data = ReadRaw();
+            if (_lastReadFailed)
+                throw new IOException($"Could not read '{StorePath}'; the store was not modified.");
             data[dbName] = encryptedBase64;
             WriteRaw(data);
         }
@@ -173,6 +176,7 @@ public static class SecureConfigStore
 
     private static Dictionary<string, string> ReadRaw()
     {
+        _lastReadFailed = false;
         var path = StorePath;
         if (!File.Exists(path))
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -208,6 +212,7 @@ public static class SecureConfigStore
             var msg = $"[SecureConfigStore] Failed to read secure-config.json at '{path}'. " +
                      $"Error: {ex.Message}";
             System.Console.Error.WriteLine(msg);
+            _lastReadFailed = true;
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
     }
