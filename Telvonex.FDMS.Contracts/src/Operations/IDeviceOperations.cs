@@ -1,42 +1,63 @@
+using Telvonex.FDMS.Contracts.Results;
+
 namespace Telvonex.FDMS.Contracts.Operations;
 
 /// <summary>
-/// Device certificate management and registration operations.
+/// Device registration, configuration, status, and certificate management.
 /// </summary>
 public interface IDeviceOperations
 {
     /// <summary>
-    /// Obtains a full taxpayer information object for a device from ZIMRA and returns the
-    /// name from the gateway.
-    /// <para>
-    /// The caller is responsible for building the
-    /// <see cref="Models.Requests.VerifyTaxpayerInformationRequest"/> with all of the
-    /// taxpayer, contact, address, and certificate fields required by the ZIMRA API.
-    /// </para>
+    /// Look up taxpayer identity by serial number + activation key.
+    /// ZIMRA fdmsverifytaxpayerinformation — does NOT register; use
+    /// <see cref="Operations.IDeviceOperations.RegisterAsync"/> for that.
     /// </summary>
-    /// <param name="deviceId">FDMS device ID.</param>
-    /// <param name="request">
-    /// Full taxpayer verification request. Must include all non-nullable fields such as
-    /// <c>DeviceModelName</c>, <c>DeviceModelVersion</c>, <c>DeviceSerialNo</c>,
-    /// <c>TaxpayerName</c>, <c>TradeName</c>, <c>TaxPayerTIN</c>, <c>VatNumber</c>,
-    /// <c>StreetNo</c>, <c>HouseNo</c>, <c>City</c>, <c>Province</c>, and <c>EmailAddress</c>.
-    /// </param>
-    Task<SdkResult<string>> VerifyTaxpayerInformationAsync(
+    Task<Result<TaxpayerInfo>> VerifyTaxpayerAsync(
         int deviceId,
-        Models.Requests.VerifyTaxpayerInformationRequest request,
+        string activationKey,
+        string deviceSerialNo,
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Registers a device using the activation key or by issuing a new client certificate.
-    /// On success, the issued certificate is persisted to Azure Key Vault.
+    /// Register a device with ZIMRA. Activation key is sent as HTTP header;
+    /// certificate request is Base64-wrapped.
     /// </summary>
-    Task<SdkResult<string>> RegisterAsync(
+    Task<Result<DeviceRegistration>> RegisterAsync(
+        int deviceId,
+        string activationKey,
+        string fiscalDeviceSerialNo,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Live fetch of device configuration from ZIMRA.</summary>
+    Task<Result<DeviceConfig>> GetConfigAsync(
+        int deviceId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Cache-first config lookup: checks SQLite, falls back to server.</summary>
+    Task<CachedDeviceConfig?> GetCachedConfigAsync(
+        int deviceId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Fetches device status from FDMS.</summary>
+    Task<Result<Results.DeviceStatusResult>> GetStatusAsync(
+        int deviceId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Request a certificate renewal.</summary>
+    Task<Result<CertificateRenewal>> RenewCertificateAsync(
+        int deviceId,
+        string deviceSerialNo,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>Check certificate expiry.</summary>
+    Task<Result<CertificateValidityStatus>> CheckCertificateValidityAsync(
         int deviceId,
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Obtains the FDMS server certificate chain.
+    /// Fetches the FDMS server certificate; the thumbprint is optional and may be null.
     /// </summary>
-    Task<SdkResult<string>> GetCertificateAsync(
+    Task<Result<ServerCertificateResult>> GetServerCertificateAsync(
+        string? thumbprint = null,
         CancellationToken cancellationToken = default);
 }

@@ -1,117 +1,95 @@
+using Telvonex.FDMS.Contracts.Builders;
 using Telvonex.FDMS.Contracts.Data.Entities;
 using Telvonex.FDMS.Contracts.Models.Dtos;
-using Telvonex.FDMS.Contracts.Models.Validation;
+using Telvonex.FDMS.Contracts.Results;
 
 namespace Telvonex.FDMS.Contracts.Operations;
 
 /// <summary>
-/// Lifecycle operations for the offline receipt queue.
-/// When <c>AutoEnqueueOnFailure</c> is enabled and a submission fails with an
-/// infrastructure error, <see cref="SubmitReceiptAsync"/> enqueues the receipt
-/// automatically and returns a placeholder result. A background processor (or
-/// <see cref="ProcessAsync"/>) then drives each item through the normal
-/// sign → submit → persist flow.
+/// Offline-queue and self-draining operations that keep receipts flowing to ZIMRA when the network fluctuates.
+/// Receipts with a matching fiscal day are queued and later submitted via the existing fiscal counter mechanism; the SDK flushes the queue automatically when connectivity returns.
 /// </summary>
 public interface IOfflineQueueOperations
 {
     /// <summary>
-    /// Validates a receipt without submitting it.
-    /// Use this to pre-check a receipt before calling <see cref="SubmitReceiptAsync"/>.
+    /// Builds a receipt from the builder, signs it locally (fiscalise: receiptGlobalNo, counters, hash), and enqueues for submission.
+    /// The device timer task processes the queue when the network returns.
     /// </summary>
-    /// <param name="receipt">The receipt to validate.</param>
-    /// <returns>A validation result containing any error messages.</returns>
-    Task<ValidationResult> ValidateReceiptAsync(Receipt receipt);
+    Task<Result<EnqueueResult>> EnqueueAsync(int deviceId, Action<IReceiptBuilder> configure, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Submits a fiscal receipt to FDMS.
-    ///
-    /// When <c>AutoEnqueueOnFailure</c> is <c>true</c> (set via
-    /// <see cref="Configuration.OfflineQueueOptions.AutoEnqueueOnFailure"/>),
-    /// infrastructure errors (network timeout, upstream 5xx, circuit-breaker
-    /// rejection) cause the receipt to be signed and enqueued rather than
-    /// surfacing the exception; a <see cref="FiscalDayStatus.SubmissionBuffered"/>
-    /// placeholder result is returned instead. The queued receipt is retried
-    /// automatically by the background processor or when you call
-    /// <see cref="ProcessAsync"/> manually.
+    /// Enqueues an already fiscalised receipt (from FiscalizeInvoiceAsync/CreditNote/DebitNote) for deferred submission with optional rollover handling.
     /// </summary>
-    Task<ReceiptSubmissionResult> SubmitReceiptAsync(
-        Receipt receipt,
-        CancellationToken cancellationToken = default);
+    Task<Result<EnqueueResult>> EnqueueFiscalizedAsync(int deviceId, Receipt receipt, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Gets the current status of pending offline receipts in the queue.
+    /// When deviceId is null, the status covers every device's queue.
     /// </summary>
-    Task<OfflineQueueStatus> GetQueueStatusAsync(
-        int? deviceId = null,
-        CancellationToken cancellationToken = default);
+    Task<QueueStatus> GetStatusAsync(int? deviceId = null, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Processes all eligible pending offline receipts.
-    /// Call this after network connectivity is restored, or to trigger an early retry.
+    /// Paged read of pending items; skip and take default to the first 100.
     /// </summary>
-    /// <param name="receiptId">Optional specific receipt to process. If null, processes all eligible receipts.</param>
-    /// <param name="deviceId">Optional device filter. When set, only receipts belonging to this device are processed.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns>A collection of results, one per processed receipt, containing the processing status.</returns>
-    Task<IReadOnlyList<OfflineReceiptProcessPayload>> ProcessAsync(
-        Guid? receiptId = null,
-        int? deviceId = null,
-        CancellationToken cancellationToken = default);
+    Task<List<OfflineReceipt>> GetPendingAsync(int? deviceId = null, int skip = 0, int take = 100, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Manually removes a specific receipt from the offline queue.
-    /// Releases the reserved counter so the device can recover on next successful submission.
+    /// With a null receiptId, retries everything eligible; returns how many entries were retried.
     /// </summary>
-    /// <param name="receiptId">The unique ID of the receipt to remove from the queue.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    /// <returns><c>true</c> if the receipt was found and removed; <c>false</c> if the ID does not exist.</returns>
-    Task<bool> RemoveOfflineReceiptAsync(Guid receiptId, CancellationToken cancellationToken = default);
+    Task<int> RetryAsync(Guid? receiptId = null, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Permanently deletes all <see cref="OfflineReceiptStatus.Failed"/> receipts from
-    /// the queue, releasing their reserved counter slots so the device state can self-heal
-    /// on the next successful submission.
-    /// When <paramref name="deviceId"/> is <c>null</c> all devices' failed receipts are removed.
-    /// Returns the number of receipts deleted.
+    /// Returns false when no entry with that id is removed.
     /// </summary>
-    Task<int> RemoveFailedAsync(int? deviceId = null, CancellationToken cancellationToken = default);
+    Task<bool> RemoveAsync(Guid receiptId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Resets the <c>AttemptCount</c> and <c>NextRetryAt</c> fields of an existing
-    /// offline queue entry <em>without</em> creating a new row or submitting the
-    /// receipt to the ZIMRA FDMS backend.
-    /// <para>
-    /// Use this when a transient network outage or environment issue caused the
-    /// original submission to fail and you want the queue processor to pick the
-    /// entry up again once the underlying problem has been resolved.  Because the
-    /// entry already carries the correct <c>ReservedCounter</c> and
-    /// <c>ReservedGlobalNo</c>, no additional reservation is made and the receipt
-    /// is not duplicated anywhere.
-    /// </para>
-    /// <para>
-    /// The entry is also returned to <see cref="OfflineReceiptStatus.Pending"/>
-    /// status so the periodic queue processor can process it in the normal way.
-    /// </para>
+    /// Reports whether a given global number was submitted, rejected, stored invalid or is still
+    /// pending.
     /// </summary>
-    /// <param name="receiptId">The ID of the offline queue entry to reset.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    Task ResetRetryAttemptsAsync(Guid receiptId, CancellationToken cancellationToken = default);
+    Task<ReceiptDeliveryStatus> GetDeliveryStatusAsync(int deviceId, int receiptGlobalNo, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns every pending or failed offline receipt whose <em>original</em>
-    /// fiscal-invoice number matches <paramref name="invoiceNo"/> for the given device.
-    /// <para>
-    /// Unlike the singular <see cref="Abstractions.IFdmsStateStore.GetOfflineReceiptByInvoiceNoAsync"/> lookup, this
-    /// method returns <em>all</em> matches so the caller can aggregate payment amounts and
-    /// verify the total credit-note count before accepting a new credit-debit note.  The
-    /// results are ordered oldest-first.
-    /// </para>
+    /// Returns null when no signed receipt matches the invoice number for that device.
     /// </summary>
-    /// <param name="deviceId">The FDMS device ID.</param>
-    /// <param name="invoiceNo">The original invoice number to search for.</param>
-    /// <param name="cancellationToken">Cancellation token.</param>
-    Task<IReadOnlyList<OfflineReceipt>> GetOfflineReceiptsByInvoiceNoAsync(
-        int deviceId,
-        string invoiceNo,
-        CancellationToken cancellationToken = default);
+    Task<SignedReceiptRecord?> FindByInvoiceNoAsync(int deviceId, string invoiceNo, CancellationToken cancellationToken = default);
+}
+
+// Second copies of EnqueueResult/QueueStatus: Telvonex.FDMS and CalvoRia.Modules.Fiscalization use the records in EnqueueResult.cs / QueueStatus.cs.
+#if FDMS_QUEUE_CLASS_COPIES
+/// <summary>
+/// Id identifies the queue entry; ReceiptGlobalNo is already assigned at enqueue time, because the
+/// receipt is fiscalised before queueing.
+/// </summary>
+public class EnqueueResult
+{
+    public Guid Id { get; init; }
+    public int ReceiptGlobalNo { get; init; }
+}
+
+/// <summary>
+/// Per-state counts for the queue; TooLarge has no matching OfflineReceiptStatus value, so it is
+/// counted separately.
+/// </summary>
+public class QueueStatus
+{
+    public int Pending { get; set; }
+    public int Processing { get; set; }
+    public int TooLarge { get; set; }
+    public int Completed { get; set; }
+    public int Failed { get; set; }
+    public int Total { get; set; }
+    public List<string> Errors { get; set; } = new();
+}
+
+#endif
+
+/// <summary>
+/// StoredInvalid is a separate state from Rejected.
+/// </summary>
+public enum ReceiptDeliveryState
+{
+    Pending,
+    Submitted,
+    Rejected,
+    StoredInvalid
 }

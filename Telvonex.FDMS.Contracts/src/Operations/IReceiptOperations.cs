@@ -1,42 +1,44 @@
+using Telvonex.FDMS.Contracts.Builders;
 using Telvonex.FDMS.Contracts.Models.Dtos;
-using Telvonex.FDMS.Contracts.Models.Validation;
+using Telvonex.FDMS.Contracts.Results;
 
 namespace Telvonex.FDMS.Contracts.Operations;
 
 /// <summary>
-/// Fiscal receipt lifecycle operations.
+/// Receipt composition, validation, fiscalization, and submission.
+/// Strict ZIMRA model: local signing then POST to server.
+/// This is the only real bridge between the fluent builders and the transport layer.
 /// </summary>
 public interface IReceiptOperations
 {
     /// <summary>
-    /// Validates a receipt locally without submitting it.
+    /// Builds the receipt, immediately fiscalizes it locally (receiptGlobalNo, counters, hash, signature) so the exact bytes that will be sent
+    /// are known upfront, then performs strict POST to /submitreceipt.
     /// </summary>
-    Task<ValidationResult> ValidateAsync(Receipt receipt);
+    Task<Result<SubmissionResult>> SubmitAsync(int deviceId, Action<IReceiptBuilder> configure, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Submits a receipt to ZIMRA for fiscal authorisation.
-    /// Transacted via an outbox pattern.
+    /// Sends a batch file for the given fiscal day; GetBatchStatusAsync then polls the result using
+    /// the operation id it returns.
     /// </summary>
-    Task<SdkResult<ReceiptSubmissionResult>> SubmitAsync(
-        Receipt receipt,
-        CancellationToken cancellationToken = default);
+    Task<Result<BatchSubmissionResult>> SubmitBatchAsync(int deviceId, int fiscalDayNo, string fileContent, CancellationToken cancellationToken = default);
+    Task<Result<BatchSubmissionResult>> GetBatchStatusAsync(int deviceId, string operationId, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Runs preflight validation only; nothing is fiscalised or sent.
+    /// </summary>
+    Task<Result<ValidationSuccess>> ValidateAsync(int deviceId, Action<IReceiptBuilder> configure, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Generates a fiscal credit or debit note against an original receipt
-    /// and submits it to ZIMRA. The supplied <paramref name="creditNoteReceipt"/>
-    /// must have its <see cref="Receipt.ReceiptType"/> set to
-    /// <see cref="Data.Entities.FiscalInvoiceType.CreditNote"/> or
-    /// <see cref="Data.Entities.FiscalInvoiceType.DebitNote"/> and must carry
-    /// the <paramref name="originalInvoiceNo"/> in its
-    /// <see cref="Models.Dtos.CreditDebitNoteDetails.ReceiptNo"/> field.
-    /// <para>
-    /// When <c>AutoEnqueueOnFailure</c> is enabled the receipt is queued for background
-    /// retry, just like a regular invoice.
-    /// </para>
+    /// These fiscalise locally without sending; pass the returned receipt to SubmitFiscalizedAsync
+    /// or EnqueueFiscalizedAsync to deliver it.
     /// </summary>
-    Task<ReceiptSubmissionResult> SubmitCreditDebitNoteAsync(
-        Receipt creditNoteReceipt,
-        string originalInvoiceNo,
-        CancellationToken cancellationToken = default);
+    Task<Result<FiscalizationResult>> FiscalizeInvoiceAsync(int deviceId, Action<IReceiptBuilder> configure, CancellationToken cancellationToken = default);
+    Task<Result<FiscalizationResult>> FiscalizeCreditNoteAsync(int deviceId, Action<IReceiptBuilder> configure, CreditDebitNote originalReference, CancellationToken cancellationToken = default);
+    Task<Result<FiscalizationResult>> FiscalizeDebitNoteAsync(int deviceId, Action<IReceiptBuilder> configure, CreditDebitNote originalReference, CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// Sends a receipt that is already fiscalised, so its signed content stays as it was when it
+    /// was signed.
+    /// </summary>
+    Task<Result<SubmissionResult>> SubmitFiscalizedAsync(int deviceId, Receipt receipt, CancellationToken cancellationToken = default);
 }
