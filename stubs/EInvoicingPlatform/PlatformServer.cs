@@ -1,4 +1,4 @@
-// Stand-in for the outside e-invoicing platform's HTTP API (the nine calls 005's EInvoicingPlatformClient makes),
+// Stand-in for the outside e-invoicing platform's HTTP API (the nine calls CalvoRia.Modules.EInvoicing's EInvoicingPlatformClient makes),
 // plus a few /admin calls that play the platform's own side (companies and their activation codes, documents the
 // counters fiscalise, revoking tokens). Everything is kept in memory (PlatformStore) and computed from what was sent.
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the ZIMRA FDMS fiscal gateway HTTP API (Public/v1 and Device/v1) as the FDMS SDK (013) calls it.
+// Stand-in for the ZIMRA FDMS fiscal gateway HTTP API (Public/v1 and Device/v1) as the FDMS SDK (Telvonex.FDMS) calls it.
 // Devices are provisioned under FdmsGateway:Devices; error codes used here: DEV01 unknown/unregistered device,
 // DEV02 wrong activation key or serial, DEV03 bad certificate request, FISC01 day already open, FISC02 no open day,
 // FISC03 wrong fiscal day number; receipt validation (200 with validationErrors, Red): RCPT011 counter not

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not served on NuGet): the fluent document, page, container and text members the
-// fiscal receipt (016) and payslip (012) generators call. Each call adds an element to a layout tree;
+// fiscal receipt (CalvoRia.Modules.Fiscalization) and payslip (CalvoRia.Modules.Payslips) generators call. Each call adds an element to a layout tree;
 // GeneratePdf lays the tree out (Layout.cs) and draws it with PDFsharp.
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

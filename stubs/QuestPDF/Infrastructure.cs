@@ -1,5 +1,5 @@
-// Stand-in for QuestPDF (not served on NuGet): the settings, unit and style types the fiscal receipt (016)
-// and payslip (012) generators use. Layout and drawing are in Layout.cs (PDFsharp underneath).
+// Stand-in for QuestPDF (not served on NuGet): the settings, unit and style types the fiscal receipt (CalvoRia.Modules.Fiscalization)
+// and payslip (CalvoRia.Modules.Payslips) generators use. Layout and drawing are in Layout.cs (PDFsharp underneath).
 using QuestPDF.Infrastructure;
 
 namespace QuestPDF

@@ -1,4 +1,4 @@
-// Stand-in for the Sage Pastel Bridge service host: reads bridge-config.json through 018's BridgeConfigLocator,
+// Stand-in for the Sage Pastel Bridge service host: reads bridge-config.json through Telvonex.SagePastel.Bridge's BridgeConfigLocator,
 // BridgeConfig and DpapiSecret, listens on Listen.Url and serves the routes of BridgeRoutes over an in-memory
 // ledger (seeded from sage-ledger.json beside the config file, when present). A wrong X-Bridge-Secret gets 401.
 // It holds no valid Sage SDK licence, so every SDK write (receipts, settlement journals, counter postings) gets 403.

@@ -1,4 +1,4 @@
-// Stand-in for the Sage Pastel bridge's counter ledger (the kernel's IErpCounterLedger as 011's SageCounterLedger
+// Stand-in for the Sage Pastel bridge's counter ledger (the kernel's IErpCounterLedger as CalvoRia.ErpPlugin.Sage's SageCounterLedger
 // reaches it over CounterLedgerRoutes): debtors and their open invoices come from sage-ledger.json, funds, receipt
 // routes and service tax classes from BridgeConfig. Counter postings (Debit / Receipt / Refund) are booked in memory
 // once per reference; allocations settle the bills they name, the rest is unapplied credit; every booking appends

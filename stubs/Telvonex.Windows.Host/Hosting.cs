@@ -1,4 +1,4 @@
-// Stand-in for the maker's Telvonex.Windows.Host library: host registration and the heartbeat watch that 006's
+// Stand-in for the maker's Telvonex.Windows.Host library: host registration and the heartbeat watch that CalvoRia.WebApp's
 // AddServiceLifecycle wires up. The real library talks to the Windows service manager; this one runs as a plain
 // hosted service on any OS: it asks the app's heartbeat sources when the job loop last reported, checks whether the
 // job host process runs, logs when the heartbeat goes stale or recovers, and writes the state to a status file.

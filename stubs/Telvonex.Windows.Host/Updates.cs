@@ -1,4 +1,4 @@
-// Stand-in for the maker's Telvonex.Windows.Host library: the update manifest types 009 uses (the manifest, its
+// Stand-in for the maker's Telvonex.Windows.Host library: the update manifest types CalvoRia.Modules.Payments uses (the manifest, its
 // sources, the check settings and the update state marker). The HTTP source reads a manifest JSON from a configured URL;
 // the composite source asks its first source and falls back to the second when the first fails.
 using System.Net.Http.Json;
@@ -37,7 +37,7 @@ public sealed class UpdateCheckSettings
     public string? ManifestUrl { get; set; }
 }
 
-/// <summary>The host's update state, registered as a singleton by 009; no member of it is called in the tree.</summary>
+/// <summary>The host's update state, registered as a singleton by CalvoRia.Modules.Payments; no member of it is called in the tree.</summary>
 public interface IUpdateState;
 
 public sealed class UpdateState : IUpdateState;

@@ -66,7 +66,7 @@ public sealed class OperationsPagesTests(OperationsApp app) : IClassFixture<Oper
     public async Task Monitoring_dashboard_shows_the_open_fiscal_day_and_exports_a_file_through_the_browser()
     {
         var day = FiscalDayWorkflow.Create(DateOnly.FromDateTime(DateTime.Today));
-        // 016 records the opened day's date as its FDMS day id (FiscalDayOpenHandler).
+        // CalvoRia.Modules.Fiscalization records the opened day's date as its FDMS day id (FiscalDayOpenHandler).
         day.MarkOpen("FDMS-DEVICE", DateOnly.FromDateTime(DateTime.Today).ToString());
         using (var scope = app.Host.App.Services.CreateScope())
         {

@@ -96,7 +96,7 @@ public static class WebAppServiceCollectionExtensions
     public static IServiceCollection AddMonitoringServices(this IServiceCollection services, IConfiguration configuration)
     {
         // The payments module registers only its context; monitoring reads it through a factory,
-        // as 016 does for its own.
+        // as CalvoRia.Modules.Fiscalization does for its own.
         services.AddDbContextFactory<PaymentsDbContext>(lifetime: ServiceLifetime.Scoped);
         services.AddScoped<IWorkflowMonitoringService, WorkflowMonitoringService>();
         services.AddScoped<IStatementDashboardService, StatementDashboardService>();

@@ -1,7 +1,7 @@
 namespace Telvonex.SagePastel.Bridge.Contracts;
 
 /// <summary>
-/// The bridge's counter-ledger routes (the kernel's IErpCounterLedger over the bridge), shared by 011's
+/// The bridge's counter-ledger routes (the kernel's IErpCounterLedger over the bridge), shared by CalvoRia.ErpPlugin.Sage's
 /// SageCounterLedger and the bridge host. Same secret header and <see cref="BridgeError"/> body as
 /// <see cref="BridgeRoutes"/>; JSON bodies use web (camelCase) names.
 /// </summary>

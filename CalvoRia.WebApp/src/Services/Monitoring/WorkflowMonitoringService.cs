@@ -214,7 +214,7 @@ namespace CalvoRia.WebApp.Services.Monitoring
             }
         }
 
-        /// <summary>016 records the opened day's date as its FDMS day id, which is no number; that leaves the number empty.</summary>
+        /// <summary>CalvoRia.Modules.Fiscalization records the opened day's date as its FDMS day id, which is no number; that leaves the number empty.</summary>
         private static int? DayNumber(string? fdmsDayId) => int.TryParse(fdmsDayId, out var number) ? number : null;
 
         /// <summary>
