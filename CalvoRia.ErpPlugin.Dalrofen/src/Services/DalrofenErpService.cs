@@ -1092,7 +1092,7 @@ public class DalrofenErpService : IErpService
             ArrearsBalance = ParseMoney(statement.Balances?.PreviousBalance),
             TransactionCount = statement.Transactions?.Count ?? 0,
             StatementJsonData = statementJsonData,
-            // ERP-specific fields for backward compatibility during dual-write phase
+            // ERP-specific fields for backward compatibility
             ErpDueDate = erpDueDate,
             CurrencyCode = statement.Header?.CurrencyCode,
             ErpPeriod = statement.Header?.Period

@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace CalvoRia.Modules.Statements.Jobs;
 
 /// <summary>
-/// PBI-17: Two-tier statement archival job.
+/// Two-tier statement archival job.
 /// 1. Soft-delete workflows older than SoftDeleteMonths (marks DeletedTimestamp).
 /// 2. Hard-purge soft-deleted workflows past HardPurgeMonths threshold.
 /// </summary>

@@ -1,4 +1,4 @@
 namespace Telvonex.FDMS.Contracts.Operations;
 
-/// <summary>ADR-024: Reconciliation status</summary>
+/// <summary>Reconciliation status</summary>
 public enum ReconciliationStatus { InSync, MissingOnServer, ExtraOnServer }

@@ -1,6 +1,6 @@
 namespace Telvonex.FDMS.Contracts.Results;
 
-/// <summary>ADR-028: Batch file processing status. Maps to ILM submit_file / get_status states.</summary>
+/// <summary>Batch file processing status. Maps to ILM submit_file / get_status states.</summary>
 public enum BatchStatus
 {
     /// <summary>Batch accepted by FDMS and queued for processing.</summary>

@@ -1,7 +1,7 @@
 namespace Telvonex.FDMS.Contracts.Results;
 
 /// <summary>
-/// Categories driving the actionable error experience and offline-queue eligibility (ADR-026).
+/// Categories driving the actionable error experience and offline-queue eligibility.
 /// </summary>
 public enum ErrorCategory
 {

@@ -14,7 +14,7 @@ namespace CalvoRia.Modules.EInvoicing.Features.Counter;
 ///   • a walk-in sale debits the sundry debtor configured for its fund and
 ///     ISO-4217 code;
 ///   • a credit note against a walk-in sale is declined, not posted — Sage
-///     needs a debtor's code to reverse the debit (finance, Q10).
+///     needs a debtor's code to reverse the debit.
 /// </summary>
 public static class CounterPostingPlanner
 {
@@ -50,9 +50,8 @@ public static class CounterPostingPlanner
 
     /// <param name="doc">What the platform fiscalised.</param>
     /// <param name="productFunds"><c>EInvoicing:ProductFunds</c>: a service code mapped to the funding code its
-    /// sales run from (finance — Q7).</param>
-    /// <param name="sundryDebtors"><c>EInvoicing:SundryDebtors</c> keyed by <c>"&lt;funding code&gt;|&lt;ISO-4217&gt;"</c>
-    /// (finance — Q6, Q16).</param>
+    /// sales run from.</param>
+    /// <param name="sundryDebtors"><c>EInvoicing:SundryDebtors</c> keyed by <c>"&lt;funding code&gt;|&lt;ISO-4217&gt;"</c>.</param>
     public static ErrorOr<IReadOnlyList<ErpCounterPostingDto>> Plan(
         CounterTransactionDocument doc,
         IReadOnlyDictionary<string, string> productFunds,
@@ -182,7 +181,7 @@ public static class CounterPostingPlanner
             return Problem($"Document {doc.DocumentNo} has a bill or service line with a zero or negative amount.");
         }
 
-        // The receipt settles the customer's invoices, bills paid first (finance, Q3).
+        // The receipt settles the customer's invoices, bills paid first.
         var applications = doc.Lines.Where(l => Is(l, LineKind_Bill)).Select(l => (Bill: l.BillId!.Trim(), l.Amount)).ToList();
 
         for (var i = 0; i < services.Count; i++)
@@ -248,7 +247,7 @@ public static class CounterPostingPlanner
     /// <summary>
     /// The debit's account. A document may name one outright; otherwise a walk-in
     /// sale's fund follows from what it sells, and its sundry debtor from that
-    /// fund and the document's currency (Q16).
+    /// fund and the document's currency.
     /// </summary>
     private static ErrorOr<string> ResolveAccount(
         CounterTransactionDocument doc,

@@ -115,7 +115,7 @@ public interface ISoltevikService
     /// Sends a chunk of currency rates to the soltevik backend's staging table. Holiday
     /// rows are deliberately excluded at the call site (the batch may be empty if every
     /// in-window rate is a holiday, and the call still succeeds). Per the SKU: sends NOT
-    /// cleared against the ERP ledger (precision finding 5), single-weekend lookback,
+    /// cleared against the ERP ledger, single-weekend lookback,
     /// first-write-wins inside the stored procedure, "rate unavailable" if USD drops out
     /// of window - the staging call has no draining logic.
     /// </summary>

@@ -1,6 +1,6 @@
 namespace Telvonex.FDMS.Contracts.Models.Enums;
 
-/// <summary>ADR-028: Device operating mode per Appendix C Section 4. Online Mode: submitReceipt works. Offline Mode: submitReceipt NOT permitted; batch only.</summary>
+/// <summary>Device operating mode per Appendix C Section 4. Online Mode: submitReceipt works. Offline Mode: submitReceipt NOT permitted; batch only.</summary>
 public enum DeviceOperatingMode
 {
     /// <summary>Device is online; receipts submitted via <c>submitreceipt</c> in real time.</summary>

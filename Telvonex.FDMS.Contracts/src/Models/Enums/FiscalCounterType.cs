@@ -1,6 +1,6 @@
 namespace Telvonex.FDMS.Contracts.Models.Enums;
 
-/// <summary>ADR-008: Canonical FDMS fiscal counter types (9 values)</summary>
+/// <summary>Canonical FDMS fiscal counter types (9 values)</summary>
 public enum FiscalCounterType
 {
     /// <summary>

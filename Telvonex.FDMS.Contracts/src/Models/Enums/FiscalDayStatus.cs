@@ -1,6 +1,6 @@
 namespace Telvonex.FDMS.Contracts.Models.Enums;
 
-/// <summary>ADR-009: Canonical FDMS fiscal day statuses</summary>
+/// <summary>Canonical FDMS fiscal day statuses</summary>
 public enum FiscalDayStatus
 {
     /// <summary>
