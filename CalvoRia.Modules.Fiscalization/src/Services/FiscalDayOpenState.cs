@@ -16,16 +16,16 @@ namespace CalvoRia.Modules.Fiscalization.Services;
 /// receipt, and that decision belongs in that caller's design, not in this read path.
 /// </para>
 /// <para>
-/// WHY THE STORED <c>DateTime</c> IS REINTERPRETED AS ZAT, NOT CONVERTED. The stored open time
+/// WHY THE STORED <c>DateTime</c> IS REINTERPRETED AS CAT, NOT CONVERTED. The stored open time
 /// is taken as the Central Africa Time wall-clock of the open instant: its <c>Kind</c> is
 /// discarded and the fixed +02:00 offset is attached via <see cref="DateTimeOffset"/>, without
-/// consulting this host's clock or time zone. The ZAT offset is fixed by policy, so the snapshot
+/// consulting this host's clock or time zone. The CAT offset is fixed by policy, so the snapshot
 /// records that policy rather than depending on this host's clock.
 /// </para>
 /// </remarks>
 public sealed record FiscalDayOpenState(bool IsOpen, DateTimeOffset? OpenedAt)
 {
-    /// <summary>ZAT: Central Africa Time is UTC+2, fixed yearround — no DST.</summary>
+    /// <summary>CAT: Central Africa Time is UTC+2, fixed yearround — no DST.</summary>
     private static readonly TimeSpan CatOffset = TimeSpan.FromHours(2);
 
     /// <summary>A device with no persisted state — closed, never opened.</summary>

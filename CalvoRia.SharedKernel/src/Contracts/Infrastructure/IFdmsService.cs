@@ -4,7 +4,7 @@ using ErrorOr;
 namespace CalvoRia.SharedKernel.Contracts.Infrastructure;
 
 /// <summary>
-/// Service for interacting with Fact Deliverance Management System (FDMS).
+/// Service for interacting with Fiscal Device Management System (FDMS).
 /// Handles invoice fiscalization and fiscal device communication.
 /// </summary>
 public interface IFdmsService
