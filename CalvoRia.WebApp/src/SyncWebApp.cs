@@ -343,7 +343,7 @@ app.MapGet("/api/fiscal-receipts/{transactionId}/pdf", async (string transaction
     var document = await renderer.RenderAsync(transactionId, ct);
     // Only the first error decides the status: NotFound gives 404, every other error type 500.
     return document.Match(
-        Document => Results.File(Document.Content, "application/pdf", Document.FileName),
+        pdf => Results.File(pdf.Content, "application/pdf", pdf.FileName),
         errors => errors[0].Type switch
         {
             ErrorOr.ErrorType.NotFound => Results.Problem(errors[0].Description, statusCode: StatusCodes.Status404NotFound),

@@ -118,12 +118,12 @@ namespace Telvonex.SagePastel.Bridge.Web
 
             try
             {
-                var reading = new ConfigurationBuilder()
+                var configuration = new ConfigurationBuilder()
                     .AddJsonFile(location.Path, optional: false)
                     .Build();
 
                 var config = new BridgeConfig();
-                reading.Bind(config);
+                configuration.Bind(config);
 
                 // Validation errors are collected after a successful bind; a config with errors is
                 // still returned so its secrets can be shown alongside them.

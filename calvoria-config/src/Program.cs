@@ -195,8 +195,8 @@ public class Program
             SetNestedValue(root, "Fdms:ApiUrl", apiUrl);
             // A device ID that is not numeric is silently skipped while the other FDMS settings
             // are still saved.
-            if (int.TryParse(deviceId, out int dv))
-                SetNestedValue(root, "Fdms:DeviceId", dv);
+            if (int.TryParse(deviceId, out int numericDeviceId))
+                SetNestedValue(root, "Fdms:DeviceId", numericDeviceId);
 
             SaveEnvironmentConfig(root, ref productDataDir, ref configOverridePath);
             AnsiConsole.MarkupLine("  [green]FDMS settings saved.[/]");
@@ -604,8 +604,8 @@ public class Program
 
             // Looks the certificate up again in the store by thumbprint, so access is granted on
             // the stored copy rather than on the one loaded from bytes.
-            using var imported2 = FindExisting(thumbprint, location);
-            if (imported2 is not null && storage.GrantPrivateKeyAccess(imported2, @"NT SERVICE\CalvoRia"))
+            using var storedCert = FindExisting(thumbprint, location);
+            if (storedCert is not null && storage.GrantPrivateKeyAccess(storedCert, @"NT SERVICE\CalvoRia"))
             {
                 AnsiConsole.MarkupLine(@"[green]Granted[/] NT SERVICE\CalvoRia read access to the private key");
             }

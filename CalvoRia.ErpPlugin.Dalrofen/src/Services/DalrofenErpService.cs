@@ -511,12 +511,12 @@ public class DalrofenErpService : IErpService
                 statements.Count, periodYear, periodMonth, totalTransactionCount, totalAmount);
 
             var firstStatement = statements[0];
-            DateTime? ermErpDueDate = null;
-            var ermDueTs = firstStatement.Header?.DueDate;
+            DateTime? erpDueDate = null;
+            var headerDueDate = firstStatement.Header?.DueDate;
             // The ERP due date is set only when year, month and day are all positive, so an unset
             // timestamp leaves it null.
-            if (ermDueTs is { Year: > 0, Month: > 0, Day: > 0 })
-                ermErpDueDate = new DateTime(ermDueTs.Year, ermDueTs.Month, ermDueTs.Day);
+            if (headerDueDate is { Year: > 0, Month: > 0, Day: > 0 })
+                erpDueDate = new DateTime(headerDueDate.Year, headerDueDate.Month, headerDueDate.Day);
 
             return new ErpStatementResultDto
             {
@@ -526,7 +526,7 @@ public class DalrofenErpService : IErpService
                 TransactionCount = totalTransactionCount,
                 TotalAmount = totalAmount,
                 StatementJsonData = jsonData,
-                ErpDueDate = ermErpDueDate,
+                ErpDueDate = erpDueDate,
                 CurrencyCode = firstStatement.Header?.CurrencyCode,
                 ErpPeriod = firstStatement.Header?.Period
             };
@@ -1075,9 +1075,9 @@ public class DalrofenErpService : IErpService
 
         // Due date from Dalrofen Header.DueDate
         DateTime? erpDueDate = null;
-        var hDue = statement.Header?.DueDate;
-        if (hDue is { Year: > 0, Month: > 0, Day: > 0 })
-            erpDueDate = new DateTime(hDue.Year, hDue.Month, hDue.Day);
+        var headerDueDate = statement.Header?.DueDate;
+        if (headerDueDate is { Year: > 0, Month: > 0, Day: > 0 })
+            erpDueDate = new DateTime(headerDueDate.Year, headerDueDate.Month, headerDueDate.Day);
 
         return new ErpStatementSummaryDto
         {

@@ -32,7 +32,7 @@ public sealed class FiscalReceiptPdfGenerator : IFiscalReceiptPdfGenerator
     /// Case-insensitive matching lets the stored JSON use a different casing from the Receipt
     /// property names.
     /// </summary>
-    private static readonly JsonSerializerOptions ReceiptJson = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions ReceiptJsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     private static readonly Dictionary<ReceiptType, string> Titles = new()
     {
@@ -92,7 +92,7 @@ public sealed class FiscalReceiptPdfGenerator : IFiscalReceiptPdfGenerator
         Receipt? receipt;
         try
         {
-            receipt = JsonSerializer.Deserialize<Receipt>(record.SignedReceiptJson, ReceiptJson);
+            receipt = JsonSerializer.Deserialize<Receipt>(record.SignedReceiptJson, ReceiptJsonOptions);
         }
         catch (JsonException ex)
         {

@@ -48,8 +48,8 @@ public static class LineTaxResolver
 
             // When the declared rate disagrees with the mapped one, the declared value is kept
             // alongside the mapped tax, while the mapped percentage is what gets used.
-            var snapped = line.DeclaredRate is { } r && r != match.Tax.TaxPercent ? r : (decimal?)null;
-            return new TaxResolution(match.Tax.TaxId, match.Tax.TaxName, match.Tax.TaxPercent, TaxSource.Mapped, false, snapped);
+            var overriddenDeclaredRate = line.DeclaredRate is { } r && r != match.Tax.TaxPercent ? r : (decimal?)null;
+            return new TaxResolution(match.Tax.TaxId, match.Tax.TaxName, match.Tax.TaxPercent, TaxSource.Mapped, false, overriddenDeclaredRate);
         }
 
         // 2. The declared percentage, matched exactly.

@@ -492,10 +492,10 @@ public class StatementWorkflow : AuditableEntity
         // Relies on enum order: PendingGeneration (1) and Generated_ReadyForDistribution (2) are
         // below Distributing (3). Inserting a new status with a lower value would make it
         // resettable too.
-        var resettableForArtifactWork = Status < StatementWorkflowStatus.Distributing ||
+        var canResetForRegeneration = Status < StatementWorkflowStatus.Distributing ||
             Status == StatementWorkflowStatus.Failed_Generation;
 
-        if (!resettableForArtifactWork)
+        if (!canResetForRegeneration)
             return Error.Validation(
                 "StatementWorkflow.CannotResetForRegeneration",
                 $"Cannot reset for re-generation from status {Status}. Only undistributed (before Distributing) or Failed_Generation workflows can be reset.");

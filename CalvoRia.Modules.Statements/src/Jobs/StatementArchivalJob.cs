@@ -86,10 +86,10 @@ public class StatementArchivalJob
 
         // Every row in a run gets the same deletion time, which lets the purge step age them all
         // together.
-        var now2 = now.ToUnixTimeMilliseconds();
+        var deletedTimestamp = now.ToUnixTimeMilliseconds();
         foreach (var workflow in workflows)
         {
-            workflow.DeletedTimestamp = now2;
+            workflow.DeletedTimestamp = deletedTimestamp;
             workflow.DeletedBy = SystemUserId;
         }
 

@@ -99,12 +99,12 @@ public class DistributionPreflightService : IDistributionPreflightService
         // provider supports an unbounded account range.
         var statementStart = _configuration[ErpConfigurationKeys.GetFullKey(ErpConfigurationKeys.StatementStartAccount)];
         var statementEnd = _configuration[ErpConfigurationKeys.GetFullKey(ErpConfigurationKeys.StatementEndAccount)];
-        var basicSet = !string.IsNullOrWhiteSpace(statementStart);
-        var rangeSet = !string.IsNullOrWhiteSpace(statementEnd);
+        var hasStart = !string.IsNullOrWhiteSpace(statementStart);
+        var hasEnd = !string.IsNullOrWhiteSpace(statementEnd);
 
         // XOR is true when exactly one bound is set, for example a start with no end, which counts
         // as a half-configured range.
-        if (basicSet ^ rangeSet)
+        if (hasStart ^ hasEnd)
         {
             errors.Add(Error.Validation(
                 code: "Preflight.Erp.PartialAccountRange",
@@ -114,7 +114,7 @@ public class DistributionPreflightService : IDistributionPreflightService
                     "ErpSettings:StatementEndAccount, or clear both to " +
                     "cover every account."));
         }
-        else if (!basicSet && !_erpCapabilities.ActiveSupportsUnboundedAccountRange)
+        else if (!hasStart && !_erpCapabilities.ActiveSupportsUnboundedAccountRange)
         {
             errors.Add(Error.Validation(
                 code: "Preflight.Erp.MissingAccountRange",

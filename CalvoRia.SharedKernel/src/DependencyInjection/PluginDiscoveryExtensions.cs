@@ -228,13 +228,13 @@ public static class PluginDiscoveryExtensions
                         }
                     }
 
-                    var controllerTypes = assembly.GetTypes()
+                    var moduleTypes = assembly.GetTypes()
                         .Where(type =>
                             typeof(IErpProviderModule).IsAssignableFrom(type) &&
                             !type.IsInterface &&
                             !type.IsAbstract);
 
-                    foreach (var type in controllerTypes)
+                    foreach (var type in moduleTypes)
                     {
                         if (logger != null)
                         {

@@ -118,7 +118,7 @@ namespace CalvoRia.WebApp.Testing
             decimal vat = Math.Round(total * StandardRatePercent / (100m + StandardRatePercent), 2);
             // Taken by subtraction, so base plus VAT always equals the total to the cent even
             // after rounding. For example, 115.50 gives a base of 100.00.
-            decimal onTheRate = total - vat;
+            decimal baseAmount = total - vat;
 
             // Every stored key starts with the nine-character "FAKE-ERP-" prefix, so the last-six
             // slice used for ReceiptReference always has enough characters.
@@ -157,7 +157,7 @@ namespace CalvoRia.WebApp.Testing
                     TotalVatAmount = vat,
                     VatByRates = new List<VatByRate>
                     {
-                        new() { Rate = StandardRatePercent, BaseAmount = onTheRate, VatAmount = vat }
+                        new() { Rate = StandardRatePercent, BaseAmount = baseAmount, VatAmount = vat }
                     },
                     VatByCategories = new List<VatByCategory>()
                 }

@@ -415,15 +415,15 @@ internal sealed class ReceiptLineBuilder : IReceiptLineBuilder
         {
             // Validity is checked against UTC now, not against the receipt date.
             var now = DateTime.UtcNow;
-            var validTaxMatches = cachedTaxes
+            var validTaxMatch = cachedTaxes
                 .Where(t => t.TaxPercent == _taxPercent.Value &&
                             t.ValidFrom <= now &&
                             (!t.ValidTo.HasValue || t.ValidTo.Value > now))
                 .FirstOrDefault();
 
-            if (validTaxMatches != null)
+            if (validTaxMatch != null)
             {
-                resolvedTaxId = validTaxMatches.TaxId;
+                resolvedTaxId = validTaxMatch.TaxId;
             }
             else
             {

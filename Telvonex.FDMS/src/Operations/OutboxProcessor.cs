@@ -415,8 +415,8 @@ internal sealed class OutboxProcessor(
             return errors.EnumerateArray()
                 .Where(e => e.ValueKind == JsonValueKind.Object)
                 .Select(e => new ReceiptValidationIssue(
-                    Code: jt(e, "validationErrorCode"),
-                    Color: jt(e, "validationErrorColor")))
+                    Code: ReadStringProperty(e, "validationErrorCode"),
+                    Color: ReadStringProperty(e, "validationErrorColor")))
                 .ToList();
         }
         catch (JsonException)
@@ -447,7 +447,7 @@ internal sealed class OutboxProcessor(
     /// <summary>
     /// A missing property or one that is not a string gives an empty string, never null.
     /// </summary>
-    internal static string jt(JsonElement e, string name)
+    internal static string ReadStringProperty(JsonElement e, string name)
         => e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String
             ? p.GetString() ?? string.Empty
             : string.Empty;

@@ -103,12 +103,12 @@ namespace Telvonex.FDMS.Services
                     return rsa.VerifyData(dataBytes, serverSignature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
 
-                using var ecdsaScreen = cert.GetECDsaPublicKey();
-                if (ecdsaScreen != null)
+                using var ecdsaPublicKey = cert.GetECDsaPublicKey();
+                if (ecdsaPublicKey != null)
                 {
                     // ECDSA verifies over a SHA-256 hash computed here from the same bytes.
                     var hash = SHA256.HashData(dataBytes);
-                    return ecdsaScreen.VerifyHash(hash, serverSignature);
+                    return ecdsaPublicKey.VerifyHash(hash, serverSignature);
                 }
 
                 _logger.LogWarning("Server certificate contains unsupported key type.");

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 using Telvonex.FDMS.Contracts.Abstractions;
 using Telvonex.FDMS.Contracts.Configuration;
 using Telvonex.FDMS.Contracts.Models;
-using DeviceConfigurationExtensions = Telvonex.FDMS.Contracts.Builders.IFdmsSdkBuilder;
+using Telvonex.FDMS.Contracts.Builders;
 using Telvonex.FDMS.Handlers;
 using Polly;
 using Polly.Extensions.Http;
@@ -82,7 +82,7 @@ namespace Telvonex.FDMS.Services
             {
                 throw new InvalidOperationException(
                     $"Client certificate expired on {configuration.ClientCertificate.NotAfter:O}. " +
-                    $"Provide a valid certificate via {nameof(DeviceConfigurationExtensions.WithCertificate)} or {nameof(DeviceConfigurationExtensions.WithCertificateProvider)}.");
+                    $"Provide a valid certificate via {nameof(IFdmsSdkBuilder.WithCertificate)} or {nameof(IFdmsSdkBuilder.WithCertificateProvider)}.");
             }
             // A positive value below ExpiryWarningDays only logs a warning and the client is still
             // created. For example, 12.4 days left against 30 warning days logs "12 days".

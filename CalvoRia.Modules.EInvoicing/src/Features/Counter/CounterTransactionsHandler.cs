@@ -289,8 +289,8 @@ public sealed class CounterTransactionsHandler
             {
                 Allocations = entry.Allocations.Select(a =>
                     a.BillId.StartsWith("@", StringComparison.Ordinal)
-                    && postedIds.TryGetValue(a.BillId["@".Length..], out var made)
-                        ? a with { BillId = made } : a).ToList(),
+                    && postedIds.TryGetValue(a.BillId["@".Length..], out var writtenId)
+                        ? a with { BillId = writtenId } : a).ToList(),
             };
 
             ErrorOr<ErpCounterPostingResultDto> result;

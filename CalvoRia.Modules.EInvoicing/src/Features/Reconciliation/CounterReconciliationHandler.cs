@@ -121,9 +121,9 @@ public sealed class CounterReconciliationHandler
 
                 // The sign comes from the planned posting kind, but the amount comes from what the
                 // ERP holds.
-                var amount = posting.Kind == "Refund" ? -1m : 1m;
+                var postingSign = posting.Kind == "Refund" ? -1m : 1m;
                 // A posting without a provider is grouped under an empty provider.
-                Add(inErp, Key(posting.Provider ?? string.Empty, posting.Currency), amount * found.Value.Amount);
+                Add(inErp, Key(posting.Provider ?? string.Empty, posting.Currency), postingSign * found.Value.Amount);
             }
         }
 
@@ -145,7 +145,7 @@ public sealed class CounterReconciliationHandler
         // Keys from all three sources are merged, so a pair seen by only one of them still gets a
         // line with zeros elsewhere.
         var keys = received.Keys.Concat(inErp.Keys).Concat(platformTotals?.Keys ?? Enumerable.Empty<(string Provider, string Currency)>());
-        var lines2 = keys.Distinct()
+        var reportLines = keys.Distinct()
             .OrderBy(k => k.Provider, StringComparer.Ordinal).ThenBy(k => k.Currency, StringComparer.Ordinal)
             .Select(k => new ReconciliationLine(
                 k.Provider,
@@ -155,7 +155,7 @@ public sealed class CounterReconciliationHandler
                 inErp.GetValueOrDefault(k)))
             .ToList();
 
-        var report = new ReconciliationReport(day, lines2, unposted, notes);
+        var report = new ReconciliationReport(day, reportLines, unposted, notes);
         // A rerun for the same day replaces that day's stored report.
         await _state.SetAsync($"reconciliation:{day:yyyy-MM-dd}", report.ToString(), cancellationToken).ConfigureAwait(false);
         await _state.SetAsync(LastRunName, report.ToString(), cancellationToken).ConfigureAwait(false);

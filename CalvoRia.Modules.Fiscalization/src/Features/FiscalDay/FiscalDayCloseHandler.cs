@@ -197,16 +197,16 @@ public class FiscalDayCloseHandler(
                 var closeData = closeResult.Value;
 
                 // Calculate counters before marking closed
-                var counterResult2 = await _counterCalculationService.CalculateCountersAsync(targetDate, cancellationToken);
-                if (counterResult2.IsError)
+                var counterResult = await _counterCalculationService.CalculateCountersAsync(targetDate, cancellationToken);
+                if (counterResult.IsError)
                 {
                     _logger.LogWarning("Failed to calculate counters for fiscal day close {FiscalDate}: {Errors}",
-                        targetDate, string.Join(", ", counterResult2.Errors.Select(e => e.Description)));
+                        targetDate, string.Join(", ", counterResult.Errors.Select(e => e.Description)));
                     existingDay.MarkClosed(0, 0m, 0m);
                 }
                 else
                 {
-                    var counters = counterResult2.Value;
+                    var counters = counterResult.Value;
                     existingDay.MarkClosed(
                         counters.TransactionCount,
                         counters.TotalSalesAmount - counters.TotalRefundAmount,

@@ -239,10 +239,10 @@ public class PaymentCompletionHandler
                     ExchangeRate = booked ? workflow.ErpExchangeRate : null,
                     PostedAt = workflow.LastAttemptedAt
                 };
-                var postingError = await _soltevikService.ReportErpPostingAsync(postingReport, cancellationToken);
+                var postingResult = await _soltevikService.ReportErpPostingAsync(postingReport, cancellationToken);
                 // Only this one error code is tolerated; every other posting error records a
                 // retryable failure and ends the stage before the fiscal update is attempted.
-                if (postingError.IsError && postingError.FirstError.Code == "Soltevik.ErpPostingUnsupported")
+                if (postingResult.IsError && postingResult.FirstError.Code == "Soltevik.ErpPostingUnsupported")
                 {
                     // Forward-compatibility, not an error: a Soltevik that predates the
                     // endpoint cannot accept the report — retrying can never reach it,
@@ -251,15 +251,15 @@ public class PaymentCompletionHandler
                         "Soltevik does not accept ERP posting reports yet; skipping for payment {PaymentId}. Upgrade Soltevik to receive them.",
                         workflow.SoltevikPaymentId);
                 }
-                else if (postingError.IsError)
+                else if (postingResult.IsError)
                 {
                     await _failure.RecordRetryableAsync(
                         failureContext,
                         PaymentWorkflowStatus.Failed_SoltevikUpdate,
-                        string.Join(", ", postingError.Errors.Select(e => e.Description)),
+                        string.Join(", ", postingResult.Errors.Select(e => e.Description)),
                         cancellationToken: cancellationToken);
-                    return PaymentStageErrors.FromDependency(Stage, postingError.FirstError,
-                        string.Join(", ", postingError.Errors.Select(e => e.Description)));
+                    return PaymentStageErrors.FromDependency(Stage, postingResult.FirstError,
+                        string.Join(", ", postingResult.Errors.Select(e => e.Description)));
                 }
             }
 

@@ -74,9 +74,9 @@ public static class StatementDataExtractor
             // parsing.
             if (!balanceSet &&
                 root.TryGetProperty("OutstandingBalance", out var outstandingBalance) &&
-                outstandingBalance.TryGetDecimal(out var outBal))
+                outstandingBalance.TryGetDecimal(out var flatBalance))
             {
-                result.OutstandingBalance = outBal;
+                result.OutstandingBalance = flatBalance;
             }
 
             if (root.TryGetProperty("balances", out var balancesForCharges) &&
@@ -90,10 +90,10 @@ public static class StatementDataExtractor
             // A parsed ERP charge of exactly 0 is indistinguishable from "absent", so a flat
             // CurrentCharges can replace it.
             if (result.CurrentCharges == 0m &&
-                root.TryGetProperty("CurrentCharges", out var currentCharges2) &&
-                currentCharges2.TryGetDecimal(out var charges2))
+                root.TryGetProperty("CurrentCharges", out var flatCurrentCharges) &&
+                flatCurrentCharges.TryGetDecimal(out var flatCharges))
             {
-                result.CurrentCharges = charges2;
+                result.CurrentCharges = flatCharges;
             }
 
             // Other contact fields (Sync path only)

@@ -549,7 +549,7 @@ public class StatementDistributionHandler
         string? firstDeferReason = null;
 
         // First retry-after hint reported by a deferring channel for this request.
-        TimeSpan? maxDeferRetryAfter = null;
+        TimeSpan? firstDeferRetryAfter = null;
 
         // Kinds of deferral seen for this request; together they decide the outcome below.
         var anyDeferredCoolOff = false;
@@ -699,9 +699,9 @@ public class StatementDistributionHandler
                         firstDeferReason ??= result.DeferReason;
                         // Only the first retry-after hint is kept; later channels do not override
                         // it.
-                        if (maxDeferRetryAfter is null && result.RetryAfter is not null)
+                        if (firstDeferRetryAfter is null && result.RetryAfter is not null)
                         {
-                            maxDeferRetryAfter = result.RetryAfter;
+                            firstDeferRetryAfter = result.RetryAfter;
                         }
                         // A channel may set neither flag. Then the statement requeues as
                         // DeferredNoCoolOff, and the batch neither pauses nor stops.

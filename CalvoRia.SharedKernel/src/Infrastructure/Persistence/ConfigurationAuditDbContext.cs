@@ -10,12 +10,12 @@ namespace CalvoRia.SharedKernel.Infrastructure.Persistence;
 /// </summary>
 public class ConfigurationAuditDbContext : DbContext
 {
-    private static readonly ConcurrentDictionary<string, bool> Created = new();
+    private static readonly ConcurrentDictionary<string, bool> CreatedDatabases = new();
 
     public ConfigurationAuditDbContext(DbContextOptions<ConfigurationAuditDbContext> options)
         : base(options)
     {
-        if (Created.TryAdd(Database.GetConnectionString() ?? string.Empty, true))
+        if (CreatedDatabases.TryAdd(Database.GetConnectionString() ?? string.Empty, true))
             Database.EnsureCreated();
     }
 

@@ -619,7 +619,7 @@ public sealed class BridgeConfig
 
             // A fund key bound to a null value is treated as a missing entry, matching Validate,
             // which reports such keys on their own.
-            if (!Funds.TryGetValue(fund, out var route) || route is null)
+            if (!Funds.TryGetValue(fund, out var fundRouting) || fundRouting is null)
             {
                 if (!AllowUnroutedFunds)
                 {
@@ -636,17 +636,17 @@ public sealed class BridgeConfig
             // A non-empty per-currency code map takes over completely. A currency missing from it
             // is refused rather than falling back to the flat code, which Validate already forbids
             // pairing with the map.
-            if (route.ReceiptTransactionCodes.Count > 0)
+            if (fundRouting.ReceiptTransactionCodes.Count > 0)
             {
                 // Tender currency is trimmed before lookup, and the map compares ignoring case, so
                 // " usd" finds a "USD" key.
                 if (string.IsNullOrWhiteSpace(tenderCurrency) ||
-                    !route.ReceiptTransactionCodes.TryGetValue(tenderCurrency.Trim(), out var currencyCode) ||
+                    !fundRouting.ReceiptTransactionCodes.TryGetValue(tenderCurrency.Trim(), out var currencyCode) ||
                     string.IsNullOrWhiteSpace(currencyCode))
                 {
                     return ReceiptRoute.Refused(fund,
                         $"Fund '{fund}' names a receipt transaction code per currency " +
-                        $"({string.Join(", ", route.ReceiptTransactionCodes.Keys)}) but not for tender " +
+                        $"({string.Join(", ", fundRouting.ReceiptTransactionCodes.Keys)}) but not for tender " +
                         $"currency '{tenderCurrency}'. Add it under " +
                         $"Pastel.{nameof(Funds)}.{fund}.{nameof(FundRouting.ReceiptTransactionCodes)}, " +
                         $"or use {nameof(ReceiptTransactionCode)} if one code serves every currency.");
@@ -658,9 +658,9 @@ public sealed class BridgeConfig
             {
                 // A blank fund-level code inherits the install-wide ReceiptTransactionCode. That
                 // value is used untrimmed here, unlike the fund's own code.
-                fundCode = string.IsNullOrWhiteSpace(route.ReceiptTransactionCode)
+                fundCode = string.IsNullOrWhiteSpace(fundRouting.ReceiptTransactionCode)
                     ? code
-                    : route.ReceiptTransactionCode.Trim();
+                    : fundRouting.ReceiptTransactionCode.Trim();
             }
 
             // This is reached only when both the fund code and the install-wide code are blank,
@@ -673,7 +673,7 @@ public sealed class BridgeConfig
 
             // A fund declaring no till at all routes with an empty clearing account. It does not
             // inherit the install-wide till, unlike the transaction code.
-            if (route.ClearingGlAccounts.Count == 0 && string.IsNullOrWhiteSpace(route.ClearingGlAccountCode))
+            if (fundRouting.ClearingGlAccounts.Count == 0 && string.IsNullOrWhiteSpace(fundRouting.ClearingGlAccountCode))
             {
                 return ReceiptRoute.Routed(fund, fundCode, string.Empty, $"fund '{fund}' transaction code '{fundCode}'; debit from the code's own contra (the fund declares no clearing account)");
             }
@@ -681,22 +681,22 @@ public sealed class BridgeConfig
             // Resolution order within a fund is the per-currency till, then the fund's flat till,
             // then refusal.
             if (!string.IsNullOrWhiteSpace(tenderCurrency) &&
-                route.ClearingGlAccounts.TryGetValue(tenderCurrency.Trim(), out var fundTill) &&
+                fundRouting.ClearingGlAccounts.TryGetValue(tenderCurrency.Trim(), out var fundTill) &&
                 !string.IsNullOrWhiteSpace(fundTill))
             {
                 return ReceiptRoute.Routed(fund, fundCode, fundTill.Trim(), $"fund '{fund}', tender {tenderCurrency.Trim()}");
             }
 
-            if (!string.IsNullOrWhiteSpace(route.ClearingGlAccountCode))
+            if (!string.IsNullOrWhiteSpace(fundRouting.ClearingGlAccountCode))
             {
-                return ReceiptRoute.Routed(fund, fundCode, route.ClearingGlAccountCode.Trim(), $"fund '{fund}', all currencies");
+                return ReceiptRoute.Routed(fund, fundCode, fundRouting.ClearingGlAccountCode.Trim(), $"fund '{fund}', all currencies");
             }
 
             // This is reached only when the fund has a per-currency map that lacks this currency
             // and has no flat till, so the refusal lists the currencies it does name.
             return ReceiptRoute.Refused(fund,
                 $"Fund '{fund}' has no clearing account for tender currency '{tenderCurrency}'. It names " +
-                $"{string.Join(", ", route.ClearingGlAccounts.Keys)}, so the currency is missing rather " +
+                $"{string.Join(", ", fundRouting.ClearingGlAccounts.Keys)}, so the currency is missing rather " +
                 $"than unused — add it under Pastel.{nameof(Funds)}.{fund}.{nameof(FundRouting.ClearingGlAccounts)}.");
         }
 

@@ -47,7 +47,7 @@ public class CertificateUploadPanel : ComponentBase
         Replacing
     }
 
-    [Inject] private ILogger<CertificateUploadPanel> _logger { get; set; } = default!;
+    [Inject] private ILogger<CertificateUploadPanel> Logger { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private ToastService Toast { get; set; } = default!;
     [Inject] private CertificateStorageService CertStorageService { get; set; } = default!;
@@ -602,15 +602,15 @@ public class CertificateUploadPanel : ComponentBase
 
             if (resolvedPassword == null)
             {
-                var defaultPassword = await ConfigRepository
+                var defaultPasswordSetting = await ConfigRepository
                     .GetSettingAsync(FdmsConfigurationKeys.GetFullKey("DefaultCertificatePassword"));
                 
-                if (defaultPassword?.Value != null)
+                if (defaultPasswordSetting?.Value != null)
                 {
                     if (!SecretProtectionService.TryUnprotect(
-                        defaultPassword.Value, out string? decrypted))
+                        defaultPasswordSetting.Value, out string? decrypted))
                     {
-                        decrypted = defaultPassword.Value;
+                        decrypted = defaultPasswordSetting.Value;
                     }
                     resolvedPassword = decrypted;
                 }
@@ -642,13 +642,13 @@ public class CertificateUploadPanel : ComponentBase
         catch (Exception)
         {
             // Try to show basic info from config even if we can't read the cert
-            var thumbprint = await ConfigRepository
+            var thumbprintSetting = await ConfigRepository
                 .GetSettingAsync(FdmsConfigurationKeys.GetFullKey("DeviceCertificateThumbprint"));
-            if (thumbprint?.Value != null)
+            if (thumbprintSetting?.Value != null)
             {
                 _certInfo = new CertInfo(
                     Subject: "Unknown",
-                    Thumbprint: thumbprint.Value,
+                    Thumbprint: thumbprintSetting.Value,
                     Expiry: DateTime.MinValue,
                     HasPrivateKey: false,
                     DeviceId: null);
@@ -725,17 +725,17 @@ public class CertificateUploadPanel : ComponentBase
         }
 
         // TryLoadCert always sets info when it returns true, so the null-forgiving operator holds.
-        if (defaultPassword != null && TryLoadCert(_pendingPfxBytes, defaultPassword, out var cert))
+        if (defaultPassword != null && TryLoadCert(_pendingPfxBytes, defaultPassword, out var info))
         {
             _resolvedPassword = defaultPassword;
-            EnterReview(cert!);
+            EnterReview(info!);
             return;
         }
 
-        if (TryLoadCert(_pendingPfxBytes, null, out var certNullPass))
+        if (TryLoadCert(_pendingPfxBytes, null, out var infoWithoutPassword))
         {
             _resolvedPassword = null;
-            EnterReview(certNullPass!);
+            EnterReview(infoWithoutPassword!);
             return;
         }
 
@@ -752,13 +752,13 @@ public class CertificateUploadPanel : ComponentBase
         _state = PanelState.Processing;
         StateHasChanged();
 
-        if (TryLoadCert(_pendingPfxBytes, _enteredPassword, out var cert))
+        if (TryLoadCert(_pendingPfxBytes, _enteredPassword, out var info))
         {
             _resolvedPassword = _enteredPassword;
             // The typed password is cleared once it has worked. From here on only
             // _resolvedPassword holds it.
             _enteredPassword = null;
-            EnterReview(cert!);
+            EnterReview(info!);
         }
         else
         {
@@ -884,7 +884,7 @@ public class CertificateUploadPanel : ComponentBase
             }
             catch (Exception storeEx)
             {
-                _logger.LogWarning(storeEx, "Could not import certificate into the OS store; using the PFX file fallback");
+                Logger.LogWarning(storeEx, "Could not import certificate into the OS store; using the PFX file fallback");
             }
 
             // A device ID of 0 or less, or a blank name or model, leaves the existing configured

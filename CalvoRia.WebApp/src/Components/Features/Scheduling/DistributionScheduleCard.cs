@@ -52,7 +52,7 @@ public class DistributionScheduleCard : ComponentBase
     /// running.
     /// </summary>
     private bool AnyRunning =>
-        Rows is { } a && a.Any(r => r.Status.State == JobRunState.Running);
+        Rows is { } rows && rows.Any(r => r.Status.State == JobRunState.Running);
 
     /// <summary>The configured channel as an operator names it: "Email" / "WhatsApp" / "Drive".</summary>
     private static string ChannelName(JobScheduleRow row)

@@ -72,10 +72,10 @@ public partial class PaymentWorkflowDetails
             // GetService rather than GetRequiredService, so when no
             // IFiscalizationHistoryRepository is registered this yields null and the
             // tax-resolution list is simply not shown.
-            var history = Services.GetService<IFiscalizationHistoryRepository>();
-            if (history is not null && !string.IsNullOrEmpty(_workflow?.ErpTransactionId))
+            var historyRepository = Services.GetService<IFiscalizationHistoryRepository>();
+            if (historyRepository is not null && !string.IsNullOrEmpty(_workflow?.ErpTransactionId))
             {
-                var record = await history.FindByTransactionIdAsync(_workflow.ErpTransactionId, CancellationToken.None);
+                var record = await historyRepository.FindByTransactionIdAsync(_workflow.ErpTransactionId, CancellationToken.None);
                 if (!string.IsNullOrWhiteSpace(record?.TaxResolutionSummary))
                 {
                     // The summary is stored as one string joined by "; ". For "A; B; " this gives
