@@ -34,9 +34,8 @@ public sealed class SageErpService : IErpService
     {
         // The payment ID is passed to the bridge alongside the request, separately from the mapped
         // body.
-        var req = SageMapper.ToCreateRequest(transactionData);
         var result = await _bridge
-            .CreateTransactionAsync(req, transactionData.SoltevikPaymentId, cancellationToken)
+            .CreateTransactionAsync(SageMapper.ToCreateRequest(transactionData), transactionData.SoltevikPaymentId, cancellationToken)
             .ConfigureAwait(false);
 
         // BookedAmount and BookedCurrency are copied from the caller's request rather than from

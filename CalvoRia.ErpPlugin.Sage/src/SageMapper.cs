@@ -178,7 +178,6 @@ namespace CalvoRia.ErpPlugin.Sage {
         /// null.
         /// </summary>
         public static GenericErpTransactionDto ToGenericErpTransaction(FullTransactionResponse src) {
-            // TaxRate is cast explicitly to decimal? to fit the target's nullable decimal.
             // Metadata is copied into a new dictionary, while AuditFields is assigned as the same
             // reference.
             return new GenericErpTransactionDto {
@@ -226,7 +225,7 @@ namespace CalvoRia.ErpPlugin.Sage {
                     Description = li.Description,
                     Amount = li.Amount,
                     VatAmount = li.VatAmount,
-                    TaxRate = (decimal?) li.TaxRate,
+                    TaxRate = li.TaxRate,
                     Quantity = li.Quantity,
                     UnitPrice = li.UnitPrice,
                     GLAccount = li.GLAccount,

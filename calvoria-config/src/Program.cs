@@ -1020,9 +1020,7 @@ public class Program
         {
             try
             {
-                var json = JsonNode.Parse(File.ReadAllText(configOverridePath))
-                    ?? new JsonObject();
-                return json as JsonObject ?? new JsonObject();
+                return JsonNode.Parse(File.ReadAllText(configOverridePath)) as JsonObject ?? new JsonObject();
             }
             catch
             {

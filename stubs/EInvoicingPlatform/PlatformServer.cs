@@ -74,7 +74,7 @@ public static class PlatformServer
             var (docs, more) = store.Page(company.Id, from, limit.Value);
             return Results.Json(new JsonObject
             {
-                ["items"] = new JsonArray(docs.Select(d => (JsonNode)d.Body.DeepClone()).ToArray()),
+                ["items"] = new JsonArray(docs.Select(d => d.Body.DeepClone()).ToArray()),
                 ["next_cursor"] = docs.Count == 0 ? after : docs[^1].Seq.ToString(CultureInfo.InvariantCulture),
                 ["has_more"] = more,
             });

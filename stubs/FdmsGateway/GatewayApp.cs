@@ -151,7 +151,7 @@ public static class GatewayApp
                     ["fiscalDayServerSignature"] = serverSignature,
                     ["fiscalDayClosed"] = d.DayClosed is { } c ? Date(c) : null,
                     ["fiscalDayClosingErrorCode"] = d.DayStatus == "FiscalDayCloseFailed" ? d.ClosingError : null,
-                    ["fiscalDayCounter"] = new JsonArray(counters.Select(c => (JsonNode)c.DeepClone()).ToArray()),
+                    ["fiscalDayCounter"] = new JsonArray(counters.Select(c => c.DeepClone()).ToArray()),
                     ["fiscalDayDocumentQuantities"] = new JsonArray(d.DayReceipts
                         .GroupBy(r => (Type: Str(r.Receipt, "receiptType"), Currency: Str(r.Receipt, "receiptCurrency")))
                         .Select(g => (JsonNode)new JsonObject

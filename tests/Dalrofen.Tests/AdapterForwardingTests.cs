@@ -19,7 +19,7 @@ public sealed class AdapterForwardingTests(DalrofenFixture fixture) : IClassFixt
         await erp.GetStatementCurrenciesAsync();
 
         Assert.Equal(["GenerateStatementAsync ZWG", "GetLatestBillingPeriodAsync ZWG", "GetStatementCurrenciesAsync "],
-            ((RecordingProvider)(object)provider).Calls);
+            ((RecordingProvider)provider).Calls);
     }
 
     public class RecordingProvider : DispatchProxy

@@ -16,7 +16,6 @@ using Google.Protobuf.Collections;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Decimal = System.Decimal;
 
 namespace CalvoRia.ErpPlugin.Dalrofen.Services;
 
@@ -131,7 +130,7 @@ public class DalrofenErpService : IErpService
                 SequenceNumber = 1,
                 Amount = new Money
                 {
-                    Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
+                    Amount = transactionData.Amount.ToString("F2", CultureInfo.InvariantCulture),
                     Currency = transactionData.Currency
                 },
                 Description = ToReceiptLineDescription(transactionData.Description),
@@ -161,7 +160,7 @@ public class DalrofenErpService : IErpService
                     ExternalReference = transactionData.RRN,
                     AmountTendered = new Money
                     {
-                        Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
+                        Amount = transactionData.Amount.ToString("F2", CultureInfo.InvariantCulture),
                         Currency = transactionData.Currency
                     },
                     CurrencyCode = transactionData.Currency
@@ -177,7 +176,7 @@ public class DalrofenErpService : IErpService
                 {
                     AmountTendered = new Money
                     {
-                        Amount = ((Decimal)transactionData.Amount).ToString("F2", CultureInfo.InvariantCulture),
+                        Amount = transactionData.Amount.ToString("F2", CultureInfo.InvariantCulture),
                         Currency = transactionData.Currency
                     },
                     CurrencyCode = transactionData.Currency
@@ -840,7 +839,7 @@ public class DalrofenErpService : IErpService
                 "Latest billing period: {Period} ({Description})",
                 periodDto.Period, periodDto.Description);
 
-            return (ErpBillingPeriodDto?)periodDto;
+            return periodDto;
         }
         catch (RpcException ex)
         {

@@ -93,9 +93,8 @@ internal static class DalrofenSchemaBehind
             return null;
         }
 
-        var message = ex.Status.Detail;
         // The command trailer may be absent, in which case Command is null.
-        return (message, ex.Trailers.GetValue(CommandTrailer));
+        return (ex.Status.Detail, ex.Trailers.GetValue(CommandTrailer));
     }
 
     /// <summary>

@@ -209,11 +209,10 @@ public sealed class EInvoicingPlatformClient(
             return PlatformErrors.NotLinkedError();
         }
 
-        var request = new HttpRequestMessage(method, Url(path))
+        return new HttpRequestMessage(method, Url(path))
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", bearer) },
         };
-        return request;
     }
 
     private async Task<ErrorOr<T>> SendAsync<T>(HttpRequestMessage request, CancellationToken cancellationToken)

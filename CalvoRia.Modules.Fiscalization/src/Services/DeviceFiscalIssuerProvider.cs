@@ -41,7 +41,6 @@ internal sealed class DeviceFiscalIssuerProvider : IFiscalIssuerProvider
         }
 
         // The SDK result is passed through unchanged, null included.
-        var config = await _sdk.Device.GetCachedConfigAsync(fdmsConfigResult.Value.DeviceId, cancellationToken);
-        return config;
+        return await _sdk.Device.GetCachedConfigAsync(fdmsConfigResult.Value.DeviceId, cancellationToken);
     }
 }

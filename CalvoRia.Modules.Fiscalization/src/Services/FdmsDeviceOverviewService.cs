@@ -103,7 +103,7 @@ public sealed class FdmsDeviceOverviewService
 
         var taxCatalog = await _taxCatalog.GetAsync(deviceId, cancellationToken);
 
-        var overview = new FdmsDeviceOverview
+        return new FdmsDeviceOverview
         {
             IsEnabled = true,
             DeviceId = deviceId,
@@ -119,8 +119,6 @@ public sealed class FdmsDeviceOverviewService
             Connection = DescribeConnection(config),
             Counters = await ReadCountersAsync(deviceId, cancellationToken),
         };
-
-        return overview;
     }
 
     private async Task<ServerCheck?> CheckServerAsync(CancellationToken cancellationToken)

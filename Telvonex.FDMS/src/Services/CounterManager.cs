@@ -469,8 +469,7 @@ internal sealed class CounterManager : ICounterManager
     {
         // No existence check is made here, so an unknown device is not reported as NOT_FOUND by
         // this method. The result is whatever the store returns.
-        var inFlight = await _stateStore.GetInFlightAsync(deviceId, cancellationToken);
-        return inFlight;
+        return await _stateStore.GetInFlightAsync(deviceId, cancellationToken);
     }
 
     #endregion In-Flight Receipt Tracking

@@ -55,7 +55,7 @@ internal sealed class FiscalCounterAccumulator : IFiscalCounterAccumulator
                 ReceiptType = (int)receipt.ReceiptType,
                 Currency = receipt.ReceiptCurrency,
                 EntryType = "Tax",
-                TaxId = (int?)tax.TaxId,
+                TaxId = tax.TaxId,
                 TaxPercent = tax.TaxPercent,
                 TaxAmount = tax.TaxAmount,
                 SalesAmountWithTax = tax.SalesAmountWithTax,

@@ -255,7 +255,7 @@ public abstract class RelationalStateStore : IFdmsStateStore, IAsyncDisposable
             // source counts as 0 when it has no rows. For example, summaries up to 41, an offline
             // row reserved at 43 and in-flight 42 give 43.
             var cloudMax = await _dbContext.FiscalDayReceiptSummaries.Where(s => s.DeviceId == deviceId).MaxAsync(s => (int?)s.ReceiptGlobalNo, cancellationToken) ?? 0;
-            var localMax = await _dbContext.OfflineReceipts.Where(r => r.DeviceId == deviceId && r.ReservedGlobalNo != null).MaxAsync(r => (int?)r.ReservedGlobalNo, cancellationToken) ?? 0;
+            var localMax = await _dbContext.OfflineReceipts.Where(r => r.DeviceId == deviceId && r.ReservedGlobalNo != null).MaxAsync(r => r.ReservedGlobalNo, cancellationToken) ?? 0;
             var state = await _dbContext.DeviceStates.AsNoTracking().FirstOrDefaultAsync(s => s.DeviceId == deviceId, cancellationToken);
             var inFlightMax = state?.LastInFlightGlobalNo ?? 0;
             return Math.Max(cloudMax, Math.Max(localMax, inFlightMax));
@@ -329,7 +329,7 @@ public abstract class RelationalStateStore : IFdmsStateStore, IAsyncDisposable
             var failedCount = await query.CountAsync(r => r.Status == OfflineReceiptStatus.Failed, cancellationToken);
             var completedCount = await query.CountAsync(r => r.Status == OfflineReceiptStatus.Completed, cancellationToken);
             var oldestPending = await query.Where(r => r.Status == OfflineReceiptStatus.Pending).OrderBy(r => r.CreatedAt).Select(r => (DateTime?)r.CreatedAt).FirstOrDefaultAsync(cancellationToken);
-            var lastSuccess = await query.Where(r => r.Status == OfflineReceiptStatus.Completed).OrderByDescending(r => r.CompletedAt).Select(r => (DateTime?)r.CompletedAt).FirstOrDefaultAsync(cancellationToken);
+            var lastSuccess = await query.Where(r => r.Status == OfflineReceiptStatus.Completed).OrderByDescending(r => r.CompletedAt).Select(r => r.CompletedAt).FirstOrDefaultAsync(cancellationToken);
             return new OfflineQueueStatusData(pendingCount, processingCount, failedCount, completedCount, oldestPending, lastSuccess);
         }, cancellationToken);
 

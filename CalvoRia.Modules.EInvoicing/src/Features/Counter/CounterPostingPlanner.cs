@@ -142,10 +142,7 @@ public static class CounterPostingPlanner
                                   (string.IsNullOrWhiteSpace(doc.Reason) ? string.Empty : ": " + doc.Reason.Trim());
                 // Refunds carry no allocations, and a credit note's lines are never checked
                 // against its total.
-                postings.Add(Posting("Refund", Reference(doc, "P", i, doc.Payments.Count), payment.Amount, description) switch
-                {
-                    var p => p with { Provider = payment.Provider.Trim() },
-                });
+                postings.Add(Posting("Refund", Reference(doc, "P", i, doc.Payments.Count), payment.Amount, description) with { Provider = payment.Provider.Trim() });
             }
 
             return CheckReferences(doc, postings);

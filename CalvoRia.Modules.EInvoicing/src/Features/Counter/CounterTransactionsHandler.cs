@@ -261,8 +261,7 @@ public sealed class CounterTransactionsHandler
                 .FirstOrDefaultAsync(t => t.DocumentNo == document.OriginalDocumentNo, cancellationToken).ConfigureAwait(false);
             if (original?.Status != CounterTransactionStatus.Posted)
             {
-                const CounterTransactionStatus st = CounterTransactionStatus.Held;
-                Fail(tx, st, $"Waiting for the original document {document.OriginalDocumentNo} to be posted " +
+                Fail(tx, CounterTransactionStatus.Held, $"Waiting for the original document {document.OriginalDocumentNo} to be posted " +
                               $"({(original is null ? "not received yet" : original.Status.ToString())}).");
                 await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                 return;

@@ -90,10 +90,10 @@ public partial class StatementGenerationHandler
             var currencyResult = await ExecuteForCurrencyAsync(
                 currency, periodYear, periodMonth, cancellationToken);
             if (currencyResult.IsError)
-                return (ErrorOr<Success>)currencyResult.Errors;
+                return currencyResult.Errors;
         }
 
-        return (ErrorOr<Success>)Result.Success;
+        return Result.Success;
     }
 
     /// <summary>

@@ -83,8 +83,7 @@ public class HybridConfigurationRepository : IConfigurationRepository
 
     public Task<int> DeleteDefinitionsByPrefixAsync(string prefix, CancellationToken ct = default)
     {
-        int deleted = _definitionStore.DeleteByPrefix(prefix);
-        return Task.FromResult(deleted);
+        return Task.FromResult(_definitionStore.DeleteByPrefix(prefix));
     }
 
     // ── Settings ────────────────────────────────────────────────────────

@@ -116,8 +116,7 @@ public class JsonConfigService : IJsonConfigService
             string json = await File.ReadAllTextAsync(_filePath, cancellationToken);
             // A top-level array or scalar makes AsObject throw and lands in the catch. A literal
             // null document falls back to an empty object.
-            JsonObject? root = JsonNode.Parse(json)?.AsObject();
-            return root ?? new JsonObject();
+            return JsonNode.Parse(json)?.AsObject() ?? new JsonObject();
         }
         catch(Exception ex)
         {

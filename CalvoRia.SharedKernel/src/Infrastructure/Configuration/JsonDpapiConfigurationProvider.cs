@@ -111,8 +111,7 @@ public class JsonDpapiConfigurationProvider : ConfigurationProvider, IDisposable
                 break;
 
             case JsonValueKind.String:
-                string? value = element.GetString();
-                result[prefix] = TryDecryptDpapi(value);
+                result[prefix] = TryDecryptDpapi(element.GetString());
                 break;
 
             case JsonValueKind.True:

@@ -301,8 +301,7 @@ public class ProcessLifecycleManager : IServiceLifecycleManager
                 : JobHostProcessName;
             // The name is derived from the resolved executable's file name, so a renamed
             // executable is still found. With no path, the default JobHost name is used.
-            Process[] processes = Process.GetProcessesByName(processName);
-            return processes.FirstOrDefault();
+            return Process.GetProcessesByName(processName).FirstOrDefault();
         }
         catch (Exception ex)
         {

@@ -72,7 +72,7 @@ public class DistributionConfiguration : ComponentBase
             crumbs.AddComponentParameter(11, "Items", new List<Breadcrumb.BreadcrumbItem>
             {
                 new Breadcrumb.BreadcrumbItem("Configuration", "/configuration"),
-                new Breadcrumb.BreadcrumbItem("Distribution", (string?)null)
+                new Breadcrumb.BreadcrumbItem("Distribution", null)
             });
             crumbs.CloseComponent();
         }));

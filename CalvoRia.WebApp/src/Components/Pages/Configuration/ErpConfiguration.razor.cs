@@ -365,7 +365,7 @@ public class ErpConfiguration : ComponentBase
         builder.OpenComponent<SettingsTable>(0);
         builder.AddComponentParameter(1, "Settings", settings);
         builder.AddComponentParameter(2, "CanEdit", canEdit);
-        builder.AddComponentParameter(3, "Evaluations", (IReadOnlyDictionary<string, ConfigurationSettingEvaluation>)evaluationByKey);
+        builder.AddComponentParameter(3, "Evaluations", evaluationByKey);
         builder.AddComponentParameter(4, "FocusKey", _focusKey);
         builder.AddComponentParameter(5, "OnRowClick", EventCallback.Factory.Create<ConfigurationSettingViewModel>(this, HandleRowClick));
         builder.AddComponentParameter(6, "OnSaved", EventCallback.Factory.Create(this, HandleInlineSaved));

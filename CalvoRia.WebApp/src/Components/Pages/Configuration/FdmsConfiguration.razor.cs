@@ -78,7 +78,7 @@ public class FdmsConfiguration : ComponentBase
             crumbs.AddComponentParameter(11, "Items", new List<Breadcrumb.BreadcrumbItem>
             {
                 new Breadcrumb.BreadcrumbItem("Configuration", "/configuration"),
-                new Breadcrumb.BreadcrumbItem("FDMS", (string?)null)
+                new Breadcrumb.BreadcrumbItem("FDMS", null)
             });
             crumbs.CloseComponent();
         }));
@@ -199,7 +199,7 @@ public class FdmsConfiguration : ComponentBase
                 body.OpenComponent<SettingsTable>(51);
                 body.AddComponentParameter(52, "Settings", group.Value);
                 body.AddComponentParameter(53, "CanEdit", canEdit);
-                body.AddComponentParameter(54, "Evaluations", (IReadOnlyDictionary<string, ConfigurationSettingEvaluation>)evaluationByKey);
+                body.AddComponentParameter(54, "Evaluations", evaluationByKey);
                 body.AddComponentParameter(55, "FocusKey", _focusKey);
                 body.AddComponentParameter(56, "OnRowClick", EventCallback.Factory.Create<ConfigurationSettingViewModel>(this, HandleRowClick));
                 body.AddComponentParameter(57, "OnSaved", EventCallback.Factory.Create(this, HandleInlineSaved));
@@ -234,7 +234,7 @@ public class FdmsConfiguration : ComponentBase
             body.OpenComponent<SettingsTable>(71);
             body.AddComponentParameter(72, "Settings", group.Value);
             body.AddComponentParameter(73, "CanEdit", canEdit);
-            body.AddComponentParameter(74, "Evaluations", (IReadOnlyDictionary<string, ConfigurationSettingEvaluation>)evaluationByKey);
+            body.AddComponentParameter(74, "Evaluations", evaluationByKey);
             body.AddComponentParameter(75, "FocusKey", _focusKey);
             body.AddComponentParameter(76, "OnRowClick", EventCallback.Factory.Create<ConfigurationSettingViewModel>(this, HandleRowClick));
             body.AddComponentParameter(77, "OnSaved", EventCallback.Factory.Create(this, HandleInlineSaved));

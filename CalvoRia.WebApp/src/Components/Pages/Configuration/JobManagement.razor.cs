@@ -270,7 +270,7 @@ public class JobManagement : ComponentBase, IDisposable
             c.OpenComponent<ScheduleJobList>(12);
             // Rows are filtered again on every render, so a reload of _rows is reflected in every
             // group without separate per-group state.
-            c.AddComponentParameter(13, "Rows", (IReadOnlyList<JobScheduleRow>)_rows.Where(r => r.Definition.Group == group).ToList());
+            c.AddComponentParameter(13, "Rows", _rows.Where(r => r.Definition.Group == group).ToList());
             c.AddComponentParameter(14, "Now", _now);
             c.AddComponentParameter(15, "CanEdit", canEdit);
             c.AddComponentParameter(16, "OwnerOf", (Func<JobScheduleRow, (string Name, string Href)?>)OwnerOf);

@@ -740,9 +740,7 @@ namespace CalvoRia.WebApp.Components.Pages.Fiscalization
         {
             builder.OpenComponent<Grid>(0);
             builder.AddComponentParameter(1, "Columns", columns);
-            // Cast to `int?` because the grid parameter is nullable. Passing a plain int would not
-            // match the parameter type.
-            builder.AddComponentParameter(2, "ColumnsMd", (int?)columnsMd);
+            builder.AddComponentParameter(2, "ColumnsMd", columnsMd);
             builder.AddComponentParameter(3, "Gap", Grid.GridGap.Md);
             builder.AddComponentParameter(4, "ChildContent", content);
             builder.CloseComponent();

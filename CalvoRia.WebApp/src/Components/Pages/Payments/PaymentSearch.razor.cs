@@ -262,7 +262,7 @@ namespace CalvoRia.WebApp.Components.Pages.Payments
                 builder.OpenElement(13, "option");
                 // The enum is written as its name. The binder on the select parses that name back
                 // into PaymentStatusFilter.
-                builder.AddAttribute(14, "value", (object)filter);
+                builder.AddAttribute(14, "value", filter);
                 builder.AddContent(15, text);
                 builder.CloseElement();
             }

@@ -516,8 +516,7 @@ public class StatusPage : ComponentBase, IDisposable
         _refreshing = true;
         try
         {
-            var next = await Aggregator.RunNowAsync();
-            Snapshot = next;
+            Snapshot = await Aggregator.RunNowAsync();
         }
         finally
         {
@@ -534,8 +533,7 @@ public class StatusPage : ComponentBase, IDisposable
         {
             // Only the named check is rerun, and the returned value replaces the whole snapshot
             // shown on the page.
-            var next = await Aggregator.RunNowAsync(name);
-            Snapshot = next;
+            Snapshot = await Aggregator.RunNowAsync(name);
         }
         finally
         {
