@@ -1,5 +1,6 @@
 using CalvoRia.Modules.Fiscalization.Domain;
 using CalvoRia.Modules.Fiscalization.Infrastructure;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Monitoring;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -49,7 +50,7 @@ public sealed class FiscalDayWorkflowSummaryProvider : IWorkflowSummaryProvider
                 .CountAsync(cancellationToken);
 
             // Get stuck count (max retries exceeded)
-            var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+            var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
             // Counts every workflow whose RetryCount is at or above the limit, whatever its
             // status, so one can also appear in failedCount. With the setting missing the limit is
             // 5, so RetryCount 5 counts as stuck.

@@ -1,5 +1,6 @@
 using CalvoRia.Modules.Payments.Domain;
 using CalvoRia.Modules.Payments.Infrastructure;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Monitoring;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -34,7 +35,7 @@ public sealed class PaymentWorkflowSummaryProvider(
                 .GroupBy(w => w.Status)
                 .Select(g => new { g.Key, Count = g.Count() })
                 .ToListAsync(cancellationToken);
-            var maxRetries = configuration.GetValue("Workflow:MaxRetries", 5);
+            var maxRetries = configuration.GetValue(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
             return new WorkflowStatusSummary
             {
                 WorkflowType = WorkflowType,

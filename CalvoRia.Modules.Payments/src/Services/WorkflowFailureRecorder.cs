@@ -1,5 +1,6 @@
 using CalvoRia.Modules.Payments.Application;
 using CalvoRia.Modules.Payments.Domain;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -22,7 +23,7 @@ public sealed class WorkflowFailureRecorder(
     /// <summary>Other modules register their own IWorkflowErrorLogger too; payment errors go to payments.db.</summary>
     private readonly IWorkflowErrorLogger errorLogger = errorLoggers.OfType<PaymentWorkflowErrorLogger>().FirstOrDefault() ?? errorLoggers.Last();
 
-    private int MaxRetries => configuration.GetValue("Workflow:MaxRetries", 5);
+    private int MaxRetries => configuration.GetValue(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
 
     public void RecordValidation(WorkflowFailureContext context, PaymentWorkflowStatus status, string message)
     {

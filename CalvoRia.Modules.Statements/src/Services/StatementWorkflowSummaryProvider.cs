@@ -1,5 +1,6 @@
 using CalvoRia.Modules.Statements.Domain;
 using CalvoRia.Modules.Statements.Infrastructure;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Monitoring;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -54,7 +55,7 @@ public sealed class StatementWorkflowSummaryProvider : IWorkflowSummaryProvider
 
             // When Workflow:MaxRetries is unset it defaults to 5; a workflow with RetryCount 5 or
             // more counts as stuck whatever its status, so it may also appear in the failed count.
-            var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+            var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
             var stuckCount = await db.StatementWorkflows
                 .Where(w => w.RetryCount >= maxRetries)
                 .CountAsync(cancellationToken);

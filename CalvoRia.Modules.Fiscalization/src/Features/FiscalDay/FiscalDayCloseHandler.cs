@@ -1,6 +1,7 @@
 using CalvoRia.Modules.Fiscalization.Application;
 using CalvoRia.Modules.Fiscalization.Domain;
 using CalvoRia.Modules.Fiscalization.Services;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Services;
 using ErrorOr;
 using Microsoft.EntityFrameworkCore;
@@ -105,7 +106,7 @@ public class FiscalDayCloseHandler(
                 await _errorLogger.LogErrorAsync(existingDay.Id, "FiscalDay", existingDay.LastErrorMessage ?? errorMessage, cancellationToken: cancellationToken);
 
                 // Check max retries from configuration
-                var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+                var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
                 // RetryCount is compared after MarkFailedClose has run, so any increment it makes
                 // already counts. With the default limit of 5, the attempt that brings the count
                 // to 5 goes to manual review.
@@ -178,7 +179,7 @@ public class FiscalDayCloseHandler(
                     await _errorLogger.LogErrorAsync(existingDay.Id, "FiscalDay", existingDay.LastErrorMessage ?? errorMessage, cancellationToken: cancellationToken);
 
                     // Check max retries from configuration
-                    var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+                    var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
                     if (existingDay.RetryCount >= maxRetries)
                     {
                         existingDay.MarkForManualReview($"Max retries ({maxRetries}) exceeded: {existingDay.LastErrorMessage}");

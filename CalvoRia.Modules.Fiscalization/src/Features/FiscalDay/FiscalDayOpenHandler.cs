@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using CalvoRia.Modules.Fiscalization.Application;
 using CalvoRia.Modules.Fiscalization.Domain;
 using CalvoRia.Modules.Fiscalization.Services;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Services;
 
 namespace CalvoRia.Modules.Fiscalization.Features.FiscalDay
@@ -178,7 +179,7 @@ namespace CalvoRia.Modules.Fiscalization.Features.FiscalDay
                         cancellationToken);
                     
                      // c. Logging
-                    var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+                    var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
 
                     // Check if max retries exceeded
                     if (existingDay.RetryCount >= maxRetries)
@@ -255,7 +256,7 @@ namespace CalvoRia.Modules.Fiscalization.Features.FiscalDay
 
                         // This is the same limit and escalation rule as for a failed status check,
                         // so both kinds of failure count toward one retry budget.
-                        var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+                        var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
                         if (existingDay.RetryCount >= maxRetries)
                         {
                             existingDay.MarkForManualReview($"Max retries ({maxRetries}) exceeded: {existingDay.LastErrorMessage}");

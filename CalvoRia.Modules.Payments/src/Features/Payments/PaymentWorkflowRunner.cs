@@ -1,5 +1,6 @@
 using CalvoRia.Modules.Payments.Application;
 using CalvoRia.Modules.Payments.Domain;
+using CalvoRia.SharedKernel.Configuration;
 using ErrorOr;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
@@ -40,7 +41,7 @@ public class PaymentWorkflowRunner(
     /// <summary>Runs the due stage of every workflow in one of <paramref name="statuses"/> that is not halted or archived.</summary>
     internal async Task<(int Count, int Failed)> RunStatusesAsync(PaymentWorkflowStatus[] statuses, CancellationToken cancellationToken)
     {
-        var maxRetries = configuration.GetValue("Workflow:MaxRetries", 5);
+        var maxRetries = configuration.GetValue(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
         var ids = await dbContext.PaymentWorkflows
             .Where(w => statuses.Contains(w.Status) && w.RetryCount < maxRetries && w.DeletedTimestamp == null)
             .OrderBy(w => w.LastAttemptedAtTimestamp)

@@ -1,5 +1,6 @@
 using System.Globalization;
 using CalvoRia.Modules.Payslips.Application;
+using CalvoRia.Modules.Payslips.Configuration;
 using CalvoRia.Modules.Payslips.Domain;
 using ErrorOr;
 using Microsoft.EntityFrameworkCore;
@@ -84,11 +85,11 @@ public class PayslipDataRetentionHandler(
     /// </summary>
     ErrorOr<int> ReadRetentionDays()
     {
-        var raw = configuration["Payslips:DataRetentionDays"];
+        var raw = configuration[PayslipsConfigurationKeys.DataRetentionDays];
         // A missing or blank setting uses the 30-day default; only a value that is present but bad
         // is an error.
         if (string.IsNullOrWhiteSpace(raw))
-            return 30;
+            return PayslipsConfigurationKeys.DefaultDataRetentionDays;
 
         if (int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
             && parsed >= 0

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CalvoRia.Modules.Statements.Domain;
 using ErrorOr;
+using CalvoRia.SharedKernel.Configuration;
 using CalvoRia.SharedKernel.Contracts.Infrastructure;
 using CalvoRia.SharedKernel.Contracts.Services;
 using Microsoft.Extensions.Configuration;
@@ -115,7 +116,7 @@ public partial class StatementGenerationHandler
         await _errorLogger.LogErrorAsync(workflow.Id, "Statement", errorMessage, stackTrace, cancellationToken);
 
         // Check for too many retries - mark for manual review once the configured limit (default 5) is reached
-        var maxRetries = _configuration.GetValue<int>("Workflow:MaxRetries", 5);
+        var maxRetries = _configuration.GetValue<int>(WorkflowConfigurationKeys.MaxRetries, WorkflowConfigurationKeys.DefaultMaxRetries);
 
         // With the default of 5, the fifth failure, when the retry count reaches 5, flags the
         // workflow for manual review. The history row below then records the status after the
