@@ -106,31 +106,31 @@ public partial class SageBridgeStatusPage : ComponentBase
     {
         if (value is true)
         {
-            return (RenderTreeBuilder __b) =>
+            return (RenderTreeBuilder builder) =>
             {
-                __b.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
-                __b.AddComponentParameter(1, nameof(Telvonex.Axiom.Components.Layout.Badge.Size), Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Xs);
-                __b.AddComponentParameter(2, nameof(Telvonex.Axiom.Components.Layout.Badge.Variant), Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Success);
-                __b.AddAttribute(3, nameof(Telvonex.Axiom.Components.Layout.Badge.ChildContent), (RenderFragment)(bb => { bb.AddContent(0, "yes"); }));
-                __b.CloseComponent();
+                builder.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
+                builder.AddComponentParameter(1, nameof(Telvonex.Axiom.Components.Layout.Badge.Size), Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Xs);
+                builder.AddComponentParameter(2, nameof(Telvonex.Axiom.Components.Layout.Badge.Variant), Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Success);
+                builder.AddAttribute(3, nameof(Telvonex.Axiom.Components.Layout.Badge.ChildContent), (RenderFragment)(content => { content.AddContent(0, "yes"); }));
+                builder.CloseComponent();
             };
         }
 
         if (value is false)
         {
-            return (RenderTreeBuilder __b) =>
+            return (RenderTreeBuilder builder) =>
             {
-                __b.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
-                __b.AddComponentParameter(1, nameof(Telvonex.Axiom.Components.Layout.Badge.Size), Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Xs);
-                __b.AddComponentParameter(2, nameof(Telvonex.Axiom.Components.Layout.Badge.Variant), Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Danger);
-                __b.AddAttribute(3, nameof(Telvonex.Axiom.Components.Layout.Badge.ChildContent), (RenderFragment)(bb => { bb.AddContent(0, "no"); }));
-                __b.CloseComponent();
+                builder.OpenComponent<Telvonex.Axiom.Components.Layout.Badge>(0);
+                builder.AddComponentParameter(1, nameof(Telvonex.Axiom.Components.Layout.Badge.Size), Telvonex.Axiom.Components.Layout.Badge.BadgeSize.Xs);
+                builder.AddComponentParameter(2, nameof(Telvonex.Axiom.Components.Layout.Badge.Variant), Telvonex.Axiom.Components.Layout.Badge.BadgeVariant.Danger);
+                builder.AddAttribute(3, nameof(Telvonex.Axiom.Components.Layout.Badge.ChildContent), (RenderFragment)(content => { content.AddContent(0, "no"); }));
+                builder.CloseComponent();
             };
         }
 
-        return (RenderTreeBuilder __b) =>
+        return (RenderTreeBuilder builder) =>
         {
-            __b.AddMarkupContent(0, "<span class=\"text-text-muted\">—</span>");
+            builder.AddMarkupContent(0, "<span class=\"text-text-muted\">—</span>");
         };
     }
 
@@ -145,52 +145,52 @@ public partial class SageBridgeStatusPage : ComponentBase
     {
         if (perCurrency.Count > 0)
         {
-            return (RenderTreeBuilder __b) =>
+            return (RenderTreeBuilder builder) =>
             {
-                __b.OpenElement(0, "div");
-                __b.AddAttribute(1, "class", "space-y-0.5");
+                builder.OpenElement(0, "div");
+                builder.AddAttribute(1, "class", "space-y-0.5");
                 foreach (var (cur, code) in perCurrency)
                 {
-                    __b.OpenElement(2, "div");
-                    __b.OpenElement(3, "span");
-                    __b.AddAttribute(4, "class", "text-text-muted");
-                    __b.AddContent(5, cur);
-                    __b.CloseElement();
-                    __b.AddContent(6, " ");
-                    __b.OpenElement(7, "span");
-                    __b.AddAttribute(8, "class", "font-mono");
-                    __b.AddContent(9, code);
-                    __b.CloseElement();
-                    __b.CloseElement();
+                    builder.OpenElement(2, "div");
+                    builder.OpenElement(3, "span");
+                    builder.AddAttribute(4, "class", "text-text-muted");
+                    builder.AddContent(5, cur);
+                    builder.CloseElement();
+                    builder.AddContent(6, " ");
+                    builder.OpenElement(7, "span");
+                    builder.AddAttribute(8, "class", "font-mono");
+                    builder.AddContent(9, code);
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __b.CloseElement();
-                __b.AddMarkupContent(10, "\r\n");
+                builder.CloseElement();
+                builder.AddMarkupContent(10, "\r\n");
             };
         }
 
         if (string.IsNullOrWhiteSpace(single))
         {
-            return (RenderTreeBuilder __b) =>
+            return (RenderTreeBuilder builder) =>
             {
-                __b.OpenElement(0, "span");
-                __b.AddAttribute(1, "class", "text-text-muted");
-                __b.AddContent(2, "default (");
-                __b.OpenElement(3, "span");
-                __b.AddAttribute(4, "class", "font-mono");
-                __b.AddContent(5, Blank(fallback));
-                __b.CloseElement();
-                __b.AddContent(6, ")");
-                __b.CloseElement();
+                builder.OpenElement(0, "span");
+                builder.AddAttribute(1, "class", "text-text-muted");
+                builder.AddContent(2, "default (");
+                builder.OpenElement(3, "span");
+                builder.AddAttribute(4, "class", "font-mono");
+                builder.AddContent(5, Blank(fallback));
+                builder.CloseElement();
+                builder.AddContent(6, ")");
+                builder.CloseElement();
             };
         }
 
-        return (RenderTreeBuilder __b) =>
+        return (RenderTreeBuilder builder) =>
         {
-            __b.OpenElement(0, "span");
-            __b.AddAttribute(1, "class", "font-mono");
-            __b.AddContent(2, single);
-            __b.CloseElement();
-            __b.AddMarkupContent(3, "\r\n");
+            builder.OpenElement(0, "span");
+            builder.AddAttribute(1, "class", "font-mono");
+            builder.AddContent(2, single);
+            builder.CloseElement();
+            builder.AddMarkupContent(3, "\r\n");
         };
     }
 }
