@@ -103,20 +103,14 @@ public class JsonConfigService : IJsonConfigService
     // File I/O
     // -------------------------------------------------------------------------
 
+    /// <summary>
+    /// Like ReadRootForWriteAsync, but a read or parse error is logged and reads as an empty object.
+    /// </summary>
     private async Task<JsonObject> ReadRootAsync(CancellationToken cancellationToken)
     {
-        // A missing file reads as an empty object. The file only appears on the first write.
-        if (!File.Exists(_filePath))
-        {
-            return new JsonObject();
-        }
-
         try
         {
-            string json = await File.ReadAllTextAsync(_filePath, cancellationToken);
-            // A top-level array or scalar makes AsObject throw and lands in the catch. A literal
-            // null document falls back to an empty object.
-            return JsonNode.Parse(json)?.AsObject() ?? new JsonObject();
+            return await ReadRootForWriteAsync(cancellationToken);
         }
         catch(Exception ex)
         {
@@ -126,16 +120,19 @@ public class JsonConfigService : IJsonConfigService
     }
 
     /// <summary>
-    /// Like ReadRootAsync, but a read or parse error propagates so the file is not overwritten.
+    /// A read or parse error propagates, so a write never replaces a file it could not read.
     /// </summary>
     private async Task<JsonObject> ReadRootForWriteAsync(CancellationToken cancellationToken)
     {
+        // A missing file reads as an empty object. The file only appears on the first write.
         if (!File.Exists(_filePath))
         {
             return new JsonObject();
         }
 
         string json = await File.ReadAllTextAsync(_filePath, cancellationToken);
+        // A top-level array or scalar makes AsObject throw. A literal null document falls back to
+        // an empty object.
         return JsonNode.Parse(json)?.AsObject() ?? new JsonObject();
     }
 
