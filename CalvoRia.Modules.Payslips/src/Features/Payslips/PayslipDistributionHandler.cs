@@ -97,10 +97,6 @@ public partial class PayslipDistributionHandler
             await _db.SaveChangesAsync(CancellationToken.None);
         }
 
-        // Status changes and history rows are saved per payslip inside the loop. This save
-        // persists anything still tracked.
-        await _db.SaveChangesAsync(cancellationToken);
-
         _logger.LogInformation("Payslip distribution completed: {Success} sent, {Failed} failed",
             successCount, failCount);
 
