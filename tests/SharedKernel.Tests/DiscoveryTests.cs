@@ -17,7 +17,7 @@ public class DiscoveryTests
         new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => new KeyValuePair<string, string?>(v.Key, v.Value))).Build();
 
     [Fact]
-    public void AddModules_registers_enabled_modules_and_skips_disabled_and_orphaned_ones()
+    public void AddModules_registers_enabled_modules_and_skips_disabled_orphaned_and_cyclic_ones()
     {
         var services = new ServiceCollection();
         services.AddModules(Config(("Modules:SwitchedOff:Enabled", "false")));
@@ -27,6 +27,9 @@ public class DiscoveryTests
         Assert.True(registry.GetModule("Probe")!.IsEnabled);
         Assert.False(registry.GetModule("SwitchedOff")!.IsEnabled);
         Assert.False(registry.GetModule("Orphan")!.IsEnabled);
+        // Two modules that depend on each other are both skipped, and discovery still ends.
+        Assert.False(registry.GetModule("CycleFirst")!.IsEnabled);
+        Assert.False(registry.GetModule("CycleSecond")!.IsEnabled);
         Assert.Equal(["Probe"], registry.GetEnabledModules().Select(m => m.Name));
         Assert.Equal(typeof(ProbeRegistrar), registry.GetModule("Probe")!.ServiceRegistrarType);
         Assert.Equal(7, Assert.Single(sp.GetServices<ProbeRegistration>()).Priority);

@@ -28,6 +28,22 @@ public sealed class OrphanModule : IModule
     public IReadOnlyList<string> Dependencies => ["NotInstalled"];
 }
 
+public sealed class CycleFirstModule : IModule
+{
+    public string ModuleName => "CycleFirst";
+    public string ModuleVersion => "1.0";
+    public bool IsEnabledByDefault => true;
+    public IReadOnlyList<string> Dependencies => ["CycleSecond"];
+}
+
+public sealed class CycleSecondModule : IModule
+{
+    public string ModuleName => "CycleSecond";
+    public string ModuleVersion => "1.0";
+    public bool IsEnabledByDefault => true;
+    public IReadOnlyList<string> Dependencies => ["CycleFirst"];
+}
+
 public sealed class ProbeRegistrar : IModuleServiceRegistrar
 {
     public int Priority => 7;

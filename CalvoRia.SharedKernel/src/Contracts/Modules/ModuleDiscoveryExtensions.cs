@@ -202,8 +202,9 @@ public static class ModuleDiscoveryExtensions
         void Visit(IModule module, Type moduleType)
         {
             // Visits are keyed by ModuleName, so of two modules with the same name only the first
-            // is kept.
-            if (visited.Contains(module.ModuleName))
+            // is kept. A module is marked before its dependencies are walked, so a dependency cycle
+            // ends here instead of recursing.
+            if (!visited.Add(module.ModuleName))
                 return;
 
             foreach (var dependency in module.Dependencies)
@@ -220,7 +221,6 @@ public static class ModuleDiscoveryExtensions
 
             // The module is added only after all its dependencies, which gives dependency-first
             // order.
-            visited.Add(module.ModuleName);
             sorted.Add((module, moduleType));
         }
 
