@@ -474,7 +474,7 @@ internal sealed class FiscalDayOperations : IFiscalDayOperations
                 FiscalDayNo: response.LastFiscalDayNo ?? 0,
                 Status: response.FiscalDayStatus,
                 OpenedAt: response.FiscalDayStatus == FiscalDayStatus.FiscalDayOpened
-                    ? CatTimeZone.Now.Date
+                    ? (stateResult.IsSuccess ? stateResult.Value.FiscalDayOpenedAt : null) ?? CatTimeZone.Now.Date
                     : null,
                 ReceiptCount: localCount,
                 ReconciliationMode: response.FiscalDayReconciliationMode,
