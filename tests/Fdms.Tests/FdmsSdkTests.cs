@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Telvonex.FDMS.Contracts.Abstractions;
 using Telvonex.FDMS.Contracts.Builders;
+using Telvonex.FDMS.Contracts.Configuration;
 using Telvonex.FDMS.Contracts.Models.Dtos;
 using Telvonex.FDMS.Contracts.Models.Enums;
 using Telvonex.FDMS.Contracts.Operations;
@@ -64,7 +65,10 @@ public sealed class FdmsSdkTests(GatewayFixture gateway) : IClassFixture<Gateway
     public async Task Fiscal_day_open_reconcile_close_and_reopen()
     {
         var device = gateway.Provision(102);
-        await using var host = new SdkHost(gateway.BaseUrl);
+        // Each client gets a fresh handler, and the close polls first after 11 s.
+        await using var host = new SdkHost(gateway.BaseUrl, overrides: s => s
+            .AddSingleton(new ResilienceOptions { HandlerLifetimeMinutes = 0 })
+            .AddSingleton(new CloseDayPollingOptions { InitialDelay = TimeSpan.FromSeconds(11) }));
         await host.RegisterAsync(device, openDay: false);
         var sdk = host.Sdk;
 
@@ -72,12 +76,20 @@ public sealed class FdmsSdkTests(GatewayFixture gateway) : IClassFixture<Gateway
         Assert.True(opened.IsSuccess, Errors(opened));
         Assert.Equal(1, opened.Value.FiscalDayNo);
         Assert.True((await sdk.FiscalDay.OpenAsync(102)).IsFailure); // FISC01: the day is already open
+        // The status reports the day's recorded opening time, not the start of today.
+        var openStatus = (await sdk.FiscalDay.GetStatusAsync(102)).Value;
+        Assert.Equal(opened.Value.OpenedAt, openStatus.OpenedAt!.Value, TimeSpan.FromMinutes(1));
 
         Assert.True((await sdk.Receipts.SubmitAsync(102, Sale("D-1"))).IsSuccess);
         var reconcile = await sdk.FiscalDay.ReconcileAsync(102);
         Assert.True(reconcile.IsSuccess && reconcile.Value.IsInSync, Errors(reconcile));
 
-        var closed = await sdk.FiscalDay.CloseAsync(102);
+        // The status calls made while the close waits retire the close's handler; its client
+        // still polls through it afterwards.
+        var closing = sdk.FiscalDay.CloseAsync(102);
+        while (!closing.IsCompleted && (await sdk.FiscalDay.GetStatusAsync(102)).Value.Status == FiscalDayStatus.FiscalDayOpened)
+            await Task.Delay(100);
+        var closed = await closing;
         Assert.True(closed.IsSuccess, Errors(closed));
         Assert.Equal(1, closed.Value.FiscalDayNo);
         Assert.False(closed.Value.ClosePending);

@@ -48,7 +48,7 @@ public sealed class SdkHost : IAsyncDisposable
     private readonly AsyncServiceScope _scope;
     public IFdmsSdk Sdk { get; }
 
-    public SdkHost(string gatewayUrl, Action<OfflineQueueOptions>? queue = null, IOutboxEventHandler? handler = null)
+    public SdkHost(string gatewayUrl, Action<OfflineQueueOptions>? queue = null, IOutboxEventHandler? handler = null, Action<IServiceCollection>? overrides = null)
     {
         var services = new ServiceCollection().AddLogging();
         // The gateway is reached through the base-URL setting, with ForTest() as the environment mode.
@@ -63,6 +63,7 @@ public sealed class SdkHost : IAsyncDisposable
             .WithRetryAttempts(0)
             .WithCertificateProvider(id => Certificates[id])
             .WithOfflineQueue(o => { o.RunHostedProcessor = false; queue?.Invoke(o); }));
+        overrides?.Invoke(services);
         Services = services.BuildServiceProvider();
         _scope = Services.CreateAsyncScope();
         Sdk = _scope.ServiceProvider.GetRequiredService<IFdmsSdk>();

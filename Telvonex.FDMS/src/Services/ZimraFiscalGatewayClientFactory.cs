@@ -204,7 +204,7 @@ namespace Telvonex.FDMS.Services
         public void Dispose()
         {
             // The timer is stopped first so that a tick cannot evict entries while they are being
-            // drained. Handlers are still released on the ten-second delay, after this method
+            // drained. Handlers are still released once no client uses them, after this method
             // returns.
             _evictionTimer.Dispose();
             foreach (var kvp in _handlerCache)
@@ -222,12 +222,16 @@ namespace Telvonex.FDMS.Services
         private sealed class HandlerEntry
         {
             bool _disposed;
+            // Clients reach the shared handler through this wrapper, so once every client built on
+            // the entry is collected the wrapper is collected too.
             public HttpMessageHandler Handler { get; }
+            private readonly HttpMessageHandler _sharedHandler;
             public DateTime CreatedAt { get; } = DateTime.UtcNow;
 
             public HandlerEntry(HttpMessageHandler handler)
             {
-                Handler = handler;
+                _sharedHandler = handler;
+                Handler = new TrackedHandler(handler);
             }
 
             public bool IsExpired(TimeSpan lifetime)
@@ -242,15 +246,19 @@ namespace Telvonex.FDMS.Services
                 if (!_disposed)
                 {
                     _disposed = true;
-                    // Disposal is delayed ten seconds so that requests already in flight on
-                    // HttpClients sharing this handler can finish first. Requests still running
-                    // after that delay can fail on a disposed handler.
-                    Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(_ =>
-                    {
-                        Handler.Dispose();
-                    });
+                    // Disposal waits until no HttpClient built on this entry is left, checked every
+                    // ten seconds, so a client still in use never meets a disposed handler.
+                    _ = DisposeWhenUnusedAsync(new WeakReference(Handler), _sharedHandler);
                 }
             }
+
+            private static async Task DisposeWhenUnusedAsync(WeakReference clients, HttpMessageHandler sharedHandler)
+            {
+                do await Task.Delay(TimeSpan.FromSeconds(10)); while (clients.IsAlive);
+                sharedHandler.Dispose();
+            }
+
+            private sealed class TrackedHandler(HttpMessageHandler inner) : DelegatingHandler(inner);
         }
     }
 }
