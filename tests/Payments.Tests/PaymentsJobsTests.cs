@@ -20,6 +20,8 @@ public class PaymentsJobsTests
         var ledger = await StandIns.LedgerAsync();
         var before = ledger.BalanceOf("1001");
         var payment = env.Platform.AddPayment(new NewPayment("BILL-" + Guid.NewGuid().ToString("N")[..8], "1001", 25m, "USD"));
+        // More significant digits than a double holds.
+        var large = env.Platform.AddPayment(new NewPayment("BILL-" + Guid.NewGuid().ToString("N")[..8], "1001", 12345678901234.56m, "USD"));
 
         await env.RunAsync<PaymentIngestionJob>(job => job.ExecuteAsync());
         await env.RunQueuedAsync();
@@ -31,7 +33,8 @@ public class PaymentsJobsTests
 
         var workflow = await WorkflowAsync(env, payment);
         Assert.Equal(PaymentWorkflowStatus.Completed, workflow.Status);
-        Assert.Equal(before - 25m, ledger.BalanceOf("1001"));
+        Assert.Equal(before - 25m - 12345678901234.56m, ledger.BalanceOf("1001"));
+        Assert.Equal(12345678901234.56m, (await WorkflowAsync(env, large)).ErpBookedAmount);
         var state = env.Platform.FindPayment(payment.Id)!;
         Assert.Equal(workflow.VerificationCode, state.Fiscal!.VerificationCode);
         Assert.Equal(workflow.Id.ToString(), state.FiscalKey);

@@ -45,7 +45,7 @@ public class PaymentsDbContext(DbContextOptions<PaymentsDbContext> options)
         {
             b.ToTable("PaymentWorkflows");
             b.Property(e => e.AccountNumber).HasMaxLength(100);
-            b.Property(e => e.Amount).HasConversion<double?>();
+            b.Property(e => e.Amount).HasPrecision(18, 4);
             b.Property(e => e.ConcurrencyToken).IsConcurrencyToken();
             b.Property(e => e.Currency).HasMaxLength(10);
             b.Property(e => e.ErpBookedAmount).HasPrecision(18, 4);

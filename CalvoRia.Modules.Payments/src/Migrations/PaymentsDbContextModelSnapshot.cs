@@ -71,10 +71,10 @@ namespace CalvoRia.Modules.Payments.Migrations
                         .HasMaxLength(100)
                         .HasColumnType("TEXT");
 
-                    // Stored as REAL (floating point) on SQLite, unlike the booked amounts below,
-                    // so it can pick up binary rounding.
+                    // Stored as TEXT like the booked amounts below, so the decimal keeps every digit.
                     b.Property<decimal?>("Amount")
-                        .HasColumnType("REAL");
+                        .HasPrecision(18, 4)
+                        .HasColumnType("TEXT");
 
                     // Unlike JobConfiguration this token is an int; updates must still carry the
                     // value read or they fail as concurrent changes.
